@@ -16,8 +16,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Styling;
 using Microsoft.Extensions.DependencyInjection;
 using SolveRen.AnonTerminal.App.ViewModels;
-using SolveRen.AnonTerminal.Credit.Services;
-using SolveRen.AnonTerminal.Services;
 
 namespace SolveRen.AnonTerminal.App.Views;
 
@@ -30,50 +28,6 @@ public partial class DeviceDiscoveryWindow : Window
     private ScrollViewer RootScroll = null!;
     private ListBox DeviceList = null!;
     private ListBox LogList = null!;
-
-    public DeviceDiscoveryWindow()
-    {
-        InitializeComponent();
-
-        var sp = App.Services;
-
-        // VM'i bağla
-        ViewModel = sp.GetRequiredService<DeviceDiscoveryViewModel>();
-
-        var themeService = sp.GetRequiredService<IThemeService>();
-
-        // Log buffer canlı bağla
-        DiscLog.LinesChanged += OnLogChanged;
-        // Runs once by hand so lines logged before the window opened show up at once, not only
-        // after the next change.
-        OnLogChanged();
-
-        // İlk açılışta bu ağın gateway'inden ver al (mevcut alanları YAZMAZ)
-        try
-        {
-            // The gateway is only logged here. No bound field is written, so values loaded by
-            // LoadConfigAsync are never overwritten.
-            var gate = GuessGateway();
-            if (gate is not null)
-                Log($"Ağ ağ geçidi: {gate}  (subnet bu — tarama listeyi bu alt ağdan üretir)");
-        }
-        catch { /* no log */ }
-
-        // Fire-and-forget: the window shows before loading ends, and an exception from the task is
-        // never observed here.
-        _ = LoadConfigAsync();
-    }
-
-    public DeviceDiscoveryViewModel ViewModel { get; }
-
-    /// <summary>
-    /// The finalizer only runs after the window is collected. If DiscLog is longer-lived and still
-    /// holds OnLogChanged, the window stays reachable and this unsubscribe does not run.
-    /// </summary>
-    ~DeviceDiscoveryWindow()
-    {
-        DiscLog.LinesChanged -= OnLogChanged;
-    }
 
     private void InitializeComponent()
     {

@@ -24,6 +24,14 @@ namespace SolveRen.AnonTerminal.Data.TypeConverters
         }
     }
 
+    /// <summary>GUID Handler (TEXT)</summary>
+    public class GuidHandler : SqlMapper.TypeHandler<Guid>
+    {
+        public override void SetValue(IDbDataParameter parameter, Guid value) => parameter.Value = value.ToString();
+
+        public override Guid Parse(object value) => Guid.Parse(value.ToString()!);
+    }
+
     /// <summary>Nullable GUID Handler</summary>
     public class NullableGuidHandler : SqlMapper.TypeHandler<Guid?>
     {

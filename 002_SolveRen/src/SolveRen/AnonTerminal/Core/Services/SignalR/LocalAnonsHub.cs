@@ -1,7 +1,7 @@
 using System.Collections.Concurrent;
 using Microsoft.AspNetCore.SignalR;
 using Serilog;
-using SolveRen.AnonTerminal.Business.Models;
+using Business.Models;
 using SolveRen.AnonTerminal.Data.Local;
 using SolveRen.AnonTerminal.Shared.DTOs;
 using SolveRen.AnonTerminal.Shared.Extensions;

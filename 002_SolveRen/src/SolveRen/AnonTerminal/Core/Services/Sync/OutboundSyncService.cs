@@ -1,5 +1,5 @@
 using Newtonsoft.Json;
-using SolveRen.AnonTerminal.Business.Models.Dto;
+using Business.Models.Dto;
 using SolveRen.AnonTerminal.Core.Configuration;
 using SolveRen.AnonTerminal.Core.Services.Http;
 using SolveRen.AnonTerminal.Data.Local;

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
-using SolveRen.AnonTerminal.Business.Models;
-using SolveRen.AnonTerminal.Business.Models.Dto;
+using Business.Models;
+using Business.Models.Dto;
 using SolveRen.AnonTerminal.Core.Configuration;
 using SolveRen.AnonTerminal.Core.Services.Auth;
 using SolveRen.AnonTerminal.Core.Services.Http;

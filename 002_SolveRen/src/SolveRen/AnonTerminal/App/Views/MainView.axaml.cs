@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace SolveRen.AnonTerminal.App.Views;
+
+public partial class MainView : UserControl
+{
+    public MainView()
+    {
+        InitializeComponent();
+    }
+}

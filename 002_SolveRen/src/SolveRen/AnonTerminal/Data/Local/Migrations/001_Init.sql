@@ -1,0 +1,5 @@
+-- İskelet: migration geçmişi ([database] şemayı tamamlar)
+CREATE TABLE IF NOT EXISTS __MigrationHistory (
+    MigrationId TEXT NOT NULL PRIMARY KEY,
+    AppliedAt TEXT NOT NULL DEFAULT (strftime('%Y-%m-%dT%H:%M:%f','now','localtime'))
+);
