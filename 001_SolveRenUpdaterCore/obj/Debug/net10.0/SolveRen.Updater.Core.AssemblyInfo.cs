@@ -13,7 +13,7 @@ using System.Reflection;
 [assembly: System.Reflection.AssemblyCompanyAttribute("SolveRen.Updater.Core")]
 [assembly: System.Reflection.AssemblyConfigurationAttribute("Debug")]
 [assembly: System.Reflection.AssemblyFileVersionAttribute("1.0.0.0")]
-[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+43b793d0045a3c4d53a3ecf5c539e855ffbd181e")]
+[assembly: System.Reflection.AssemblyInformationalVersionAttribute("1.0.0+dde557b6654a6c2714a2037978b7801e0f04c24b")]
 [assembly: System.Reflection.AssemblyProductAttribute("SolveRen.Updater.Core")]
 [assembly: System.Reflection.AssemblyTitleAttribute("SolveRen.Updater.Core")]
 [assembly: System.Reflection.AssemblyVersionAttribute("1.0.0.0")]

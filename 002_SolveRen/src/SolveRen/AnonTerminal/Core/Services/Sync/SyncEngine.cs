@@ -131,9 +131,12 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
                 _logger.Debug("RunSyncCycleAsync: Önceki cycle hâlâ çalışıyor, bu cycle atlanıyor");
                 return;
             }
-            try { await RunSyncCycleCoreAsync(ct, forceAll); }
+            try { await RunSyncCycleCoreAsync(ct, forceAll); LastSyncCompletedAt = DateTime.Now; }
             finally { Interlocked.Exchange(ref _cycleRunning, 0); }
         }
+
+        /// <summary>Son tamamlanan sync döngüsünün zamanı (Ayarlar: "Son senkronizasyon").</summary>
+        public DateTime? LastSyncCompletedAt { get; private set; }
 
         private async Task RunSyncCycleCoreAsync(CancellationToken ct = default, bool forceAll = false)
         {
