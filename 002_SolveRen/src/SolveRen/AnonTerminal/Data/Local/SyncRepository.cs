@@ -75,4 +75,8 @@ public class SyncRepository
     public Task InsertStudentMovementAsync(StudentMovement m) => Task.CompletedTask;
     public Task InsertStaffMovementAsync(StaffMovement m) => Task.CompletedTask;
     public Task InsertPendingPhotoUploadAsync(PendingPhotoUpload p) => Task.CompletedTask;
+    // [kiosk] iskeleti: [database] dalındaki adlarla aynı (birleştirmede onlarınki kalır).
+    public const string SmsPending = "Pending";
+    public Task<List<StudentAnnouncementClass>> GetStudentAnnouncementClassesAsync(int studentId) => Empty<StudentAnnouncementClass>();
+    public Task MarkMovementPhotoPendingAsync(Guid movementGuid) => Task.CompletedTask;
 }
