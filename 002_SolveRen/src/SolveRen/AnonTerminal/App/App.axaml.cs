@@ -3,6 +3,7 @@ using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
 using Avalonia.Threading;
+using Business.Core;
 using Microsoft.Extensions.DependencyInjection;
 using SolveRen.AnonTerminal.App.ViewModels;
 using SolveRen.AnonTerminal.App.Views;
@@ -34,6 +35,7 @@ public partial class App : Application
     {
         _services = services;
         Services = services;
+        AppSettingLocal.ProductVersion = typeof(App).Assembly.GetName().Version?.ToString() ?? "";
     }
 
     public override void Initialize() => AvaloniaXamlLoader.Load(this);
