@@ -1,0 +1,128 @@
+using System.Text.Json;
+using Business.Models;
+using Microsoft.AspNetCore.SignalR.Client;
+using Newtonsoft.Json;
+using SolveRen.AnonTerminal.Shared.DTOs;
+
+namespace SolveRen.AnonTerminal.Tests.Kiosk;
+
+public class KioskFlowTests
+{
+    private static readonly TimeSpan AllDay = new(23, 59, 59);
+
+    private static AnnouncemetStudentData Ali => new()
+    {
+        Id = 1, StudentId = 101, ClassroomId = 1, ClassroomName = "1-A", StudentNameSurname = "Ali Yılmaz",
+        StudentParentId = 11, ParentId = 201, ParentNameSurname = "Ayşe Yılmaz", ParentType = "Anne",
+        ParentIsActive = true, SendSms = true, IsParent = true, CardNumber = "100001",
+    };
+
+    private static ClassroomAnnouncementTimeInterval Window(int classroomId, string day) =>
+        new() { Id = classroomId, ClassroomId = classroomId, DayName = day, StartTime = TimeSpan.Zero, EndTime = AllDay, IsActive = true };
+
+    private static string Tomorrow => DateTime.Now.AddDays(1).DayOfWeek switch
+    {
+        DayOfWeek.Monday => "Pazartesi", DayOfWeek.Tuesday => "Salı", DayOfWeek.Wednesday => "Çarşamba",
+        DayOfWeek.Thursday => "Perşembe", DayOfWeek.Friday => "Cuma", DayOfWeek.Saturday => "Cumartesi", _ => "Pazar",
+    };
+
+    /// <summary>Yerel hub'a bir sınıf ekranı gibi bağlanır, sınıfa katılır ve ilk anonsu bekler.</summary>
+    private static async Task<(HubConnection Conn, TaskCompletionSource<JsonElement> Received)> ScreenAsync(KioskHost host, int classroomId)
+    {
+        var param = JsonConvert.SerializeObject(new ClientConnectionParam { Username = $"ekran{classroomId}", Type = "Sınıf", DisplayName = $"Ekran {classroomId}" });
+        var conn = new HubConnectionBuilder()
+            .WithUrl($"http://127.0.0.1:{host.Config.LocalServer.Port}{host.Config.LocalServer.HubPath}?client={Uri.EscapeDataString(param)}")
+            .Build();
+        var received = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
+        conn.On<JsonElement>("receiveAnnouncement", e =>
+            received.TrySetResult(e.ValueKind == JsonValueKind.String ? JsonDocument.Parse(e.GetString()!).RootElement : e));
+        await conn.StartAsync();
+        await conn.InvokeAsync("JoinClassroom", classroomId, $"Ekran {classroomId}");
+        return (conn, received);
+    }
+
+    private static string? Field(JsonElement e, string name) =>
+        e.EnumerateObject().First(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value.ToString();
+
+    [Fact]
+    public async Task StudentCardIsStoredShownOpensTheDoorAndIsAnnouncedToItsClassroom()
+    {
+        await using var host = await KioskHost.StartAsync();
+        await host.SeedAsync(async (repo, conn, tx) =>
+        {
+            await repo.SyncAnnouncementDataAsync([Ali], conn, tx);
+            await repo.SyncClassroomTimeIntervalsAsync([Window(1, "All")], conn, tx);
+        });
+        var (screen, received) = await ScreenAsync(host, 1);
+        var vm = host.CreateMainViewModel();
+        var reader = new FakeReader();
+
+        await vm.HandleCardReadAsync(reader.Read("100001"));
+
+        var m = Assert.Single(await host.Repo.GetSyncReadyMovementsAsync());
+        Assert.Equal(("Ali Yılmaz", "Ayşe Yılmaz", 1, "Giriş", "Kart", "100001", 11, "Pending"),
+            (m.StudentFullName, m.ParentFullName, m.ClassroomId, m.MovementType, m.ReaderType, m.AccessNumber, m.StudentParentId, m.SmsStatus));
+        Assert.NotEqual(Guid.Empty, m.GuidId);
+        Assert.True(vm.IsRecognized);
+        Assert.Equal(("Ali Yılmaz", "1-A", "Ayşe Yılmaz"), (vm.StudentName, vm.StudentClass, vm.ParentName));
+        Assert.Equal(["door 1500", "beep"], reader.Commands);
+        var dto = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(("Ali Yılmaz", m.GuidId.ToString()), (Field(dto, "StudentFullName"), Field(dto, "GuidId")));
+        await screen.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task StaffCardStoresAStaffMovementAndOpensTheDoor()
+    {
+        await using var host = await KioskHost.StartAsync();
+        await host.SeedAsync((repo, conn, tx) => repo.SyncPersonnelsAsync(
+            [new Personnel { Id = 1, Name = "Hasan", Surname = "Öztürk", AccessNumber = "900001", IsActive = true }], conn, tx));
+        var reader = new FakeReader();
+
+        await host.CreateMainViewModel().HandleCardReadAsync(reader.Read("900001"));
+
+        var s = Assert.Single(await host.Repo.GetSyncReadyStaffMovementsAsync());
+        Assert.Equal((1, "900001", "Giriş", 0), (s.PersonnelId, s.CardNumber, s.MovementType, s.Transferred));
+        Assert.NotNull(s.RowGuidId);
+        Assert.Empty(await host.Repo.GetSyncReadyMovementsAsync());
+        Assert.Contains("door 1500", reader.Commands);
+    }
+
+    [Fact]
+    public async Task UnknownCardStoresNothingAndLeavesTheDoorShut()
+    {
+        await using var host = await KioskHost.StartAsync();
+        var reader = new FakeReader();
+        var vm = host.CreateMainViewModel();
+
+        await vm.HandleCardReadAsync(reader.Read("555555"));
+
+        Assert.Empty(await host.Repo.GetSyncReadyMovementsAsync());
+        Assert.Empty(await host.Repo.GetSyncReadyStaffMovementsAsync());
+        Assert.Empty(reader.Commands);
+        Assert.False(vm.IsRecognized);
+    }
+
+    [Fact]
+    public async Task ClosedClassroomWindowHoldsTheAnnouncementBackWhileAnOpenStudentWindowAnnouncesElsewhere()
+    {
+        await using var host = await KioskHost.StartAsync();
+        await host.SeedAsync(async (repo, conn, tx) =>
+        {
+            await repo.SyncAnnouncementDataAsync([Ali], conn, tx);
+            await repo.SyncClassroomTimeIntervalsAsync([Window(1, Tomorrow)], conn, tx);
+            await repo.SyncStudentAnnouncementClassAsync(
+                [new StudentAnnouncementClass { Id = 1, StudentId = 101, ClassroomId = 3, StartTime = TimeSpan.Zero, EndTime = AllDay }], conn, tx);
+        });
+        var (home, homeReceived) = await ScreenAsync(host, 1);
+        var (other, otherReceived) = await ScreenAsync(host, 3);
+
+        await host.CreateMainViewModel().HandleCardReadAsync(new FakeReader().Read("100001"));
+
+        Assert.Single(await host.Repo.GetSyncReadyMovementsAsync());
+        Assert.Equal("Ali Yılmaz", Field(await otherReceived.Task.WaitAsync(TimeSpan.FromSeconds(5)), "StudentFullName"));
+        Assert.False(homeReceived.Task.IsCompleted);
+        await home.DisposeAsync();
+        await other.DisposeAsync();
+    }
+}
