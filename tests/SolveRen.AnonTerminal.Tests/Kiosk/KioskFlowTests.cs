@@ -41,6 +41,13 @@ public class KioskFlowTests
         return (conn, received);
     }
 
+    /// <summary>Süreçte bir Avalonia oturumu açıksa ekran değişiklikleri UI iş parçacığına gönderilir; biraz bekler.</summary>
+    private static async Task Eventually(Func<bool> condition)
+    {
+        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(20);
+        Assert.True(condition());
+    }
+
     private static string? Field(JsonElement e, string name) =>
         e.EnumerateObject().First(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value.ToString();
 
@@ -63,7 +70,7 @@ public class KioskFlowTests
         Assert.Equal(("Ali Yılmaz", "Ayşe Yılmaz", 1, "Giriş", "Kart", "100001", 11, "Pending"),
             (m.StudentFullName, m.ParentFullName, m.ClassroomId, m.MovementType, m.ReaderType, m.AccessNumber, m.StudentParentId, m.SmsStatus));
         Assert.NotEqual(Guid.Empty, m.GuidId);
-        Assert.True(vm.IsRecognized);
+        await Eventually(() => vm.IsRecognized);
         Assert.Equal(("Ali Yılmaz", "1-A", "Ayşe Yılmaz"), (vm.StudentName, vm.StudentClass, vm.ParentName));
         Assert.Equal(["door 1500", "beep"], reader.Commands);
         var dto = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
