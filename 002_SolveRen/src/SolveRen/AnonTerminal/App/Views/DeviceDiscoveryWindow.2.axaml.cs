@@ -103,6 +103,7 @@ public partial class DeviceDiscoveryWindow : Window
         DeviceList = new ListBox { Name = "DeviceList" };
         Grid.SetRow(DeviceList, 1);
         DeviceList[!ItemsControl.ItemsSourceProperty] = new Binding("Devices");
+        DeviceList.DisplayMemberBinding = new Binding("DisplayText");
         DeviceList[!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedDevice");
         DeviceList.DoubleTapped += OnDeviceDoubleTapped;
 
