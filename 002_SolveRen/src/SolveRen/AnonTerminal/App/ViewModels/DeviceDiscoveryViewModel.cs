@@ -109,7 +109,8 @@ public partial class DeviceDiscoveryViewModel : ObservableObject, IDisposable
     public void OnWindowOpened()
     {
         AddLog($"Ağ ağ geçidi: {GuessGateway()?.ToString() ?? "bulunamadı"}  (subnet bu — tarama listeyi bu alt ağdan üretir)");
-        DiscoverCommand.Execute(null);
+        // Host boşken açılışta yayın yapılmaz; arama kullanıcı "Cihaz Ara" dediğinde başlar.
+        if (!string.IsNullOrWhiteSpace(Host)) DiscoverCommand.Execute(null);
     }
 
     public DeviceDiscoveryResult? PickSelectedDevice() =>
