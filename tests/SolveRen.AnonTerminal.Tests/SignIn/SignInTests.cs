@@ -1,0 +1,76 @@
+using Business.Core;
+using SolveRen.AnonTerminal.App.ViewModels;
+using SolveRen.AnonTerminal.Core.Configuration;
+using SolveRen.AnonTerminal.Core.Services.Auth;
+using SolveRen.AnonTerminal.Core.Services.Http;
+using SolveRen.AnonTerminal.Tests.Support;
+
+namespace SolveRen.AnonTerminal.Tests.SignIn;
+
+public class SignInTests
+{
+    /// <summary>Program.cs'teki gibi: ApiClient(config), AuthService(api, config, CredentialStore(config)).</summary>
+    internal static (ApiClient Api, AuthService Auth) Build(AppConfiguration config)
+    {
+        var api = new ApiClient(config);
+        return (api, new AuthService(api, config, new CredentialStore(config)));
+    }
+
+    [Fact]
+    public async Task Login_form_checks_fields_shows_centre_message_and_signs_in()
+    {
+        await using var centre = await CentreStub.StartAsync();
+        var (api, auth) = Build(centre.Config());
+        var succeeded = 0;
+        var vm = new LoginViewModel(auth, centre.Config(), () => succeeded++);
+
+        vm.UserName = "kiosk1";
+        await vm.LoginCommand.ExecuteAsync(null);
+        Assert.Equal("Kullanıcı adı ve şifre boş bırakılamaz", vm.ErrorMessage);
+        Assert.DoesNotContain(centre.Output, l => l.Contains("ClientLogin"));
+
+        vm.Password = "yanlis";
+        await vm.LoginCommand.ExecuteAsync(null);
+        Assert.Equal("Kullanıcı adı veya şifre hatalı", vm.ErrorMessage);
+        Assert.False(auth.IsLoggedIn);
+
+        vm.Password = "1234";
+        await vm.LoginCommand.ExecuteAsync(null);
+        Assert.Equal(1, succeeded);
+        Assert.Equal(1, auth.CurrentUser!.Id);
+        Assert.Equal("OKUL001", AppSettingLocal.SchoolCode);
+        Assert.True((await api.GetAsync("sync/Sync-Classroom")).Success);
+    }
+
+    [Fact]
+    public async Task A_401_after_the_centre_restarts_ends_the_session()
+    {
+        await using var centre = await CentreStub.StartAsync();
+        var (api, auth) = Build(centre.Config());
+        Assert.True((await auth.LoginAsync("kiosk1", "1234")).Success);
+        var expired = 0;
+        auth.OnSessionExpired += () => expired++;
+
+        await centre.RestartAsync();
+        await api.GetAsync("sync/Sync-Classroom");
+
+        Assert.Equal(1, expired);
+        Assert.False(auth.IsLoggedIn);
+    }
+
+    [Fact]
+    public async Task A_restart_signs_in_from_the_saved_credentials_until_logout()
+    {
+        await using var centre = await CentreStub.StartAsync();
+        var config = centre.Config();
+        Assert.True((await Build(config).Auth.LoginAsync("sinif1", "1234")).Success);
+
+        var (_, auth) = Build(config);
+        Assert.True(await auth.TryAutoLoginAsync());
+        Assert.Equal("1,2", auth.CurrentUser!.ClassroomIds);
+
+        await auth.LogoutAsync();
+        Assert.False(auth.IsLoggedIn);
+        Assert.False(await Build(config).Auth.TryAutoLoginAsync());
+    }
+}
