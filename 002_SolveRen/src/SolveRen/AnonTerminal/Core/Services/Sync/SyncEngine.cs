@@ -29,6 +29,7 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
         private readonly SyncRepository _syncRepo;
         private readonly AppConfiguration _config;
         private readonly SqliteDatabase _db;
+        private readonly OutboundSyncService _outbound;
         private CancellationTokenSource? _cts;
         private Task? _syncTask;
         private bool _isRunning;
@@ -57,8 +58,10 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
             AuthService authService,
             SyncRepository syncRepo,
             SqliteDatabase db,
-            AppConfiguration config)
+            AppConfiguration config,
+            OutboundSyncService outbound)
         {
+            _outbound = outbound;
             _apiClient = apiClient;
             _authService = authService;
             _syncRepo = syncRepo;
@@ -640,9 +643,9 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
         }
 
         // ═══════════════════════════════════════════════════════════════
-        // OUTBOUND: Veli SMS gönderimi — anons/StudentSmsV2.
-        //   Success → Sent
-        //   Başarısız yanıt / hata → Failed
+        // OUTBOUND: Veli SMS gönderimi — anons/StudentSmsV2, OutboundSyncService üzerinden.
+        //   Gönderildi ya da SyncQueue'ya alındı → Sent (kuyruk her flush'ta önce boşaltılır)
+        //   Kuyruğa da yazılamadı → Failed
         // ═══════════════════════════════════════════════════════════════
         private async Task FlushSmsAsync()
         {
@@ -652,6 +655,7 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
                 return;
             try
             {
+                await _outbound.FlushQueueAsync();
                 var pending = await _syncRepo.GetSmsReadyMovementsAsync();
                 if (pending.Count == 0) return;
 
@@ -672,20 +676,10 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
                             ReaderType = m.ReaderType ?? "",
                         };
 
-                        var result = await _apiClient.PostAsync("anons/StudentSmsV2", smsDto);
-                        // A rejected send is not retried in this pass. The row is marked Failed.
-                        if (result.Success)
-                        {
-                            await _syncRepo.MarkSmsStatusAsync(m.GuidId, "Sent");
-                            sent++;
-                        }
-                        else
-                        {
-                            await _syncRepo.MarkSmsStatusAsync(m.GuidId, "Failed");
-                            failed++;
-                            _logger.Warning("SMS gönderimi başarısız: Guid={Guid} — {Msg}",
-                                m.GuidId, result.Message);
-                        }
+                        // A rejected or unreachable send goes to SyncQueue and is retried by FlushQueueAsync.
+                        await _outbound.SendOrEnqueueAsync("StudentSms", "anons/StudentSmsV2", smsDto);
+                        await _syncRepo.MarkSmsStatusAsync(m.GuidId, "Sent");
+                        sent++;
                     }
                     catch (Exception ex)
                     {
