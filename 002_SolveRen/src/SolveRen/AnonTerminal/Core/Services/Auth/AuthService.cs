@@ -1,4 +1,3 @@
-using System.Reflection;
 using Business.Core;
 using Business.Models.Dto;
 using KioskWinAppV2.Models;
@@ -47,7 +46,6 @@ public class AuthService
         _apiClient.SetToken(user.Token ?? "");
         _apiClient.SetSchoolCode(user.SchoolCode);
         AppSettingLocal.SchoolCode = user.SchoolCode;
-        AppSettingLocal.ProductVersion ??= Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "";
         CurrentUser = user;
         _credentialStore.Save(userName, password);
         _logger.Information("Giriş başarılı: {UserName} (Id {Id}, {ClientType}, okul {SchoolCode})",
