@@ -2,16 +2,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using SolveRen.AnonTerminal.App.ViewModels;
 using SolveRen.AnonTerminal.Core.Configuration;
-using SolveRen.AnonTerminal.Core.Services.Auth;
-using SolveRen.AnonTerminal.Core.Services.Camera;
-using SolveRen.AnonTerminal.Core.Services.Discovery;
-using SolveRen.AnonTerminal.Core.Services.Firewall;
-using SolveRen.AnonTerminal.Core.Services.Http;
-using SolveRen.AnonTerminal.Core.Services.Reader;
-using SolveRen.AnonTerminal.Core.Services.SignalR;
 using SolveRen.AnonTerminal.Core.Services.Startup;
-using SolveRen.AnonTerminal.Core.Services.Sync;
-using SolveRen.AnonTerminal.Data.Local;
 
 namespace SolveRen.AnonTerminal.Tests.Settings;
 
@@ -23,24 +14,7 @@ public class SettingsViewModelTests
     {
         OsStubs.UseFreshLog();
         config.Database.SqlitePath = Path.Combine(Path.GetTempPath(), $"anons-{Guid.NewGuid():N}.db");
-        var services = new ServiceCollection();
-        services.AddSingleton(config);
-        services.AddSingleton(config.Database);
-        services.AddSingleton<SqliteDatabase>();
-        services.AddSingleton<ApiClient>();
-        services.AddSingleton<AuthService>();
-        services.AddSingleton<CredentialStore>();
-        services.AddSingleton<SyncRepository>();
-        services.AddSingleton<SyncEngine>();
-        services.AddSingleton<LocalHubServer>();
-        services.AddSingleton<RemoteHubService>();
-        services.AddSingleton<ConnectionStateMachine>();
-        services.AddSingleton<UdpDiscoveryService>();
-        services.AddSingleton<CardReadDebouncer>();
-        services.AddSingleton<ReaderManager>();
-        services.AddSingleton<IWebcamService, WebcamService>();
-        services.AddSingleton<IPhotoStorageService, PhotoStorageService>();
-        services.AddSingleton<IFirewallService, LinuxFirewallService>();
+        var services = Program.CreateServices(config);
         services.AddSingleton<IStartupService>(new LinuxSystemdStartupService(Path.Combine(Path.GetTempPath(), $"units-{Guid.NewGuid():N}")));
         var sp = services.BuildServiceProvider();
         var mainVm = ActivatorUtilities.CreateInstance<MainViewModel>(sp);

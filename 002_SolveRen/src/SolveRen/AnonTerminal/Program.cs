@@ -60,35 +60,7 @@ internal static class Program
             LoggingConfiguration.ConfigureSerilog(appConfig.Logging);
             Log.Information("SolveRen Anons Terminal V3 başlatılıyor...");
 
-            var services = new ServiceCollection();
-            services.AddSingleton(appConfig);
-            services.AddSingleton(appConfig.Database);
-            services.AddSingleton<SqliteDatabase>();
-            services.AddSingleton<ApiClient>();
-            services.AddSingleton<AuthService>();
-            services.AddSingleton<CredentialStore>();
-            services.AddSingleton<ConnectionStateMachine>();
-            services.AddSingleton<RemoteHubService>();
-            services.AddSingleton<SyncRepository>();
-            services.AddSingleton<SyncEngine>();
-            services.AddSingleton<OutboundSyncService>();
-            services.AddSingleton<LocalHubServer>();
-            services.AddSingleton<UdpDiscoveryService>();
-            services.AddSingleton<CardReadDebouncer>();
-            services.AddSingleton<ReaderManager>();
-            services.AddSingleton<IWebcamService, WebcamService>();
-            services.AddSingleton<IPhotoStorageService, PhotoStorageService>();
-            if (OperatingSystem.IsWindows())
-                services.AddSingleton<IFirewallService, WindowsFirewallService>();
-            else
-                services.AddSingleton<IFirewallService, LinuxFirewallService>();
-            if (OperatingSystem.IsWindows())
-                services.AddSingleton<IStartupService, WindowsTaskSchedulerStartupService>();
-            else
-                services.AddSingleton<IStartupService, LinuxSystemdStartupService>();
-            services.AddSingleton<LauncherIntegrationService>();
-            services.AddSingleton<ScheduledShutdownService>();
-            services.AddSingleton<MainWindowViewModel>();
+            var services = CreateServices(appConfig);
 
             var serviceProvider = services.BuildServiceProvider();
             // Started before the UI so the schedule runs while the desktop lifetime below blocks
@@ -106,6 +78,41 @@ internal static class Program
         {
             Log.CloseAndFlush();
         }
+    }
+
+    /// <summary>Programın servisleri (testler de aynı kayıtları kullanır).</summary>
+    internal static ServiceCollection CreateServices(AppConfiguration appConfig)
+    {
+        var services = new ServiceCollection();
+        services.AddSingleton(appConfig);
+        services.AddSingleton(appConfig.Database);
+        services.AddSingleton<SqliteDatabase>();
+        services.AddSingleton<ApiClient>();
+        services.AddSingleton<AuthService>();
+        services.AddSingleton<CredentialStore>();
+        services.AddSingleton<ConnectionStateMachine>();
+        services.AddSingleton<RemoteHubService>();
+        services.AddSingleton<SyncRepository>();
+        services.AddSingleton<SyncEngine>();
+        services.AddSingleton<OutboundSyncService>();
+        services.AddSingleton<LocalHubServer>();
+        services.AddSingleton<UdpDiscoveryService>();
+        services.AddSingleton<CardReadDebouncer>();
+        services.AddSingleton<ReaderManager>();
+        services.AddSingleton<IWebcamService, WebcamService>();
+        services.AddSingleton<IPhotoStorageService, PhotoStorageService>();
+        if (OperatingSystem.IsWindows())
+            services.AddSingleton<IFirewallService, WindowsFirewallService>();
+        else
+            services.AddSingleton<IFirewallService, LinuxFirewallService>();
+        if (OperatingSystem.IsWindows())
+            services.AddSingleton<IStartupService, WindowsTaskSchedulerStartupService>();
+        else
+            services.AddSingleton<IStartupService, LinuxSystemdStartupService>();
+        services.AddSingleton<LauncherIntegrationService>();
+        services.AddSingleton<ScheduledShutdownService>();
+        services.AddSingleton<MainWindowViewModel>();
+        return services;
     }
 
     private static AppBuilder BuildAvaloniaApp(IServiceProvider serviceProvider) =>
