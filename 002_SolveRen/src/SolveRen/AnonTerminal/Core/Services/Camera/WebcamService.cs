@@ -30,6 +30,8 @@ public class WebcamService : IWebcamService
         {
             for (int i = 0; i < MaxProbeIndex; i++)
             {
+                // Açık kamera ikinci kez açılamayabilir; listede kalsın.
+                if (IsActive && i == CurrentDeviceIndex) { list.Add(new WebcamDeviceInfo(i, $"Kamera {i}")); continue; }
                 using var cap = new VideoCapture(i);
                 if (cap.IsOpened()) list.Add(new WebcamDeviceInfo(i, $"Kamera {i}"));
             }
@@ -44,6 +46,7 @@ public class WebcamService : IWebcamService
         await StopAsync();
         CurrentDeviceIndex = deviceIndex;
         string? error = null;
+        Exception? failure = null;
         await Task.Run(() =>
         {
             try
@@ -53,11 +56,11 @@ public class WebcamService : IWebcamService
                 cap.Dispose();
                 error = $"Kamera açılamadı (Kamera {deviceIndex})";
             }
-            catch (Exception ex) { error = LoadMessage(ex); Logger.Warning(ex, "Kamera başlatma hatası"); }
+            catch (Exception ex) { error = LoadMessage(ex); failure = ex; }
         });
         if (error != null)
         {
-            Logger.Warning("Webcam hatası: {Error}", error);
+            Logger.Warning(failure, "Webcam hatası: {Error}", error);
             WebcamError?.Invoke(error);
             return;
         }
