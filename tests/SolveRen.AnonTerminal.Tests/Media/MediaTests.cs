@@ -22,7 +22,7 @@ public class MediaTests
         var config = centre.Config();
         var sp = new ServiceCollection().AddSingleton(config).AddSingleton(config.Database).AddSingleton<SqliteDatabase>()
             .AddSingleton<SyncRepository>().AddSingleton<ApiClient>().AddSingleton<CredentialStore>().AddSingleton<AuthService>()
-            .AddSingleton<SyncEngine>().BuildServiceProvider();
+            .AddSingleton<OutboundSyncService>().AddSingleton<SyncEngine>().BuildServiceProvider();
         await sp.GetRequiredService<SqliteDatabase>().InitializeAsync();
         var repo = sp.GetRequiredService<SyncRepository>();
         var auth = sp.GetRequiredService<AuthService>();
@@ -35,6 +35,7 @@ public class MediaTests
         });
 
         var uri = await new PhotoStorageService(repo).SavePhotoAsync(guid, [0xFF, 0xD8, 1, 2, 3, 0xFF, 0xD9]);
+        await repo.MarkMovementPhotoPendingAsync(guid); // kiosk akışındaki gibi: hareket fotoğrafı bekler
 
         var path = Path.Combine(AppContext.BaseDirectory, "temp", $"{guid:N}.jpg");
         Assert.Equal(new Uri(path).AbsoluteUri, uri);
