@@ -185,7 +185,10 @@ public partial class SettingsViewModel : ObservableObject
         try
         {
             await _webcamService.StopAsync();
-            if (_config.Webcam.Enabled) await _webcamService.StartAsync(_config.Webcam.DeviceIndex);
+            Views.WebcamPreviewWindow.CloseCurrent();
+            if (!_config.Webcam.Enabled) return;
+            await _webcamService.StartAsync(_config.Webcam.DeviceIndex);
+            Avalonia.Threading.Dispatcher.UIThread.Post(() => Views.WebcamPreviewWindow.ShowFor(_webcamService));
         }
         catch (Exception ex)
         {
