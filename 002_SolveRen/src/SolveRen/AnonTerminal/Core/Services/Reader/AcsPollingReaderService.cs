@@ -202,7 +202,7 @@ public class AcsPollingReaderService : ICardReaderService, IAsyncDisposable
         return read == buf.Length ? buf : buf[..read];
     }
 
-    private static string? ParseCard(byte[] response, out byte readerId)
+    internal static string? ParseCard(byte[] response, out byte readerId)
     {
         readerId = 0;
 
@@ -236,27 +236,14 @@ public class AcsPollingReaderService : ICardReaderService, IAsyncDisposable
     {
         try
         {
-            var parameterBytes = ParameterEncoding.GetBytes(parameter);
-            // The cast wraps silently if the parameter exceeds 251 bytes; current callers send at
-            // most one byte.
-            var length = (byte)(parameterBytes.Length + 4);
-            // Frame is start byte, 0xFF, reader id, length, command, parameter, two ASCII hex
-            // checksum characters, end byte; length counts parameter bytes plus 4, so an empty
-            // parameter gives length 4 and an 8-byte frame.
-            var frame = new List<byte>(length + 4) { FrameStart, 0xFF, readerId, length, commandId };
-            frame.AddRange(parameterBytes);
-            // Checksum is the XOR of every byte before it, including the start byte, written as
-            // two uppercase hex characters rather than a raw byte.
-            frame.AddRange(Encoding.ASCII.GetBytes(CheckSum(frame).ToString("X2")));
-            frame.Add(FrameEnd);
+            var span = BuildFrame(readerId, commandId, parameter);
 
             // Each command id is logged in full only once per instance to keep 150 ms polling out
             // of the log.
             if (_commandLogged.Add(commandId))
                 _logger.Information("{Name}: Komut gönderiliyor (cmd: {Command}) — {Hex}",
-                    DeviceName, commandId, BitConverter.ToString(frame.ToArray()));
+                    DeviceName, commandId, BitConverter.ToString(span));
 
-            var span = frame.ToArray();
             port.Write(span, 0, span.Length);
             return true;
         }
@@ -265,6 +252,25 @@ public class AcsPollingReaderService : ICardReaderService, IAsyncDisposable
             _logger.Warning(ex, "{Name}: Komut gönderilemedi (cmd: {Command})", DeviceName, commandId);
             return false;
         }
+    }
+
+    /// <summary>Komut çerçevesini kurar (seri ve TCP hex okuyucular da kullanır).</summary>
+    internal static byte[] BuildFrame(byte readerId, byte commandId, string parameter)
+    {
+        var parameterBytes = ParameterEncoding.GetBytes(parameter);
+        // The cast wraps silently if the parameter exceeds 251 bytes; current callers send at
+        // most one byte.
+        var length = (byte)(parameterBytes.Length + 4);
+        // Frame is start byte, 0xFF, reader id, length, command, parameter, two ASCII hex
+        // checksum characters, end byte; length counts parameter bytes plus 4, so an empty
+        // parameter gives length 4 and an 8-byte frame.
+        var frame = new List<byte>(length + 4) { FrameStart, 0xFF, readerId, length, commandId };
+        frame.AddRange(parameterBytes);
+        // Checksum is the XOR of every byte before it, including the start byte, written as
+        // two uppercase hex characters rather than a raw byte.
+        frame.AddRange(Encoding.ASCII.GetBytes(CheckSum(frame).ToString("X2")));
+        frame.Add(FrameEnd);
+        return frame.ToArray();
     }
 
     private static byte CheckSum(IEnumerable<byte> bytes)

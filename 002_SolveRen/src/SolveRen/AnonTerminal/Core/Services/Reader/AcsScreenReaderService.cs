@@ -105,7 +105,7 @@ public class AcsScreenReaderService : ICardReaderService, IAsyncDisposable
             // Reads a 4-byte header; the fourth byte gives the number of bytes that follow.
             var headerBuffer = new byte[4];
             _serialPort.Read(headerBuffer, 0, 4);
-            byte panelId = headerBuffer[1];
+            byte panelId = headerBuffer[2];
             byte length = headerBuffer[3];
 
             var fullFrame = new byte[4 + length];

@@ -1,22 +1,35 @@
-using SolveRen.AnonTerminal.Core.Interfaces;
+using System.IO.Ports;
 using SolveRen.AnonTerminal.Shared.Models;
 
 namespace SolveRen.AnonTerminal.Core.Services.Reader;
 
-/// <summary>Seri port üzerinden hex çerçeveli okuyucu. (İskelet — [readers] tamamlar.)</summary>
-public class SerialCardReaderService : ICardReaderService
+/// <summary>Seri port üzerinden hex çerçeveli okuyucu (yotekv2 sorgulu, yotekv2sorgusuz): BaglantiPort/Baudrate.</summary>
+public class SerialCardReaderService : FramedReaderService
 {
-    private readonly ReaderDeviceV3 _device;
-    public SerialCardReaderService(ReaderDeviceV3 device) { _device = device; }
+    private SerialPort? _port;
 
-    public event EventHandler<CardReadEventArgs>? CardRead;
-    public event Action<string>? ConnectionStateChanged;
-    public bool IsConnected { get; private set; }
-    public string DeviceId => _device.GuidId?.ToString() ?? _device.Id.ToString();
-    public string DeviceName => _device.CihazTanimi ?? "Seri Okuyucu";
-    public Task ConnectAsync(CancellationToken ct = default) => Task.CompletedTask;
-    public Task DisconnectAsync() => Task.CompletedTask;
-    public Task DoorOpenAndCloseAsync(int ms = 0, byte doorId = 0) => Task.CompletedTask;
-    public Task PlaySoundAsync(byte count = 1) => Task.CompletedTask;
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    public SerialCardReaderService(ReaderDeviceV3 device) : base(device, Log.ForContext<SerialCardReaderService>()) { }
+
+    public override string DeviceName => Device.CihazTanimi ?? "Seri Okuyucu";
+
+    protected override string? Endpoint => Device.BaglantiPort;
+
+    protected override Task<Stream> OpenAsync(CancellationToken ct)
+    {
+        _port = new SerialPort(Device.BaglantiPort!, Device.Baudrate ?? 115200, Parity.None, 8, StopBits.One)
+        {
+            Handshake = Handshake.None,
+            WriteTimeout = 500,
+        };
+        _port.Open();
+        return Task.FromResult(_port.BaseStream);
+    }
+
+    protected override void CloseLink()
+    {
+        var port = Interlocked.Exchange(ref _port, null);
+        if (port is null) return;
+        try { port.Close(); } catch { /* yoksay */ }
+        port.Dispose();
+    }
 }

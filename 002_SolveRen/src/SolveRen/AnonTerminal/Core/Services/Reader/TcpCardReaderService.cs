@@ -1,22 +1,35 @@
-using SolveRen.AnonTerminal.Core.Interfaces;
+using System.Net.Sockets;
 using SolveRen.AnonTerminal.Shared.Models;
 
 namespace SolveRen.AnonTerminal.Core.Services.Reader;
 
-/// <summary>TCP üzerinden hex çerçeveli okuyucu. (İskelet — [readers] tamamlar.)</summary>
-public class TcpCardReaderService : ICardReaderService
+/// <summary>TCP üzerinden hex çerçeveli okuyucu (YotekTCPHexV3 / tcphex): BaglantiIp:BaglantiIpPort.</summary>
+public class TcpCardReaderService : FramedReaderService
 {
-    private readonly ReaderDeviceV3 _device;
-    public TcpCardReaderService(ReaderDeviceV3 device) { _device = device; }
+    private TcpClient? _client;
 
-    public event EventHandler<CardReadEventArgs>? CardRead;
-    public event Action<string>? ConnectionStateChanged;
-    public bool IsConnected { get; private set; }
-    public string DeviceId => _device.GuidId?.ToString() ?? _device.Id.ToString();
-    public string DeviceName => _device.CihazTanimi ?? "TCP Okuyucu";
-    public Task ConnectAsync(CancellationToken ct = default) => Task.CompletedTask;
-    public Task DisconnectAsync() => Task.CompletedTask;
-    public Task DoorOpenAndCloseAsync(int ms = 0, byte doorId = 0) => Task.CompletedTask;
-    public Task PlaySoundAsync(byte count = 1) => Task.CompletedTask;
-    public ValueTask DisposeAsync() => ValueTask.CompletedTask;
+    public TcpCardReaderService(ReaderDeviceV3 device) : base(device, Log.ForContext<TcpCardReaderService>()) { }
+
+    public override string DeviceName => Device.CihazTanimi ?? "TCP Okuyucu";
+
+    protected override string? Endpoint =>
+        string.IsNullOrWhiteSpace(Device.BaglantiIp) || Device.BaglantiIpPort is not > 0
+            ? null
+            : $"{Device.BaglantiIp.Trim()}:{Device.BaglantiIpPort}";
+
+    protected override async Task<Stream> OpenAsync(CancellationToken ct)
+    {
+        _client = new TcpClient { NoDelay = true };
+        // BaglantiTimeOut (ms) bounds the connect attempt; 5 seconds when not set.
+        using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        timeout.CancelAfter(Device.BaglantiTimeOut is > 0 ? Device.BaglantiTimeOut.Value : 5_000);
+        await _client.ConnectAsync(Device.BaglantiIp!.Trim(), Device.BaglantiIpPort!.Value, timeout.Token);
+        return _client.GetStream();
+    }
+
+    protected override void CloseLink()
+    {
+        var client = Interlocked.Exchange(ref _client, null);
+        client?.Dispose();
+    }
 }
