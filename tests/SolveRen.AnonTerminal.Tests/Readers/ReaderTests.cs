@@ -156,6 +156,7 @@ public class ReaderTests
                 await vm.DeleteReaderCommand.ExecuteAsync(null);
             }
             Assert.Equal(2, confirms);
+            Assert.Equal("Yalnız yerel sunucuda bulunamadı — yerel kayıt silindi", vm.StatusMessage);
             Assert.Empty(await k.Repo.GetAllReadersAsync(1));
             Assert.Empty((JArray)(await centre.StateAsync())["readers"]!);
             Assert.Empty(vm.Readers);

@@ -126,11 +126,11 @@ public partial class ReaderListViewModel : ObservableObject
         }
 
         await _syncRepo.DeleteReaderAsync(reader.Id);
+        await LoadReadersAsync();
+        await RestartReadersAsync();
         StatusMessage = serverMissing
             ? $"{reader.CihazTanimi} sunucuda bulunamadı — yerel kayıt silindi"
             : $"{reader.CihazTanimi} silindi";
-        await LoadReadersAsync();
-        await RestartReadersAsync();
     }
 
     [RelayCommand]
