@@ -2,8 +2,11 @@ using Avalonia.Controls;
 
 namespace SolveRen.AnonTerminal.App.Views;
 
-/// <summary>Geçici yer tutucu ([settings]); gerçek okuyucu penceresini [readers] yazar.</summary>
+/// <summary>Okuyucu listesi, kapı saatleri ve okuyucu ekle/düzenle/sil (ReaderListViewModel görünümü).</summary>
 public partial class ReaderListWindow : Window
 {
-    public ReaderListWindow() => InitializeComponent();
+    public ReaderListWindow()
+    {
+        InitializeComponent();
+    }
 }
