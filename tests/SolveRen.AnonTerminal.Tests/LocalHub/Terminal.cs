@@ -26,7 +26,7 @@ public sealed class Terminal : IAsyncDisposable
         s.AddSingleton(config);
         s.AddSingleton(config.Database);
         foreach (var t in new[] { typeof(SqliteDatabase), typeof(ApiClient), typeof(AuthService), typeof(CredentialStore), typeof(ConnectionStateMachine),
-                     typeof(RemoteHubService), typeof(SyncRepository), typeof(SyncEngine), typeof(LocalHubServer) })
+                     typeof(RemoteHubService), typeof(SyncRepository), typeof(SyncEngine), typeof(OutboundSyncService), typeof(LocalHubServer) })
             s.AddSingleton(t);
         Sp = s.BuildServiceProvider();
     }
