@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using SolveRen.AnonTerminal.Core.Configuration;
@@ -41,6 +42,7 @@ public class LocalHubServer
             var builder = WebApplication.CreateSlimBuilder(new WebApplicationOptions { ContentRootPath = AppContext.BaseDirectory });
             builder.WebHost.UseUrls($"http://0.0.0.0:{s.Port}");
             builder.Logging.ClearProviders();
+            builder.Services.AddSingleton<IHostLifetime, NoSignalLifetime>();
             builder.Services.AddSingleton(_syncRepo);
             builder.Services.AddSingleton(_syncEngine);
             builder.Services.AddSignalR();
@@ -106,5 +108,12 @@ public class LocalHubServer
     {
         IsRunning = running;
         RunningChanged?.Invoke(running);
+    }
+
+    /// <summary>Ctrl+C/SIGTERM'i uygulamaya bırakır (konsol ömrü yutmasın); sunucu yalnız StopAsync ile durur.</summary>
+    private sealed class NoSignalLifetime : IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
     }
 }
