@@ -1,10 +1,7 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.DependencyInjection;
 using SolveRen.AnonTerminal.Core.Configuration;
-using SolveRen.AnonTerminal.Core.Services.Auth;
-using SolveRen.AnonTerminal.Core.Services.Http;
 using SolveRen.AnonTerminal.Core.Services.SignalR;
-using SolveRen.AnonTerminal.Core.Services.Sync;
 using SolveRen.AnonTerminal.Data.Local;
 using SolveRen.AnonTerminal.Tests.Support;
 
@@ -22,13 +19,7 @@ public sealed class Terminal : IAsyncDisposable
         Config = config;
         config.LocalServer.Port = CentreStub.FreePort();
         config.RemoteServer.ReconnectDelaySeconds = 1;
-        var s = new ServiceCollection();
-        s.AddSingleton(config);
-        s.AddSingleton(config.Database);
-        foreach (var t in new[] { typeof(SqliteDatabase), typeof(ApiClient), typeof(AuthService), typeof(CredentialStore), typeof(ConnectionStateMachine),
-                     typeof(RemoteHubService), typeof(SyncRepository), typeof(SyncEngine), typeof(OutboundSyncService), typeof(LocalHubServer) })
-            s.AddSingleton(t);
-        Sp = s.BuildServiceProvider();
+        Sp = Program.CreateServices(config).BuildServiceProvider();
     }
 
     public static async Task<Terminal> StartAsync(AppConfiguration config)
