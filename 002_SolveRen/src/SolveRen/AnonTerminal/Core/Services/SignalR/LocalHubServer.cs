@@ -65,7 +65,7 @@ public class LocalHubServer
         finally { _gate.Release(); }
     }
 
-    /// <summary>Sunucuyu durdurur; bağlı ekranların bağlantısı kapanır.</summary>
+    /// <summary>Sunucuyu durdurur; bağlı ekranların bağlantısı kapanır (en çok 2 sn beklenir, sonra kesilir).</summary>
     public async Task StopAsync()
     {
         await _gate.WaitAsync();
@@ -76,7 +76,7 @@ public class LocalHubServer
             _app = null;
             try
             {
-                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+                using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(2));
                 await app.StopAsync(timeout.Token);
                 await app.DisposeAsync();
             }
