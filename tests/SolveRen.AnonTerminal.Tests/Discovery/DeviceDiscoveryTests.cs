@@ -2,6 +2,8 @@ using Avalonia.Headless;
 using Avalonia.Media;
 using SolveRen.AnonTerminal.App.ViewModels;
 
+using SolveRen.AnonTerminal.Tests.Support;
+
 namespace SolveRen.AnonTerminal.Tests.Discovery;
 
 /// <summary>DeviceDiscoveryViewModel, stand-in okuyucuya karşı (Avalonia headless UI iş parçacığında).</summary>
@@ -17,9 +19,9 @@ public class DeviceDiscoveryTests
     }
 
     /// <summary>Keşif yapılır ve ilk satır seçilir (Host/Port ona ayarlanır).</summary>
-    private static async Task<DeviceDiscoveryViewModel> DiscoverAsync(ReaderStubRun stub)
+    private static async Task<DeviceDiscoveryViewModel> DiscoverAsync(ReaderStubProcess stub)
     {
-        var vm = new DeviceDiscoveryViewModel("127.0.0.1", 0) { DiscoveryPort = stub.Udp };
+        var vm = new DeviceDiscoveryViewModel("127.0.0.1", 0) { DiscoveryPort = stub.UdpPort };
         vm.OnWindowOpened();
         await Until(() => vm.Devices.Count == 1);
         vm.StopDiscoveryCommand.Execute(null);
@@ -31,18 +33,18 @@ public class DeviceDiscoveryTests
     [Fact]
     public Task DiscoveryListsTheReaderAndPickGivesItsAddress() => Ui(async () =>
     {
-        using var stub = new ReaderStubRun();
+        await using var stub = await ReaderStubProcess.StartAsync("tcphex", udp: true);
         using var vm = await DiscoverAsync(stub);
 
         Assert.True(stub.Printed("DISCOVER from"));
-        Assert.Equal(new DeviceDiscoveryResult("127.0.0.1", stub.Tcp, "SolveRen tcphex"), vm.PickSelectedDevice());
+        Assert.Equal(new DeviceDiscoveryResult("127.0.0.1", stub.TcpPort, "SolveRen tcphex"), vm.PickSelectedDevice());
         Assert.Contains(vm.LogLines, l => l.Contains("Ağ ağ geçidi"));
     });
 
     [Fact]
     public Task RelayAndHandshakeReachTheReader() => Ui(async () =>
     {
-        using var stub = new ReaderStubRun();
+        await using var stub = await ReaderStubProcess.StartAsync("tcphex", udp: true);
         using var vm = await DiscoverAsync(stub);
         Assert.False(vm.RelayOnCommand.CanExecute(null));
 
@@ -61,7 +63,7 @@ public class DeviceDiscoveryTests
     [Fact]
     public Task StaticIpNeedsTheRightKey() => Ui(async () =>
     {
-        using var stub = new ReaderStubRun();
+        await using var stub = await ReaderStubProcess.StartAsync("tcphex", udp: true);
         using var vm = await DiscoverAsync(stub);
         await vm.ConnectCommand.ExecuteAsync(null);
         (vm.StaticIp, vm.StaticMask) = ("127.0.0.5", "255.255.255.0");
@@ -87,7 +89,7 @@ public class DeviceDiscoveryTests
     [Fact]
     public Task UdpConfigIsAddressedByMacWithoutConnection() => Ui(async () =>
     {
-        using var stub = new ReaderStubRun();
+        await using var stub = await ReaderStubProcess.StartAsync("tcphex", udp: true);
         using var vm = await DiscoverAsync(stub);
         Assert.False(vm.CanConfigure);
 

@@ -9,11 +9,12 @@ public sealed class ReaderStubProcess : IAsyncDisposable
     private readonly List<Process> _processes = new();
     public List<string> Output { get; } = new();
     public int TcpPort { get; private set; }
+    public int UdpPort { get; private set; }
     /// <summary>Seri modda terminalin açacağı pty ucu.</summary>
     public string? TerminalPty { get; private set; }
 
-    /// <summary>--tcp (serial=false) ya da socat pty çiftinin bir ucunda (serial=true) başlatır.</summary>
-    public static async Task<ReaderStubProcess> StartAsync(string model, bool serial = false)
+    /// <summary>--tcp (serial=false) ya da socat pty çiftinin bir ucunda (serial=true) başlatır; udp=true keşif/ayar portunu da açar (anahtar 1234).</summary>
+    public static async Task<ReaderStubProcess> StartAsync(string model, bool serial = false, bool udp = false)
     {
         var stub = new ReaderStubProcess();
         string link;
@@ -30,8 +31,14 @@ public sealed class ReaderStubProcess : IAsyncDisposable
             link = "--tcp " + (stub.TcpPort = CentreStub.FreePort());
         var dll = Directory.GetFiles(Path.Combine(CentreStub.RepoRoot, "stubs", "ReaderStub", "bin"), "ReaderStub.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
+        if (udp)
+        {
+            using var u = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 0));
+            stub.UdpPort = ((System.Net.IPEndPoint)u.Client.LocalEndPoint!).Port;
+            link += $" --udp {stub.UdpPort} --key 1234";
+        }
         stub.Run("dotnet", $"\"{dll}\" --model {model} {link} --id 150", stderrOnly: false);
-        await stub.WaitForAsync("LISTENING");
+        await stub.WaitForAsync(udp ? "LISTENING udp" : "LISTENING");
         return stub;
     }
 
