@@ -1,17 +1,19 @@
 using Avalonia.Controls;
+using SolveRen.AnonTerminal.App.ViewModels;
 
 namespace SolveRen.AnonTerminal.App.Views;
 
-/// <summary>
-/// YER TUTUCU ([kiosk] dalı): gerçek ClientsWindow [local hub] geliştiricisinden gelir;
-/// birleştirmede bu dosya atılır.
-/// </summary>
-public class ClientsWindow : Window
+/// <summary>Bağlı sınıf ekranlarının listesi (ConnectedClientsViewModel); kapanınca olaydan ayrılır.</summary>
+public partial class ClientsWindow : Window
 {
     public ClientsWindow()
     {
-        Title = "Bağlı Client'lar";
-        Width = 480;
-        Height = 360;
+        InitializeComponent();
+    }
+
+    protected override void OnClosed(EventArgs e)
+    {
+        (DataContext as ConnectedClientsViewModel)?.Unsubscribe();
+        base.OnClosed(e);
     }
 }
