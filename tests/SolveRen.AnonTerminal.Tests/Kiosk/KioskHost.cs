@@ -3,19 +3,15 @@ using Microsoft.Extensions.DependencyInjection;
 using SolveRen.AnonTerminal.App.ViewModels;
 using SolveRen.AnonTerminal.Core.Configuration;
 using SolveRen.AnonTerminal.Core.Interfaces;
-using SolveRen.AnonTerminal.Core.Services.Auth;
-using SolveRen.AnonTerminal.Core.Services.Camera;
-using SolveRen.AnonTerminal.Core.Services.Http;
 using SolveRen.AnonTerminal.Core.Services.Reader;
 using SolveRen.AnonTerminal.Core.Services.SignalR;
-using SolveRen.AnonTerminal.Core.Services.Sync;
 using SolveRen.AnonTerminal.Data.Local;
 using SolveRen.AnonTerminal.Shared.Models;
 using SolveRen.AnonTerminal.Tests.Support;
 
 namespace SolveRen.AnonTerminal.Tests.Kiosk;
 
-/// <summary>Program.cs'teki kayıtlarla kurulan servisler, geçici veritabanı ve boş portta yerel hub.</summary>
+/// <summary>Program.CreateServices ile kurulan servisler, geçici veritabanı ve boş portta yerel hub.</summary>
 public sealed class KioskHost : IAsyncDisposable
 {
     public ServiceProvider Services { get; }
@@ -26,23 +22,7 @@ public sealed class KioskHost : IAsyncDisposable
     private KioskHost(AppConfiguration config)
     {
         Config = config;
-        var s = new ServiceCollection();
-        s.AddSingleton(config);
-        s.AddSingleton(config.Database);
-        s.AddSingleton<SqliteDatabase>();
-        s.AddSingleton<ApiClient>();
-        s.AddSingleton<AuthService>();
-        s.AddSingleton<CredentialStore>();
-        s.AddSingleton<ConnectionStateMachine>();
-        s.AddSingleton<RemoteHubService>();
-        s.AddSingleton<SyncRepository>();
-        s.AddSingleton<SyncEngine>();
-        s.AddSingleton<LocalHubServer>();
-        s.AddSingleton<CardReadDebouncer>();
-        s.AddSingleton<ReaderManager>();
-        s.AddSingleton<IWebcamService, WebcamService>();
-        s.AddSingleton<IPhotoStorageService, PhotoStorageService>();
-        Services = s.BuildServiceProvider();
+        Services = Program.CreateServices(config).BuildServiceProvider();
     }
 
     public static async Task<KioskHost> StartAsync()
