@@ -87,7 +87,8 @@ public class SyncTests
         await repo.InsertStaffMovementAsync(new StaffMovement { PersonnelId = 1, CardNumber = "900001" });
         await repo.UpsertMovementResponseAsync(accepted.GuidId, 2, forverdedDate: DateTime.Now);
 
-        await engine.ForceFullSyncAsync();
+        // Kioskun her hareketten sonra çağırdığı anlık gönderim.
+        await engine.FlushMovementOutboundNowAsync();
 
         var state = await centre.StateAsync();
         Assert.Equal(accepted.GuidId.ToString(), (string)state["movements"]!.Single()["GuidId"]!);

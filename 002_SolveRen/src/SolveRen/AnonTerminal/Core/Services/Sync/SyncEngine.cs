@@ -610,7 +610,7 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
             }
         }
 
-        // Anlık outbound: foto upload, movements, SMS, responses ve foto temizliği
+        // Anlık outbound: foto upload, movements, staff, SMS, responses ve foto temizliği
         // sync cycle'ını beklemeden çalıştırılır.
         public async Task FlushMovementOutboundNowAsync()
         {
@@ -627,6 +627,7 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
             {
                 await FlushPhotoUploadsAsync();
                 await FlushOutboundMovementsAsync();
+                await FlushOutboundStaffAsync();
                 await FlushSmsAsync();
                 // This goes through the locked wrapper, so it cannot overlap with a response flush
                 // started by the cycle.
