@@ -67,6 +67,14 @@ public partial class MainViewModel : ObservableObject
         readerManager.CardRead += OnCardRead;
         LocalAnonsHub.ClientsChanged += OnClientsChanged;
         ConnectedClientCount = LocalAnonsHub.ConnectedCount;
+        // Ayarlarda açık bırakılan webcam kiosk ekranıyla birlikte başlar.
+        if (config.Webcam.Enabled) _ = StartWebcamAsync();
+    }
+
+    private async Task StartWebcamAsync()
+    {
+        await _webcamService.StartAsync(_config.Webcam.DeviceIndex);
+        Dispatcher.UIThread.Post(() => WebcamPreviewWindow.ShowFor(_webcamService));
     }
 
     public StatusBarViewModel StatusBar { get; }

@@ -2,6 +2,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Reflection;
 using Avalonia.Media;
+using Avalonia.Media.Immutable;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SolveRen.AnonTerminal.Core.Services.Auth;
@@ -13,11 +14,11 @@ namespace SolveRen.AnonTerminal.App.ViewModels;
 /// <summary>Kiosk ekranının durum çubuğu: merkez/yerel sunucu durumu, terminal, IP ve sürüm.</summary>
 public partial class StatusBarViewModel : ObservableObject
 {
-    private static readonly IBrush OkBackground = new SolidColorBrush(Color.Parse("#DCFCE7"));
-    private static readonly IBrush OkIndicator = new SolidColorBrush(Color.Parse("#22C55E"));
-    private static readonly IBrush ErrorBackground = new SolidColorBrush(Color.Parse("#FEE2E2"));
-    private static readonly IBrush ErrorIndicator = new SolidColorBrush(Color.Parse("#EF4444"));
-    private static readonly IBrush WaitBackground = new SolidColorBrush(Color.Parse("#F1F5F9"));
+    private static readonly IBrush OkBackground = new ImmutableSolidColorBrush(Color.Parse("#DCFCE7"));
+    private static readonly IBrush OkIndicator = new ImmutableSolidColorBrush(Color.Parse("#22C55E"));
+    private static readonly IBrush ErrorBackground = new ImmutableSolidColorBrush(Color.Parse("#FEE2E2"));
+    private static readonly IBrush ErrorIndicator = new ImmutableSolidColorBrush(Color.Parse("#EF4444"));
+    private static readonly IBrush WaitBackground = new ImmutableSolidColorBrush(Color.Parse("#F1F5F9"));
 
     private readonly ILogger _logger = Log.ForContext<StatusBarViewModel>();
     private readonly RemoteHubService _remoteHub;
