@@ -47,7 +47,7 @@ public partial class App : Application
             var mainVm = _services.GetRequiredService<MainWindowViewModel>();
             var window = new MainWindow { DataContext = mainVm };
             desktop.MainWindow = window;
-            desktop.ShutdownRequested += (_, _) => StopServices();
+            desktop.Exit += (_, _) => StopServices();
             mainVm.PropertyChanged += OnMainWindowPropertyChanged;
             AppActivation.Listen(() => Dispatcher.UIThread.Post(() => window.BringToFront()));
             _ = StartAsync(mainVm, desktop);
