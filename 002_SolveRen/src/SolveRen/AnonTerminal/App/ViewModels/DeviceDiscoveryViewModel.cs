@@ -23,6 +23,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Serilog;
 using SolveRen.AnonTerminal.Core.Services.Discovery;
+using SolveRen.AnonTerminal.Core.Services.Reader;
 
 namespace SolveRen.AnonTerminal.App.ViewModels;
 
@@ -282,15 +283,8 @@ public partial class DeviceDiscoveryViewModel : ObservableObject, IDisposable
         }
     }
 
-    private byte[] Frame(byte command, string parameter)
-    {
-        var p = Encoding.Latin1.GetBytes(parameter);
-        var frame = new List<byte> { 0x02, 0xFF, byte.TryParse(CfgDeviceId, out var id) ? id : (byte)0x96, (byte)(p.Length + 4), command };
-        frame.AddRange(p);
-        frame.AddRange(Encoding.ASCII.GetBytes(frame.Aggregate((byte)0, (s, b) => (byte)(s ^ b)).ToString("X2")));
-        frame.Add(0x03);
-        return frame.ToArray();
-    }
+    private byte[] Frame(byte command, string parameter) =>
+        AcsPollingReaderService.BuildFrame(byte.TryParse(CfgDeviceId, out var id) ? id : (byte)0x96, command, parameter);
 
     // ---- HandShake, röle, ses ----
     [RelayCommand(CanExecute = nameof(IsConnected))]
