@@ -34,6 +34,13 @@ public class SyncRepository(SqliteDatabase db)
     private readonly SqliteDatabase _db = db;
     private readonly ILogger _logger = Log.ForContext<SyncRepository>();
 
+    /// <summary>Yeni bir bağlantıyla sorguyu çalıştırır ve satırları liste olarak döner.</summary>
+    private async Task<List<T>> QueryListAsync<T>(string sql, object? param = null)
+    {
+        await using var conn = _db.CreateConnection();
+        return (await conn.QueryAsync<T>(sql, param)).AsList();
+    }
+
     // TimeSpan sütunları metin ("08:00:00") olarak okunur; Dapper bunu kendisi çeviremez.
     static SyncRepository() => SqlMapper.AddTypeHandler(new TimeSpanHandler());
 
@@ -152,20 +159,12 @@ public class SyncRepository(SqliteDatabase db)
     }
 
     /// <summary>Sınıfın anons zaman aralıkları (IsActive ve EndDate süzülmez; çağıran karar verir).</summary>
-    public async Task<List<ClassroomAnnouncementTimeInterval>> GetClassroomTimeIntervalsAsync(int classroomId)
-    {
-        await using var conn = _db.CreateConnection();
-        return (await conn.QueryAsync<ClassroomAnnouncementTimeInterval>(
-            "SELECT * FROM ClassroomAnnouncementTimeIntervals WHERE ClassroomId = @classroomId", new { classroomId })).AsList();
-    }
+    public Task<List<ClassroomAnnouncementTimeInterval>> GetClassroomTimeIntervalsAsync(int classroomId) =>
+        QueryListAsync<ClassroomAnnouncementTimeInterval>("SELECT * FROM ClassroomAnnouncementTimeIntervals WHERE ClassroomId = @classroomId", new { classroomId });
 
     /// <summary>Öğrencinin başka bir sınıfa anons edildiği zaman pencereleri.</summary>
-    public async Task<List<StudentAnnouncementClass>> GetStudentAnnouncementClassesAsync(int studentId)
-    {
-        await using var conn = _db.CreateConnection();
-        return (await conn.QueryAsync<StudentAnnouncementClass>(
-            "SELECT * FROM StudentAnnouncementClass WHERE StudentId = @studentId", new { studentId })).AsList();
-    }
+    public Task<List<StudentAnnouncementClass>> GetStudentAnnouncementClassesAsync(int studentId) =>
+        QueryListAsync<StudentAnnouncementClass>("SELECT * FROM StudentAnnouncementClass WHERE StudentId = @studentId", new { studentId });
 
     // ═══ Öğrenci hareketleri ═══
 
@@ -185,13 +184,8 @@ public class SyncRepository(SqliteDatabase db)
     }
 
     /// <summary>Gönderilmemiş ve fotoğrafı beklemede olmayan hareketler.</summary>
-    public async Task<List<StudentMovement>> GetSyncReadyMovementsAsync()
-    {
-        await using var conn = _db.CreateConnection();
-        return (await conn.QueryAsync<StudentMovement>(
-            "SELECT * FROM StudentMovements WHERE Transferred = 0 AND IFNULL(PhotoUploadStatus, '') <> @p ORDER BY CreateDate",
-            new { p = PhotoPending })).AsList();
-    }
+    public Task<List<StudentMovement>> GetSyncReadyMovementsAsync() =>
+        QueryListAsync<StudentMovement>("SELECT * FROM StudentMovements WHERE Transferred = 0 AND IFNULL(PhotoUploadStatus, '') <> @p ORDER BY CreateDate", new { p = PhotoPending });
 
     public async Task MarkMovementsTransferredByGuidsAsync(List<Guid> guids)
     {
@@ -200,12 +194,8 @@ public class SyncRepository(SqliteDatabase db)
         await conn.ExecuteAsync("UPDATE StudentMovements SET Transferred = 1 WHERE GuidId IN @guids", new { guids });
     }
 
-    public async Task<List<StudentMovement>> GetSmsReadyMovementsAsync()
-    {
-        await using var conn = _db.CreateConnection();
-        return (await conn.QueryAsync<StudentMovement>(
-            "SELECT * FROM StudentMovements WHERE SmsStatus = @s ORDER BY CreateDate", new { s = SmsPending })).AsList();
-    }
+    public Task<List<StudentMovement>> GetSmsReadyMovementsAsync() =>
+        QueryListAsync<StudentMovement>("SELECT * FROM StudentMovements WHERE SmsStatus = @s ORDER BY CreateDate", new { s = SmsPending });
 
     public async Task MarkSmsStatusAsync(Guid movementGuid, string status)
     {
@@ -276,12 +266,8 @@ public class SyncRepository(SqliteDatabase db)
             """, p);
     }
 
-    public async Task<List<StudentMovementResponse>> GetSyncReadyResponsesAsync()
-    {
-        await using var conn = _db.CreateConnection();
-        return (await conn.QueryAsync<StudentMovementResponse>(
-            "SELECT * FROM StudentMovementResponses WHERE Transferred = 0 ORDER BY Id")).AsList();
-    }
+    public Task<List<StudentMovementResponse>> GetSyncReadyResponsesAsync() =>
+        QueryListAsync<StudentMovementResponse>("SELECT * FROM StudentMovementResponses WHERE Transferred = 0 ORDER BY Id");
 
     /// <summary>
     /// Satırı yalnızca ForverdedDate ve AnnouncementDate hâlâ gönderilen değerlerse Transferred=1 yapar.
@@ -308,11 +294,8 @@ public class SyncRepository(SqliteDatabase db)
             "MovementType, MovementTime, PersonnelId, CardNumber, Transferred, RowGuidId") + " RETURNING Id", m);
     }
 
-    public async Task<List<StaffMovement>> GetSyncReadyStaffMovementsAsync()
-    {
-        await using var conn = _db.CreateConnection();
-        return (await conn.QueryAsync<StaffMovement>("SELECT * FROM StaffMovements WHERE Transferred = 0 ORDER BY MovementTime")).AsList();
-    }
+    public Task<List<StaffMovement>> GetSyncReadyStaffMovementsAsync() =>
+        QueryListAsync<StaffMovement>("SELECT * FROM StaffMovements WHERE Transferred = 0 ORDER BY MovementTime");
 
     public async Task MarkStaffMovementsTransferredByRowGuidsAsync(List<Guid> rowGuids)
     {
@@ -346,13 +329,8 @@ public class SyncRepository(SqliteDatabase db)
     }
 
     /// <summary>Bekleyen yüklemeler; son denemesi cooldown'dan yeni olanlar atlanır.</summary>
-    public async Task<List<PendingPhotoUpload>> GetPendingPhotoUploadsAsync(TimeSpan cooldown, int limit)
-    {
-        await using var conn = _db.CreateConnection();
-        return (await conn.QueryAsync<PendingPhotoUpload>(
-            $"SELECT * FROM PendingPhotoUploads WHERE Status = @s AND (LastTryAt IS NULL OR LastTryAt <= {T("cutoff")}) ORDER BY CreatedAt LIMIT @limit",
-            new { s = PhotoPending, cutoff = DateTime.Now - cooldown, limit })).AsList();
-    }
+    public Task<List<PendingPhotoUpload>> GetPendingPhotoUploadsAsync(TimeSpan cooldown, int limit) =>
+        QueryListAsync<PendingPhotoUpload>($"SELECT * FROM PendingPhotoUploads WHERE Status = @s AND (LastTryAt IS NULL OR LastTryAt <= {T("cutoff")}) ORDER BY CreatedAt LIMIT @limit", new { s = PhotoPending, cutoff = DateTime.Now - cooldown, limit });
 
     /// <summary>Yükleme tamam: URL harekete yazılır, hareket gönderilmeye hazır olur.</summary>
     public Task MarkPhotoUploadedAsync(int id, Guid movementGuid, string url) => SetPhotoStatusAsync(id, movementGuid, PhotoUploaded, url);
@@ -403,12 +381,8 @@ public class SyncRepository(SqliteDatabase db)
     }
 
     /// <summary>En eski bekleyen kayıtlar (durum değiştirilmez; çağıran UpdateSyncQueueStatusAsync ile yazar).</summary>
-    public async Task<List<SyncQueueItem>> DequeuePendingSyncAsync(int batchSize)
-    {
-        await using var conn = _db.CreateConnection();
-        return (await conn.QueryAsync<SyncQueueItem>("SELECT * FROM SyncQueue WHERE Status = 'Pending' ORDER BY Id LIMIT @batchSize",
-            new { batchSize })).AsList();
-    }
+    public Task<List<SyncQueueItem>> DequeuePendingSyncAsync(int batchSize) =>
+        QueryListAsync<SyncQueueItem>("SELECT * FROM SyncQueue WHERE Status = 'Pending' ORDER BY Id LIMIT @batchSize", new { batchSize });
 
     public async Task UpdateSyncQueueStatusAsync(int id, string status, string? error)
     {
@@ -420,11 +394,8 @@ public class SyncRepository(SqliteDatabase db)
 
     // ═══ Okuyucular ve kapı saatleri ═══
 
-    public async Task<List<ReaderDeviceV3>> GetAllReadersAsync(int clientId)
-    {
-        await using var conn = _db.CreateConnection();
-        return (await conn.QueryAsync<ReaderDeviceV3>("SELECT * FROM ReaderDevices WHERE ClientId = @clientId ORDER BY Id", new { clientId })).AsList();
-    }
+    public Task<List<ReaderDeviceV3>> GetAllReadersAsync(int clientId) =>
+        QueryListAsync<ReaderDeviceV3>("SELECT * FROM ReaderDevices WHERE ClientId = @clientId ORDER BY Id", new { clientId });
 
     public async Task<ReaderDeviceV3?> GetReaderByGuidAsync(Guid guidId)
     {
@@ -477,12 +448,8 @@ public class SyncRepository(SqliteDatabase db)
         _logger.Information("ReaderDevices senkronlandı: {Count} okuyucu, {Times} kapı saati", devices.Count, times.Count);
     }
 
-    public async Task<List<ReaderDoorTime>> GetDoorTimesAsync(int readerDeviceId)
-    {
-        await using var conn = _db.CreateConnection();
-        return (await conn.QueryAsync<ReaderDoorTime>(
-            "SELECT * FROM ReaderDeviceDoorTimes WHERE ReaderDeviceId = @readerDeviceId ORDER BY RowId", new { readerDeviceId })).AsList();
-    }
+    public Task<List<ReaderDoorTime>> GetDoorTimesAsync(int readerDeviceId) =>
+        QueryListAsync<ReaderDoorTime>("SELECT * FROM ReaderDeviceDoorTimes WHERE ReaderDeviceId = @readerDeviceId ORDER BY RowId", new { readerDeviceId });
 
     public async Task InsertDoorTimeAsync(ReaderDoorTime doorTime)
     {
