@@ -41,6 +41,20 @@ public class SyncRepository(SqliteDatabase db)
         return (await conn.QueryAsync<T>(sql, param)).AsList();
     }
 
+    /// <summary>Yeni bir bağlantıyla ilk satırı döner; yoksa null.</summary>
+    private async Task<T?> QueryFirstAsync<T>(string sql, object? param = null)
+    {
+        await using var conn = _db.CreateConnection();
+        return await conn.QueryFirstOrDefaultAsync<T>(sql, param);
+    }
+
+    /// <summary>Yeni bir bağlantıyla komutu çalıştırır; etkilenen satır sayısını döner.</summary>
+    private async Task<int> ExecuteAsync(string sql, object? param = null)
+    {
+        await using var conn = _db.CreateConnection();
+        return await conn.ExecuteAsync(sql, param);
+    }
+
     // TimeSpan sütunları metin ("08:00:00") olarak okunur; Dapper bunu kendisi çeviremez.
     static SyncRepository() => SqlMapper.AddTypeHandler(new TimeSpanHandler());
 
@@ -130,33 +144,21 @@ public class SyncRepository(SqliteDatabase db)
 
     // ═══ Okunanlar: istemciler, kart akışı ═══
 
-    public async Task<Client?> GetClientByIdAsync(int id)
-    {
-        await using var conn = _db.CreateConnection();
-        return await conn.QueryFirstOrDefaultAsync<Client>("SELECT * FROM Clients WHERE Id = @id", new { id });
-    }
+    public Task<Client?> GetClientByIdAsync(int id) =>
+        QueryFirstAsync<Client>("SELECT * FROM Clients WHERE Id = @id", new { id });
 
-    public async Task<Client?> GetClientByUsernameAsync(string username)
-    {
-        await using var conn = _db.CreateConnection();
-        return await conn.QueryFirstOrDefaultAsync<Client>("SELECT * FROM Clients WHERE UserName = @username", new { username });
-    }
+    public Task<Client?> GetClientByUsernameAsync(string username) =>
+        QueryFirstAsync<Client>("SELECT * FROM Clients WHERE UserName = @username", new { username });
 
     /// <summary>Kart numarasına bağlı öğrenci-veli satırı.</summary>
-    public async Task<AnnouncemetStudentData?> GetStudentParentByCardAsync(string cardNumber)
-    {
-        await using var conn = _db.CreateConnection();
-        return await conn.QueryFirstOrDefaultAsync<AnnouncemetStudentData>(
+    public Task<AnnouncemetStudentData?> GetStudentParentByCardAsync(string cardNumber) =>
+        QueryFirstAsync<AnnouncemetStudentData>(
             "SELECT * FROM AnnouncemetStudentData WHERE CardNumber = @cardNumber ORDER BY ParentIsActive DESC, Id LIMIT 1", new { cardNumber });
-    }
 
     /// <summary>Erişim numarasıyla aktif personel.</summary>
-    public async Task<Personnel?> GetActivePersonnelByAccessNumberAsync(string accessNumber)
-    {
-        await using var conn = _db.CreateConnection();
-        return await conn.QueryFirstOrDefaultAsync<Personnel>(
+    public Task<Personnel?> GetActivePersonnelByAccessNumberAsync(string accessNumber) =>
+        QueryFirstAsync<Personnel>(
             "SELECT * FROM Personnels WHERE AccessNumber = @accessNumber AND IsActive = 1 LIMIT 1", new { accessNumber });
-    }
 
     /// <summary>Sınıfın anons zaman aralıkları (IsActive ve EndDate süzülmez; çağıran karar verir).</summary>
     public Task<List<ClassroomAnnouncementTimeInterval>> GetClassroomTimeIntervalsAsync(int classroomId) =>
@@ -176,12 +178,9 @@ public class SyncRepository(SqliteDatabase db)
     }
 
     /// <summary>Hareketin fotoğrafı yüklenene kadar hareket merkeze gönderilmez.</summary>
-    public async Task MarkMovementPhotoPendingAsync(Guid movementGuid)
-    {
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync("UPDATE StudentMovements SET PhotoUploadStatus = @s WHERE GuidId = @movementGuid",
+    public Task MarkMovementPhotoPendingAsync(Guid movementGuid) =>
+        ExecuteAsync("UPDATE StudentMovements SET PhotoUploadStatus = @s WHERE GuidId = @movementGuid",
             new { s = PhotoPending, movementGuid });
-    }
 
     /// <summary>Gönderilmemiş ve fotoğrafı beklemede olmayan hareketler.</summary>
     public Task<List<StudentMovement>> GetSyncReadyMovementsAsync() =>
@@ -190,18 +189,14 @@ public class SyncRepository(SqliteDatabase db)
     public async Task MarkMovementsTransferredByGuidsAsync(List<Guid> guids)
     {
         if (guids.Count == 0) return;
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync("UPDATE StudentMovements SET Transferred = 1 WHERE GuidId IN @guids", new { guids });
+        await ExecuteAsync("UPDATE StudentMovements SET Transferred = 1 WHERE GuidId IN @guids", new { guids });
     }
 
     public Task<List<StudentMovement>> GetSmsReadyMovementsAsync() =>
         QueryListAsync<StudentMovement>("SELECT * FROM StudentMovements WHERE SmsStatus = @s ORDER BY CreateDate", new { s = SmsPending });
 
-    public async Task MarkSmsStatusAsync(Guid movementGuid, string status)
-    {
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync("UPDATE StudentMovements SET SmsStatus = @status WHERE GuidId = @movementGuid", new { status, movementGuid });
-    }
+    public Task MarkSmsStatusAsync(Guid movementGuid, string status) =>
+        ExecuteAsync("UPDATE StudentMovements SET SmsStatus = @status WHERE GuidId = @movementGuid", new { status, movementGuid });
 
     /// <summary>
     /// İstemcinin sınıflarına ait bugünkü hareketler, o istemcinin yanıt tarihleriyle (varsa), yeniden eskiye.
@@ -237,8 +232,7 @@ public class SyncRepository(SqliteDatabase db)
     {
         if (r.RowGuidId == Guid.Empty) r.RowGuidId = Guid.NewGuid();
         r.Transferred = false;
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync(Insert("StudentMovementResponses",
+        await ExecuteAsync(Insert("StudentMovementResponses",
             "ForverdedDate, AnnouncementDate, ClientId, ProcessDate, StudentMovementId, Transferred, GuidId, RowGuidId"), r);
     }
 
@@ -273,16 +267,13 @@ public class SyncRepository(SqliteDatabase db)
     /// Satırı yalnızca ForverdedDate ve AnnouncementDate hâlâ gönderilen değerlerse Transferred=1 yapar.
     /// Dönen 0: satır gönderimden sonra değişti, sonraki döngüde yeniden gider.
     /// </summary>
-    public async Task<int> TryMarkResponseTransferredAsync(Guid rowGuid, DateTime? forverdedDate, DateTime? announcementDate)
-    {
-        await using var conn = _db.CreateConnection();
-        return await conn.ExecuteAsync(
+    public Task<int> TryMarkResponseTransferredAsync(Guid rowGuid, DateTime? forverdedDate, DateTime? announcementDate) =>
+        ExecuteAsync(
             $"""
             UPDATE StudentMovementResponses SET Transferred = 1
             WHERE RowGuidId = @rowGuid AND Transferred = 0
               AND ForverdedDate IS {T("forverdedDate")} AND AnnouncementDate IS {T("announcementDate")}
             """, new { rowGuid, forverdedDate, announcementDate });
-    }
 
     // ═══ Personel hareketleri ═══
 
@@ -300,8 +291,7 @@ public class SyncRepository(SqliteDatabase db)
     public async Task MarkStaffMovementsTransferredByRowGuidsAsync(List<Guid> rowGuids)
     {
         if (rowGuids.Count == 0) return;
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync("UPDATE StaffMovements SET Transferred = 1 WHERE RowGuidId IN @rowGuids", new { rowGuids });
+        await ExecuteAsync("UPDATE StaffMovements SET Transferred = 1 WHERE RowGuidId IN @rowGuids", new { rowGuids });
     }
 
     // ═══ Foto yükleme kuyruğu ═══
@@ -350,78 +340,51 @@ public class SyncRepository(SqliteDatabase db)
         await tx.CommitAsync();
     }
 
-    public async Task IncrementPhotoUploadTryAsync(int id)
-    {
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync($"UPDATE PendingPhotoUploads SET TryCount = TryCount + 1, LastTryAt = {T("now")} WHERE Id = @id",
+    public Task IncrementPhotoUploadTryAsync(int id) =>
+        ExecuteAsync($"UPDATE PendingPhotoUploads SET TryCount = TryCount + 1, LastTryAt = {T("now")} WHERE Id = @id",
             new { id, now = DateTime.Now });
-    }
 
     /// <summary>Yüklenmiş fotoğraflar: (Id, LocalPath) — yerel dosya ve satır silinebilir.</summary>
-    public async Task<List<(int Id, string LocalPath)>> GetCompletedPhotoUploadsToCleanupAsync()
-    {
-        await using var conn = _db.CreateConnection();
-        return (await conn.QueryAsync<(int, string)>("SELECT Id, LocalPath FROM PendingPhotoUploads WHERE Status = @s",
-            new { s = PhotoUploaded })).AsList();
-    }
+    public Task<List<(int Id, string LocalPath)>> GetCompletedPhotoUploadsToCleanupAsync() =>
+        QueryListAsync<(int Id, string LocalPath)>("SELECT Id, LocalPath FROM PendingPhotoUploads WHERE Status = @s",
+            new { s = PhotoUploaded });
 
-    public async Task DeletePendingPhotoUploadAsync(int id)
-    {
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync("DELETE FROM PendingPhotoUploads WHERE Id = @id", new { id });
-    }
+    public Task DeletePendingPhotoUploadAsync(int id) =>
+        ExecuteAsync("DELETE FROM PendingPhotoUploads WHERE Id = @id", new { id });
 
     // ═══ SyncQueue ═══
 
-    public async Task EnqueueSyncAsync(string payloadType, string payload)
-    {
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync($"INSERT INTO SyncQueue (PayloadType, Payload, Status, CreatedAt) VALUES (@payloadType, @payload, 'Pending', {T("now")})",
+    public Task EnqueueSyncAsync(string payloadType, string payload) =>
+        ExecuteAsync($"INSERT INTO SyncQueue (PayloadType, Payload, Status, CreatedAt) VALUES (@payloadType, @payload, 'Pending', {T("now")})",
             new { payloadType, payload, now = DateTime.Now });
-    }
 
     /// <summary>En eski bekleyen kayıtlar (durum değiştirilmez; çağıran UpdateSyncQueueStatusAsync ile yazar).</summary>
     public Task<List<SyncQueueItem>> DequeuePendingSyncAsync(int batchSize) =>
         QueryListAsync<SyncQueueItem>("SELECT * FROM SyncQueue WHERE Status = 'Pending' ORDER BY Id LIMIT @batchSize", new { batchSize });
 
-    public async Task UpdateSyncQueueStatusAsync(int id, string status, string? error)
-    {
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync(
+    public Task UpdateSyncQueueStatusAsync(int id, string status, string? error) =>
+        ExecuteAsync(
             $"UPDATE SyncQueue SET Status = @status, LastError = @error, TryCount = TryCount + 1, UpdatedAt = {T("now")} WHERE Id = @id",
             new { id, status, error, now = DateTime.Now });
-    }
 
     // ═══ Okuyucular ve kapı saatleri ═══
 
     public Task<List<ReaderDeviceV3>> GetAllReadersAsync(int clientId) =>
         QueryListAsync<ReaderDeviceV3>("SELECT * FROM ReaderDevices WHERE ClientId = @clientId ORDER BY Id", new { clientId });
 
-    public async Task<ReaderDeviceV3?> GetReaderByGuidAsync(Guid guidId)
-    {
-        await using var conn = _db.CreateConnection();
-        return await conn.QueryFirstOrDefaultAsync<ReaderDeviceV3>("SELECT * FROM ReaderDevices WHERE GuidId = @guidId", new { guidId });
-    }
+    public Task<ReaderDeviceV3?> GetReaderByGuidAsync(Guid guidId) =>
+        QueryFirstAsync<ReaderDeviceV3>("SELECT * FROM ReaderDevices WHERE GuidId = @guidId", new { guidId });
 
     /// <summary>Id 0 ise yerel kimlik verilir (GetReaderByGuidAsync ile okunur).</summary>
-    public async Task InsertReaderAsync(ReaderDeviceV3 device)
-    {
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync(ReaderInsertSql, device);
-    }
+    public Task InsertReaderAsync(ReaderDeviceV3 device) =>
+        ExecuteAsync(ReaderInsertSql, device);
 
-    public async Task UpdateReaderAsync(ReaderDeviceV3 device)
-    {
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync(ReaderUpdateSql, device);
-    }
+    public Task UpdateReaderAsync(ReaderDeviceV3 device) =>
+        ExecuteAsync(ReaderUpdateSql, device);
 
     /// <summary>Okuyucuyu kapı saatleriyle birlikte siler.</summary>
-    public async Task DeleteReaderAsync(int id)
-    {
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync("DELETE FROM ReaderDeviceDoorTimes WHERE ReaderDeviceId = @id; DELETE FROM ReaderDevices WHERE Id = @id", new { id });
-    }
+    public Task DeleteReaderAsync(int id) =>
+        ExecuteAsync("DELETE FROM ReaderDeviceDoorTimes WHERE ReaderDeviceId = @id; DELETE FROM ReaderDevices WHERE Id = @id", new { id });
 
     /// <summary>Merkezden gelen okuyucu listesi yerel okuyucuların ve kapı saatlerinin yerine geçer.</summary>
     public async Task SyncReaderDevicesAsync(List<ReaderDeviceV3> devices)
@@ -451,16 +414,10 @@ public class SyncRepository(SqliteDatabase db)
     public Task<List<ReaderDoorTime>> GetDoorTimesAsync(int readerDeviceId) =>
         QueryListAsync<ReaderDoorTime>("SELECT * FROM ReaderDeviceDoorTimes WHERE ReaderDeviceId = @readerDeviceId ORDER BY RowId", new { readerDeviceId });
 
-    public async Task InsertDoorTimeAsync(ReaderDoorTime doorTime)
-    {
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync(DoorTimeInsertSql, doorTime);
-    }
+    public Task InsertDoorTimeAsync(ReaderDoorTime doorTime) =>
+        ExecuteAsync(DoorTimeInsertSql, doorTime);
 
     /// <summary>Merkez kimliğiyle siler; Id 0 merkezde olmayan (yalnız yerel) satırlardır.</summary>
-    public async Task DeleteDoorTimeAsync(int id)
-    {
-        await using var conn = _db.CreateConnection();
-        await conn.ExecuteAsync("DELETE FROM ReaderDeviceDoorTimes WHERE Id = @id", new { id });
-    }
+    public Task DeleteDoorTimeAsync(int id) =>
+        ExecuteAsync("DELETE FROM ReaderDeviceDoorTimes WHERE Id = @id", new { id });
 }
