@@ -4,7 +4,6 @@ using SolveRen.AnonTerminal.Core.Services.Auth;
 using SolveRen.AnonTerminal.Core.Services.SignalR;
 using SolveRen.AnonTerminal.Core.Services.Sync;
 using SolveRen.AnonTerminal.Shared.Enums;
-using SolveRen.AnonTerminal.Tests.LocalHub;
 using SolveRen.AnonTerminal.Tests.Support;
 
 namespace SolveRen.AnonTerminal.Tests.CentreHub;

@@ -12,20 +12,14 @@ public class DeviceDiscoveryTests
     private static Task Ui(Func<Task> body) => HeadlessUnitTestSession.GetOrStartForAssembly(typeof(DeviceDiscoveryTests).Assembly)
         .Dispatch(async () => { await body(); return 0; }, CancellationToken.None);
 
-    private static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 50 && !condition(); i++) await Task.Delay(100);
-        Assert.True(condition());
-    }
-
     /// <summary>Keşif yapılır ve ilk satır seçilir (Host/Port ona ayarlanır).</summary>
     private static async Task<DeviceDiscoveryViewModel> DiscoverAsync(ReaderStubProcess stub)
     {
         var vm = new DeviceDiscoveryViewModel("127.0.0.1", 0) { DiscoveryPort = stub.UdpPort };
         vm.OnWindowOpened();
-        await Until(() => vm.Devices.Count == 1);
+        await Terminal.Until(() => vm.Devices.Count == 1);
         vm.StopDiscoveryCommand.Execute(null);
-        await Until(() => !vm.IsListening);
+        await Terminal.Until(() => !vm.IsListening);
         vm.SelectedDevice = vm.Devices[0];
         return vm;
     }
@@ -55,9 +49,9 @@ public class DeviceDiscoveryTests
         vm.HandshakePeriodMs = 200;
         await vm.ToggleHandshakeCommand.ExecuteAsync(null);
 
-        await Until(() => vm.HandshakeCounter >= 2);
-        await Until(() => stub.Printed("RELAY + (door 150)") && stub.Printed("HANDSHAKE 77"));
-        await Until(() => vm.LogLines.Any(l => l.Contains("HandShake cevabı: 77")));
+        await Terminal.Until(() => vm.HandshakeCounter >= 2);
+        await Terminal.Until(() => stub.Printed("RELAY + (door 150)") && stub.Printed("HANDSHAKE 77"));
+        await Terminal.Until(() => vm.LogLines.Any(l => l.Contains("HandShake cevabı: 77")));
     });
 
     [Fact]

@@ -3,6 +3,7 @@ using Business.Models;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
 using SolveRen.AnonTerminal.Shared.DTOs;
+using SolveRen.AnonTerminal.Tests.Support;
 
 namespace SolveRen.AnonTerminal.Tests.Kiosk;
 
@@ -27,25 +28,15 @@ public class KioskFlowTests
     };
 
     /// <summary>Yerel hub'a bir sınıf ekranı gibi bağlanır, sınıfa katılır ve ilk anonsu bekler.</summary>
-    private static async Task<(HubConnection Conn, TaskCompletionSource<JsonElement> Received)> ScreenAsync(KioskHost host, int classroomId)
+    private static async Task<(HubConnection Conn, TaskCompletionSource<JsonElement> Received)> ScreenAsync(Terminal host, int classroomId)
     {
         var param = JsonConvert.SerializeObject(new ClientConnectionParam { Username = $"ekran{classroomId}", Type = "Sınıf", DisplayName = $"Ekran {classroomId}" });
-        var conn = new HubConnectionBuilder()
-            .WithUrl($"http://127.0.0.1:{host.Config.LocalServer.Port}{host.Config.LocalServer.HubPath}?client={Uri.EscapeDataString(param)}")
-            .Build();
+        var conn = await host.ScreenAsync(param);
         var received = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
         conn.On<JsonElement>("receiveAnnouncement", e =>
             received.TrySetResult(e.ValueKind == JsonValueKind.String ? JsonDocument.Parse(e.GetString()!).RootElement : e));
-        await conn.StartAsync();
         await conn.InvokeAsync("JoinClassroom", classroomId, $"Ekran {classroomId}");
         return (conn, received);
-    }
-
-    /// <summary>Süreçte bir Avalonia oturumu açıksa ekran değişiklikleri UI iş parçacığına gönderilir; biraz bekler.</summary>
-    private static async Task Eventually(Func<bool> condition)
-    {
-        for (var i = 0; i < 100 && !condition(); i++) await Task.Delay(20);
-        Assert.True(condition());
     }
 
     private static string? Field(JsonElement e, string name) =>
@@ -54,7 +45,7 @@ public class KioskFlowTests
     [Fact]
     public async Task StudentCardIsStoredShownOpensTheDoorAndIsAnnouncedToItsClassroom()
     {
-        await using var host = await KioskHost.StartAsync();
+        await using var host = await Terminal.StartAsync();
         await host.SeedAsync(async (repo, conn, tx) =>
         {
             await repo.SyncAnnouncementDataAsync([Ali], conn, tx);
@@ -70,7 +61,7 @@ public class KioskFlowTests
         Assert.Equal(("Ali Yılmaz", "Ayşe Yılmaz", 1, "Giriş", "Kart", "100001", 11, "Pending"),
             (m.StudentFullName, m.ParentFullName, m.ClassroomId, m.MovementType, m.ReaderType, m.AccessNumber, m.StudentParentId, m.SmsStatus));
         Assert.NotEqual(Guid.Empty, m.GuidId);
-        await Eventually(() => vm.IsRecognized);
+        await Terminal.Until(() => vm.IsRecognized);
         Assert.Equal(("Ali Yılmaz", "1-A", "Ayşe Yılmaz"), (vm.StudentName, vm.StudentClass, vm.ParentName));
         Assert.Equal(["door 1500", "beep"], reader.Commands);
         var dto = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
@@ -81,7 +72,7 @@ public class KioskFlowTests
     [Fact]
     public async Task StaffCardStoresAStaffMovementAndOpensTheDoor()
     {
-        await using var host = await KioskHost.StartAsync();
+        await using var host = await Terminal.StartAsync();
         await host.SeedAsync((repo, conn, tx) => repo.SyncPersonnelsAsync(
             [new Personnel { Id = 1, Name = "Hasan", Surname = "Öztürk", AccessNumber = "900001", IsActive = true }], conn, tx));
         var reader = new FakeReader();
@@ -98,7 +89,7 @@ public class KioskFlowTests
     [Fact]
     public async Task UnknownCardStoresNothingAndLeavesTheDoorShut()
     {
-        await using var host = await KioskHost.StartAsync();
+        await using var host = await Terminal.StartAsync();
         var reader = new FakeReader();
         var vm = host.CreateMainViewModel();
 
@@ -113,7 +104,7 @@ public class KioskFlowTests
     [Fact]
     public async Task ClosedClassroomWindowHoldsTheAnnouncementBackWhileAnOpenStudentWindowAnnouncesElsewhere()
     {
-        await using var host = await KioskHost.StartAsync();
+        await using var host = await Terminal.StartAsync();
         await host.SeedAsync(async (repo, conn, tx) =>
         {
             await repo.SyncAnnouncementDataAsync([Ali], conn, tx);

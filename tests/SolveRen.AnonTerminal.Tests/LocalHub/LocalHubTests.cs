@@ -4,7 +4,6 @@ using System.Text;
 using Business.Models;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
-using SolveRen.AnonTerminal.Core.Configuration;
 using SolveRen.AnonTerminal.Core.Services.Discovery;
 using SolveRen.AnonTerminal.Core.Services.SignalR;
 using SolveRen.AnonTerminal.Data.Local;
@@ -19,18 +18,12 @@ public class LocalHubTests
 
     private static async Task<Terminal> SeededTerminalAsync()
     {
-        var config = new AppConfiguration();
-        config.Database.SqlitePath = Path.Combine(Path.GetTempPath(), $"solveren-{Guid.NewGuid():N}", "anons.db");
-        var t = await Terminal.StartAsync(config);
-        await using var conn = t.Get<SqliteDatabase>().CreateConnection();
-        await conn.OpenAsync();
-        using var tx = conn.BeginTransaction();
-        await t.Get<SyncRepository>().SyncClientsAsync(
+        var t = await Terminal.StartAsync();
+        await t.SeedAsync((repo, conn, tx) => repo.SyncClientsAsync(
         [
             new Client { Id = 2, UserName = "sinif1", ClientType = "Sınıf", ClassroomIds = "1,2", DisplayName = "1-A Ekranı" },
             new Client { Id = 4, UserName = "kiosk2", ClientType = "Kiosk", IsBanned = true },
-        ], conn, tx);
-        tx.Commit();
+        ], conn, tx));
         return t;
     }
 

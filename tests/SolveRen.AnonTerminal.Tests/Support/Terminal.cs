@@ -1,18 +1,20 @@
 using Microsoft.AspNetCore.SignalR.Client;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using SolveRen.AnonTerminal.App.ViewModels;
 using SolveRen.AnonTerminal.Core.Configuration;
 using SolveRen.AnonTerminal.Core.Services.SignalR;
 using SolveRen.AnonTerminal.Data.Local;
-using SolveRen.AnonTerminal.Tests.Support;
 
-namespace SolveRen.AnonTerminal.Tests.LocalHub;
+namespace SolveRen.AnonTerminal.Tests.Support;
 
-/// <summary>Program.cs'teki gibi kurulan servisler; yerel hub boş bir portta çalışır.</summary>
+/// <summary>Program.CreateServices ile kurulan servisler; yerel hub boş bir portta çalışır.</summary>
 public sealed class Terminal : IAsyncDisposable
 {
     public ServiceProvider Sp { get; }
     public AppConfiguration Config { get; }
     public T Get<T>() where T : notnull => Sp.GetRequiredService<T>();
+    public SyncRepository Repo => Get<SyncRepository>();
 
     private Terminal(AppConfiguration config)
     {
@@ -20,6 +22,15 @@ public sealed class Terminal : IAsyncDisposable
         config.LocalServer.Port = CentreStub.FreePort();
         config.RemoteServer.ReconnectDelaySeconds = 1;
         Sp = Program.CreateServices(config).BuildServiceProvider();
+    }
+
+    /// <summary>Geçici veritabanıyla, merkezi olmayan (boş porta yönlendirilmiş) bir terminal.</summary>
+    public static Task<Terminal> StartAsync()
+    {
+        var config = new AppConfiguration();
+        config.Database.SqlitePath = Path.Combine(Path.GetTempPath(), $"solveren-{Guid.NewGuid():N}", "anons.db");
+        config.RemoteServer.BaseUrl = $"http://127.0.0.1:{CentreStub.FreePort()}";
+        return StartAsync(config);
     }
 
     public static async Task<Terminal> StartAsync(AppConfiguration config)
@@ -31,6 +42,19 @@ public sealed class Terminal : IAsyncDisposable
     }
 
     public string HubUrl => $"http://127.0.0.1:{Config.LocalServer.Port}{Config.LocalServer.HubPath}";
+
+    /// <summary>MainViewModel, MainWindowViewModel'in verdiği servislerle.</summary>
+    public MainViewModel CreateMainViewModel() => ActivatorUtilities.CreateInstance<MainViewModel>(Sp);
+
+    /// <summary>Merkezden gelmiş gibi tabloları yazar.</summary>
+    public async Task SeedAsync(Func<SyncRepository, SqliteConnection, SqliteTransaction, Task> write)
+    {
+        await using var conn = Get<SqliteDatabase>().CreateConnection();
+        await conn.OpenAsync();
+        await using var tx = conn.BeginTransaction();
+        await write(Repo, conn, tx);
+        await tx.CommitAsync();
+    }
 
     /// <summary>Sınıf ekranı gibi bağlanan bir SignalR istemcisi (client sorgusu verilirse onunla).</summary>
     public async Task<HubConnection> ScreenAsync(string? clientJson, string? url = null)
