@@ -10,18 +10,11 @@ namespace SolveRen.AnonTerminal.Tests.CentreHub;
 
 public class RemoteHubTests
 {
-    private static async Task<Terminal> SignedInAsync(CentreStub centre)
-    {
-        var t = await Terminal.StartAsync(centre.Config());
-        Assert.True((await t.Get<AuthService>().LoginAsync("kiosk1", "1234")).Success);
-        return t;
-    }
-
     [Fact]
     public async Task ConnectsAndRegistersThenFollowsTheCentreGoingAwayAndComingBack()
     {
         await using var centre = await CentreStub.StartAsync();
-        await using var t = await SignedInAsync(centre);
+        await using var t = await Terminal.SignedInAsync(centre);
         var hub = t.Get<RemoteHubService>();
         var seen = new List<ConnectionState>();
         hub.StateChanged += s => { lock (seen) seen.Add(s); };
@@ -46,7 +39,7 @@ public class RemoteHubTests
     public async Task PushedAnnouncementReachesTheClassroomScreensGroup()
     {
         await using var centre = await CentreStub.StartAsync();
-        await using var t = await SignedInAsync(centre);
+        await using var t = await Terminal.SignedInAsync(centre);
         await t.Get<SyncEngine>().ForceFullSyncAsync(); // Clients tablosu merkezden
         await using var screen = await t.ScreenAsync("""{"Username":"sinif3","ClientId":3}""");
         var got = new TaskCompletionSource<string>();

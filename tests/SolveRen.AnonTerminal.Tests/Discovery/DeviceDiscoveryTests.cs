@@ -30,7 +30,7 @@ public class DeviceDiscoveryTests
         await using var stub = await ReaderStubProcess.StartAsync("tcphex", udp: true);
         using var vm = await DiscoverAsync(stub);
 
-        Assert.True(stub.Printed("DISCOVER from"));
+        await stub.WaitForAsync("DISCOVER from");
         Assert.Equal(new DeviceDiscoveryResult("127.0.0.1", stub.TcpPort, "SolveRen tcphex"), vm.PickSelectedDevice());
         Assert.Contains(vm.LogLines, l => l.Contains("Ağ ağ geçidi"));
     });
@@ -65,7 +65,7 @@ public class DeviceDiscoveryTests
         vm.CfgKey = "9999";
         await vm.ApplyStaticIpCommand.ExecuteAsync(null);
         Assert.Equal(Brushes.Red, vm.ConfigStatusBrush);
-        Assert.True(stub.Printed("CONFIG static 127.0.0.5 key wrong"));
+        await stub.WaitForAsync("CONFIG static 127.0.0.5 key wrong");
 
         vm.CfgKey = "1234";
         await vm.ReadConfigCommand.ExecuteAsync(null);
@@ -91,7 +91,7 @@ public class DeviceDiscoveryTests
         Assert.True(vm.ReadConfigCommand.CanExecute(null));
         await vm.SetDhcpCommand.ExecuteAsync(null);
 
-        Assert.True(stub.Printed("CONFIG dhcp key ok (udp)"));
+        await stub.WaitForAsync("CONFIG dhcp key ok (udp)");
         Assert.Contains("DHCP    : açık", vm.DeviceInfoText);
         Assert.NotEmpty(vm.ConfigWarning);
     });

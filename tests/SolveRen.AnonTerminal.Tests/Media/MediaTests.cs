@@ -1,10 +1,7 @@
 using System.Diagnostics;
-using Microsoft.Extensions.DependencyInjection;
 using NAudio.Wave;
 using Business.Models;
-using SolveRen.AnonTerminal.Core.Services.Auth;
 using SolveRen.AnonTerminal.Core.Services.Camera;
-using SolveRen.AnonTerminal.Core.Services.Http;
 using SolveRen.AnonTerminal.Core.Services.Media;
 using SolveRen.AnonTerminal.Core.Services.Sync;
 using SolveRen.AnonTerminal.Data.Local;
@@ -19,14 +16,8 @@ public class MediaTests
     public async Task SavedPhotoIsQueuedUploadedToCentreAndCleanedUp()
     {
         await using var centre = await CentreStub.StartAsync();
-        var config = centre.Config();
-        var sp = new ServiceCollection().AddSingleton(config).AddSingleton(config.Database).AddSingleton<SqliteDatabase>()
-            .AddSingleton<SyncRepository>().AddSingleton<ApiClient>().AddSingleton<CredentialStore>().AddSingleton<AuthService>()
-            .AddSingleton<OutboundSyncService>().AddSingleton<SyncEngine>().BuildServiceProvider();
-        await sp.GetRequiredService<SqliteDatabase>().InitializeAsync();
-        var repo = sp.GetRequiredService<SyncRepository>();
-        var auth = sp.GetRequiredService<AuthService>();
-        Assert.True((await auth.LoginAsync("kiosk1", "1234")).Success);
+        await using var t = await Terminal.SignedInAsync(centre);
+        var repo = t.Repo;
         var guid = Guid.NewGuid();
         await repo.InsertStudentMovementAsync(new StudentMovement
         {
@@ -43,7 +34,7 @@ public class MediaTests
         var queued = Assert.Single(await repo.GetPendingPhotoUploadsAsync(TimeSpan.Zero, 100), p => p.MovementGuidId == guid);
         Assert.Equal(path, queued.LocalPath);
 
-        await sp.GetRequiredService<SyncEngine>().FlushMovementOutboundNowAsync();
+        await t.Get<SyncEngine>().FlushMovementOutboundNowAsync();
 
         var state = await centre.StateAsync();
         var photo = Assert.Single(state["photos"]!, p => (string?)p["name"] == $"{guid:N}.jpg");

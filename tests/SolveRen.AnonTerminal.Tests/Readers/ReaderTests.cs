@@ -6,7 +6,6 @@ using Avalonia.Threading;
 using Newtonsoft.Json.Linq;
 using SolveRen.AnonTerminal.App.ViewModels;
 using SolveRen.AnonTerminal.App.Views;
-using SolveRen.AnonTerminal.Core.Configuration;
 using SolveRen.AnonTerminal.Core.Interfaces;
 using SolveRen.AnonTerminal.Core.Services.Auth;
 using SolveRen.AnonTerminal.Core.Services.Http;
@@ -28,19 +27,16 @@ public class ReaderTests
 
     private static async Task<T> Within<T>(TaskCompletionSource<T> tcs) => await tcs.Task.WaitAsync(TimeSpan.FromSeconds(4));
 
-    /// <summary>Merkeze kiosk1 olarak girilmiş terminal parçaları (programın kurduğu gibi).</summary>
-    private sealed record Kiosk(AppConfiguration Config, ApiClient Api, AuthService Auth, SyncRepository Repo, ReaderManager Manager);
+    /// <summary>Merkeze kiosk1 olarak girilmiş terminalin parçaları (programın kurduğu servisler).</summary>
+    private sealed record Kiosk(Terminal T, ApiClient Api, AuthService Auth, SyncRepository Repo, ReaderManager Manager) : IAsyncDisposable
+    {
+        public ValueTask DisposeAsync() => T.DisposeAsync();
+    }
 
     private static async Task<Kiosk> SignInAsync(CentreStub centre)
     {
-        var config = centre.Config();
-        var db = new SqliteDatabase(config.Database);
-        await db.InitializeAsync();
-        var repo = new SyncRepository(db);
-        var api = new ApiClient(config);
-        var auth = new AuthService(api, config, new CredentialStore(config));
-        Assert.True((await auth.LoginAsync("kiosk1", "1234")).Success);
-        return new Kiosk(config, api, auth, repo, new ReaderManager(repo, auth, new CardReadDebouncer(config)));
+        var t = await Terminal.SignedInAsync(centre);
+        return new Kiosk(t, t.Get<ApiClient>(), t.Get<AuthService>(), t.Repo, t.Get<ReaderManager>());
     }
 
     [Theory]
@@ -65,7 +61,9 @@ public class ReaderTests
         var e = await Within(read);
 
         Assert.Equal(("100001", (byte)150, "Kart", device.GuidId.ToString()), (e.CardNumber, e.ReaderId, e.ReaderType, e.DeviceId));
-        Assert.Equal(model != "yotekv2sorgusuz", stub.Printed("POLL (reader 150)"));
+        // The stub's output lines arrive through a pipe, so the poll line may come after the card.
+        if (model == "yotekv2sorgusuz") Assert.False(stub.Printed("POLL (reader 150)"));
+        else await stub.WaitForAsync("POLL (reader 150)");
         await reader.DoorOpenAndCloseAsync(300);
         await reader.PlaySoundAsync();
         await stub.WaitForAsync("RELAY + (door 150)");
@@ -78,7 +76,7 @@ public class ReaderTests
         await using var centre = await CentreStub.StartAsync();
         await using var activeStub = await ReaderStubProcess.StartAsync("tcphex");
         await using var passiveStub = await ReaderStubProcess.StartAsync("tcphex");
-        var k = await SignInAsync(centre);
+        await using var k = await SignInAsync(centre);
         var passive = Tcp("Pasif", passiveStub.TcpPort, active: false);
         await k.Repo.InsertReaderAsync(Tcp("Aktif", activeStub.TcpPort));
         await k.Repo.InsertReaderAsync(passive);
@@ -108,7 +106,7 @@ public class ReaderTests
     public async Task EditSaveAddsThenUpdatesOnCentreAndLocally()
     {
         await using var centre = await CentreStub.StartAsync();
-        var k = await SignInAsync(centre);
+        await using var k = await SignInAsync(centre);
         var vm = new ReaderEditViewModel(k.Repo, new ReaderApiService(k.Api), 1) { CihazTanimi = "Giriş", BaglantiIp = "127.0.0.1", BaglantiIpPort = 5701 };
 
         await vm.SaveCommand.ExecuteAsync(null);
@@ -128,7 +126,7 @@ public class ReaderTests
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(ReaderTests).Assembly).Dispatch(async () =>
         {
             await using var centre = await CentreStub.StartAsync();
-            var k = await SignInAsync(centre);
+            await using var k = await SignInAsync(centre);
             var edit = new ReaderEditViewModel(k.Repo, new ReaderApiService(k.Api), 1) { CihazTanimi = "Giriş", BaglantiIp = "127.0.0.1", BaglantiIpPort = 1 };
             await edit.SaveCommand.ExecuteAsync(null);
             await k.Repo.InsertReaderAsync(Tcp("Yalnız yerel", 1)); // unknown at the centre

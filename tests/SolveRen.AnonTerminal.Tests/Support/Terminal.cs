@@ -3,6 +3,7 @@ using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using SolveRen.AnonTerminal.App.ViewModels;
 using SolveRen.AnonTerminal.Core.Configuration;
+using SolveRen.AnonTerminal.Core.Services.Auth;
 using SolveRen.AnonTerminal.Core.Services.SignalR;
 using SolveRen.AnonTerminal.Data.Local;
 
@@ -38,6 +39,14 @@ public sealed class Terminal : IAsyncDisposable
         var t = new Terminal(config);
         await t.Get<SqliteDatabase>().InitializeAsync();
         await t.Get<LocalHubServer>().StartAsync();
+        return t;
+    }
+
+    /// <summary>Merkez stand-in'ine kiosk1 olarak giriş yapmış terminal (ayarlar verilmezse stand-in'inkiler).</summary>
+    public static async Task<Terminal> SignedInAsync(CentreStub centre, AppConfiguration? config = null)
+    {
+        var t = await StartAsync(config ?? centre.Config());
+        Assert.True((await t.Get<AuthService>().LoginAsync("kiosk1", "1234")).Success);
         return t;
     }
 

@@ -4,7 +4,6 @@ using SolveRen.AnonTerminal.Core.Services.Auth;
 using SolveRen.AnonTerminal.Core.Services.Sync;
 using SolveRen.AnonTerminal.Data.Local;
 using SolveRen.AnonTerminal.Shared.Models;
-using SolveRen.AnonTerminal.Tests.SignIn;
 using SolveRen.AnonTerminal.Tests.Support;
 
 namespace SolveRen.AnonTerminal.Tests.Sync;
@@ -12,21 +11,16 @@ namespace SolveRen.AnonTerminal.Tests.Sync;
 public class SyncTests
 {
     /// <summary>Program.cs'in kurduğu gibi; kiosk1 ile giriş yapılmış terminal.</summary>
-    private static async Task<(SyncEngine Engine, SyncRepository Repo, SqliteDatabase Db, AuthService Auth)> TerminalAsync(CentreStub centre, int intervalSeconds = 60)
+    private static Task<Terminal> TerminalAsync(CentreStub centre, int intervalSeconds = 60)
     {
         var config = centre.Config();
         config.Sync.IntervalSeconds = intervalSeconds;
-        var (api, auth) = SignInTests.Build(config);
-        var db = new SqliteDatabase(config.Database);
-        await db.InitializeAsync();
-        var repo = new SyncRepository(db);
-        Assert.True((await auth.LoginAsync("kiosk1", "1234")).Success);
-        return (new SyncEngine(api, auth, repo, db, config, new OutboundSyncService(repo, api, config)), repo, db, auth);
+        return Terminal.SignedInAsync(centre, config);
     }
 
-    private static async Task<int> CountAsync(SqliteDatabase db, string sql)
+    private static async Task<int> CountAsync(Terminal t, string sql)
     {
-        await using var conn = db.CreateConnection();
+        await using var conn = t.Get<SqliteDatabase>().CreateConnection();
         return await conn.ExecuteScalarAsync<int>(sql);
     }
 
@@ -43,12 +37,13 @@ public class SyncTests
     public async Task A_cycle_fills_the_tables_and_the_next_fetches_only_changed_reports()
     {
         await using var centre = await CentreStub.StartAsync();
-        var (engine, repo, db, _) = await TerminalAsync(centre, intervalSeconds: 1);
+        await using var t = await TerminalAsync(centre, intervalSeconds: 1);
+        var (engine, repo) = (t.Get<SyncEngine>(), t.Repo);
         engine.Start();
         await NextCycleAsync(engine);
 
-        Assert.Equal(6, await CountAsync(db, "SELECT COUNT(*) FROM AnnouncemetStudentData"));
-        Assert.Equal(3, await CountAsync(db, "SELECT COUNT(*) FROM Classrooms"));
+        Assert.Equal(6, await CountAsync(t, "SELECT COUNT(*) FROM AnnouncemetStudentData"));
+        Assert.Equal(3, await CountAsync(t, "SELECT COUNT(*) FROM Classrooms"));
         Assert.Equal("Hasan", (await repo.GetActivePersonnelByAccessNumberAsync("900001"))!.Name);
         Assert.Equal(7, (await repo.GetAppReportsMapAsync()).Count);
 
@@ -56,8 +51,9 @@ public class SyncTests
         await NextCycleAsync(engine);
         await engine.StopAsync();
 
-        Assert.Equal(1, await CountAsync(db, "SELECT COUNT(*) FROM Classrooms"));
-        Assert.Equal(2, Fetches(centre, "/api/sync/Sync-Classroom "));
+        Assert.Equal(1, await CountAsync(t, "SELECT COUNT(*) FROM Classrooms"));
+        // The stand-in's request lines arrive through a pipe and may trail the replies.
+        await Terminal.Until(() => Fetches(centre, "/api/sync/Sync-Classroom ") == 2);
         Assert.Equal(1, Fetches(centre, "/api/sync/Sync-Personnels "));
     }
 
@@ -65,7 +61,8 @@ public class SyncTests
     public async Task A_report_whose_apply_fails_keeps_its_old_rows_and_time()
     {
         await using var centre = await CentreStub.StartAsync();
-        var (engine, repo, db, _) = await TerminalAsync(centre);
+        await using var t = await TerminalAsync(centre);
+        var (engine, repo) = (t.Get<SyncEngine>(), t.Repo);
         await engine.ForceFullSyncAsync();
         var before = (await repo.GetAppReportsMapAsync())["Sync-Classrooms"];
 
@@ -73,14 +70,15 @@ public class SyncTests
         await engine.ForceFullSyncAsync();
 
         Assert.Equal(before, (await repo.GetAppReportsMapAsync())["Sync-Classrooms"]);
-        Assert.Equal(3, await CountAsync(db, "SELECT COUNT(*) FROM Classrooms"));
+        Assert.Equal(3, await CountAsync(t, "SELECT COUNT(*) FROM Classrooms"));
     }
 
     [Fact]
     public async Task Outbound_rows_are_marked_only_when_the_centre_accepts_them()
     {
         await using var centre = await CentreStub.StartAsync();
-        var (engine, repo, db, _) = await TerminalAsync(centre);
+        await using var t = await TerminalAsync(centre);
+        var (engine, repo) = (t.Get<SyncEngine>(), t.Repo);
         var accepted = new StudentMovement { GuidId = Guid.NewGuid(), StudentId = 101, ParentId = 1, ClassroomId = 1, CreateDate = DateTime.Now };
         await repo.InsertStudentMovementAsync(accepted);
         await repo.InsertStudentMovementAsync(new StudentMovement { GuidId = Guid.Empty, StudentId = 102, CreateDate = DateTime.Now });
@@ -103,20 +101,21 @@ public class SyncTests
     public async Task An_sms_queued_while_the_centre_is_down_is_sent_when_it_comes_back()
     {
         await using var centre = await CentreStub.StartAsync();
-        var (engine, repo, db, auth) = await TerminalAsync(centre);
+        await using var t = await TerminalAsync(centre);
+        var (engine, repo) = (t.Get<SyncEngine>(), t.Repo);
         centre.Stop();
         await repo.InsertStudentMovementAsync(new StudentMovement
         {
             GuidId = Guid.NewGuid(), StudentId = 101, StudentParentId = 1, CreateDate = DateTime.Now, SmsStatus = SyncRepository.SmsPending,
         });
         await engine.FlushMovementOutboundNowAsync();
-        Assert.Equal(1, await CountAsync(db, "SELECT COUNT(*) FROM SyncQueue WHERE Status = 'Pending'"));
+        Assert.Equal(1, await CountAsync(t, "SELECT COUNT(*) FROM SyncQueue WHERE Status = 'Pending'"));
 
         await centre.RestartAsync();
-        Assert.True(await auth.TryAutoLoginAsync()); // stand-in'in yeniden başlaması tokenları siler
+        Assert.True(await t.Get<AuthService>().TryAutoLoginAsync()); // stand-in'in yeniden başlaması tokenları siler
         await engine.ForceFullSyncAsync();
 
         Assert.Equal("101", (string)(await centre.StateAsync())["sms"]!.Single()["StudentId"]!);
-        Assert.Equal(1, await CountAsync(db, "SELECT COUNT(*) FROM SyncQueue WHERE Status = 'Completed'"));
+        Assert.Equal(1, await CountAsync(t, "SELECT COUNT(*) FROM SyncQueue WHERE Status = 'Completed'"));
     }
 }
