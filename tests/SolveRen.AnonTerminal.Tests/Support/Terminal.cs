@@ -17,7 +17,7 @@ public sealed class Terminal : IAsyncDisposable
     public T Get<T>() where T : notnull => Sp.GetRequiredService<T>();
     public SyncRepository Repo => Get<SyncRepository>();
 
-    private Terminal(AppConfiguration config)
+    public Terminal(AppConfiguration config)
     {
         Config = config;
         config.LocalServer.Port = CentreStub.FreePort();

@@ -101,20 +101,27 @@ public partial class App : Application
         }
     }
 
+    /// <summary>
+    /// Servisleri iş parçacığı havuzunda durdurur. UI'da başlatılan servislerin devamları UI iş parçacığını
+    /// beklediğinden, durdurma bitene (en çok 10 sn) kadar UI döngüsü işletilir; UI iş parçacığı tıkanmaz.
+    /// </summary>
     private void StopServices()
     {
-        var sp = _services!;
         _logger.Information("Uygulama kapanıyor — servisler durduruluyor");
+        var done = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        Task.Run(() => StopServicesAsync(_services!)).ContinueWith(_ => done.Cancel(), TaskScheduler.Default);
+        Dispatcher.UIThread.MainLoop(done.Token);
+    }
+
+    private async Task StopServicesAsync(IServiceProvider sp)
+    {
         try
         {
-            Task.Run(async () =>
-            {
-                await sp.GetRequiredService<ReaderManager>().StopAllAsync();
-                await sp.GetRequiredService<SyncEngine>().StopAsync();
-                await sp.GetRequiredService<RemoteHubService>().DisconnectAsync();
-                await sp.GetRequiredService<LocalHubServer>().StopAsync();
-                sp.GetRequiredService<UdpDiscoveryService>().Stop();
-            }).Wait(TimeSpan.FromSeconds(10));
+            await sp.GetRequiredService<ReaderManager>().StopAllAsync();
+            await sp.GetRequiredService<SyncEngine>().StopAsync();
+            await sp.GetRequiredService<RemoteHubService>().DisconnectAsync();
+            await sp.GetRequiredService<LocalHubServer>().StopAsync();
+            sp.GetRequiredService<UdpDiscoveryService>().Stop();
         }
         catch (Exception ex)
         {

@@ -1,0 +1,94 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Dapper;
+using SolveRen.AnonTerminal.App.ViewModels;
+using SolveRen.AnonTerminal.Core.Services.Discovery;
+using SolveRen.AnonTerminal.Core.Services.SignalR;
+using SolveRen.AnonTerminal.Core.Services.Sync;
+using SolveRen.AnonTerminal.Data.Local;
+using SolveRen.AnonTerminal.Shared.Enums;
+using SolveRen.AnonTerminal.Shared.Models;
+using SolveRen.AnonTerminal.Tests.Support;
+
+namespace SolveRen.AnonTerminal.Tests.Build;
+
+/// <summary>App, Program'ın kurduğu gibi (Program.CreateServices, masaüstü ömrü), Avalonia headless.</summary>
+public class AppTests
+{
+    private static IServiceProvider? _services;
+    private static IClassicDesktopStyleApplicationLifetime? _desktop;
+
+    /// <summary>Headless oturumun giriş noktası: Program.BuildAvaloniaApp gibi App'i servislerle kurar.</summary>
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure(() => new DesktopApp(_services!)).UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    /// <summary>App, StartWithClassicDesktopLifetime'ın verdiği masaüstü ömrüyle (headless oturum ömür vermez).</summary>
+    private sealed class DesktopApp(IServiceProvider services) : App.App(services)
+    {
+        public override void RegisterServices()
+        {
+            ApplicationLifetime = _desktop;
+            base.RegisterServices();
+        }
+    }
+
+    /// <summary>Terminali App ile başlatır; body UI iş parçacığında çalışır.</summary>
+    private static async Task RunAsync(Terminal t, Func<IClassicDesktopStyleApplicationLifetime, MainWindowViewModel, Task> body)
+    {
+        t.Config.LocalServer.DiscoveryPort = CentreStub.FreePort();
+        _services = t.Sp;
+        using var desktop = new ClassicDesktopStyleApplicationLifetime();
+        _desktop = desktop;
+        var session = HeadlessUnitTestSession.StartNew(typeof(AppTests));
+        await session.Dispatch(async () => { await body(desktop, t.Get<MainWindowViewModel>()); return 0; }, CancellationToken.None);
+        // Only after a pass: a UI thread that a failed exit left blocked would keep Dispose waiting.
+        session.Dispose();
+    }
+
+    [Fact]
+    public async Task StartMigratesStartsHubAndDiscoveryAndShowsSignIn()
+    {
+        await using var t = new Terminal(new CentreStub().Config());
+        await RunAsync(t, async (desktop, vm) =>
+        {
+            await Terminal.Until(() => vm.CurrentView is LoginViewModel);
+            Assert.Same(vm, desktop.MainWindow!.DataContext);
+            Assert.True(t.Get<LocalHubServer>().IsRunning);
+            Assert.True(t.Get<UdpDiscoveryService>().IsRunning);
+            await using var conn = t.Get<SqliteDatabase>().CreateConnection();
+            Assert.True(await conn.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM __MigrationHistory") > 0);
+        });
+    }
+
+    [Fact]
+    public async Task ExitWhileSignedInStopsEveryServiceAtOnce()
+    {
+        await using var centre = await CentreStub.StartAsync();
+        await using var reader = await ReaderStubProcess.StartAsync("tcphex");
+        await using var t = new Terminal(centre.Config());
+        await t.Get<SqliteDatabase>().InitializeAsync();
+        await t.Repo.InsertReaderAsync(new ReaderDeviceV3
+        {
+            ClientId = 1, CihazTanimi = "Kapı", CihazModel = "YotekTCPHexV3", BaglantiSekli = "Network (TCP/IP)",
+            BaglantiIp = "127.0.0.1", BaglantiIpPort = reader.TcpPort, Aktif = true, GuidId = Guid.NewGuid(),
+        });
+        await RunAsync(t, async (desktop, vm) =>
+        {
+            await Terminal.Until(() => vm.CurrentView is LoginViewModel);
+            var login = (LoginViewModel)vm.CurrentView!;
+            (login.UserName, login.Password) = ("kiosk1", "1234");
+            await login.LoginCommand.ExecuteAsync(null);
+            await reader.WaitForAsync("CONNECTED");
+            await Terminal.Until(() => t.Get<SyncEngine>().LastSyncCompletedAt != null && t.Get<RemoteHubService>().State == ConnectionState.Connected);
+            await using var screen = await t.ScreenAsync(null);
+
+            desktop.Shutdown();
+
+            Assert.False(t.Get<LocalHubServer>().IsRunning);
+            Assert.False(t.Get<UdpDiscoveryService>().IsRunning);
+            Assert.Equal(ConnectionState.Disconnected, t.Get<RemoteHubService>().State);
+            await reader.WaitForAsync("DISCONNECTED");
+        });
+    }
+}
