@@ -1,6 +1,9 @@
 using Business.Models;
 using Dapper;
-using SolveRen.AnonTerminal.Core.Services.Auth;
+using Microsoft.Extensions.DependencyInjection;
+using SolveRen.AnonTerminal.App.ViewModels;
+using SolveRen.AnonTerminal.Core.Services.Http;
+using SolveRen.AnonTerminal.Core.Services.Reader;
 using SolveRen.AnonTerminal.Core.Services.Sync;
 using SolveRen.AnonTerminal.Data.Local;
 using SolveRen.AnonTerminal.Shared.Models;
@@ -98,24 +101,47 @@ public class SyncTests
     }
 
     [Fact]
-    public async Task An_sms_queued_while_the_centre_is_down_is_sent_when_it_comes_back()
+    public async Task An_sms_the_centre_refuses_is_marked_failed_and_not_queued()
     {
         await using var centre = await CentreStub.StartAsync();
         await using var t = await TerminalAsync(centre);
-        var (engine, repo) = (t.Get<SyncEngine>(), t.Repo);
-        centre.Stop();
-        await repo.InsertStudentMovementAsync(new StudentMovement
-        {
-            GuidId = Guid.NewGuid(), StudentId = 101, StudentParentId = 1, CreateDate = DateTime.Now, SmsStatus = SyncRepository.SmsPending,
-        });
-        await engine.FlushMovementOutboundNowAsync();
-        Assert.Equal(1, await CountAsync(t, "SELECT COUNT(*) FROM SyncQueue WHERE Status = 'Pending'"));
+        var (known, unknown) = (Guid.NewGuid(), Guid.NewGuid());
+        foreach (var (guid, studentId) in new[] { (known, 101), (unknown, 999) })
+            await t.Repo.InsertStudentMovementAsync(new StudentMovement
+            {
+                GuidId = guid, StudentId = studentId, StudentParentId = 1, CreateDate = DateTime.Now, SmsStatus = SyncRepository.SmsPending,
+            });
 
-        await centre.RestartAsync();
-        Assert.True(await t.Get<AuthService>().TryAutoLoginAsync()); // stand-in'in yeniden başlaması tokenları siler
-        await engine.ForceFullSyncAsync();
+        await t.Get<SyncEngine>().FlushMovementOutboundNowAsync();
 
+        Assert.Equal(1, await CountAsync(t, $"SELECT COUNT(*) FROM StudentMovements WHERE SmsStatus = 'Sent' AND GuidId = '{known}'"));
+        Assert.Equal(1, await CountAsync(t, $"SELECT COUNT(*) FROM StudentMovements WHERE SmsStatus = 'Failed' AND GuidId = '{unknown}'"));
+        Assert.Equal(0, await CountAsync(t, "SELECT COUNT(*) FROM SyncQueue"));
         Assert.Equal("101", (string)(await centre.StateAsync())["sms"]!.Single()["StudentId"]!);
-        Assert.Equal(1, await CountAsync(t, "SELECT COUNT(*) FROM SyncQueue WHERE Status = 'Completed'"));
+    }
+
+    [Fact]
+    public async Task Refresh_puts_the_readers_it_brings_to_work_and_says_when_it_could_not_refresh()
+    {
+        await using var centre = await CentreStub.StartAsync();
+        await using var reader = await ReaderStubProcess.StartAsync("tcphex");
+        await using var t = await TerminalAsync(centre);
+        await new ReaderApiService(t.Get<ApiClient>()).AddAsync(new ReaderDeviceV3
+        {
+            ClientId = 1, CihazTanimi = "Kapı", CihazModel = "YotekTCPHexV3", BaglantiSekli = "Network (TCP/IP)",
+            BaglantiIp = "127.0.0.1", BaglantiIpPort = reader.TcpPort, Aktif = true, GuidId = Guid.NewGuid(),
+        });
+        var settings = ActivatorUtilities.CreateInstance<SettingsViewModel>(t.Sp, t.CreateMainViewModel(), (Func<Task>)(() => Task.CompletedTask));
+
+        await settings.ForceReloadSyncCommand.ExecuteAsync(null);
+        Assert.Equal("Veriler yenilendi.", settings.ForceReloadStatus);
+        await reader.WaitForAsync("CONNECTED");
+
+        var lastSync = settings.LastSyncText;
+        centre.Stop();
+        await settings.ForceReloadSyncCommand.ExecuteAsync(null);
+        Assert.StartsWith("Veriler yenilenemedi", settings.ForceReloadStatus);
+        Assert.Equal(lastSync, settings.LastSyncText);
+        await t.Get<ReaderManager>().StopAllAsync();
     }
 }

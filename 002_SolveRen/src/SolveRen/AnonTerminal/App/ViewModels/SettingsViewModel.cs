@@ -234,7 +234,16 @@ public partial class SettingsViewModel : ObservableObject
         ForceReloadStatus = "Veriler sunucudan yeniden çekiliyor...";
         try
         {
+            var last = _syncEngine.LastSyncCompletedAt;
             await _syncEngine.ForceFullSyncAsync();
+            if (_syncEngine.LastSyncCompletedAt == last)
+            {
+                ForceReloadStatus = "Veriler yenilenemedi: senkronizasyon tamamlanmadı (sunucuya ulaşılamadı ya da oturum açık değil).";
+                return;
+            }
+            // Okuyucular merkezden yalnız tam senkronizasyonda gelir; yeni listeyle yeniden başlatılır.
+            await _readerManager.StopAllAsync();
+            await _readerManager.StartAllAsync();
             ForceReloadStatus = "Veriler yenilendi.";
         }
         catch (Exception ex)

@@ -29,7 +29,6 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
         private readonly SyncRepository _syncRepo;
         private readonly AppConfiguration _config;
         private readonly SqliteDatabase _db;
-        private readonly OutboundSyncService _outbound;
         private CancellationTokenSource? _cts;
         private Task? _syncTask;
         private bool _isRunning;
@@ -58,10 +57,8 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
             AuthService authService,
             SyncRepository syncRepo,
             SqliteDatabase db,
-            AppConfiguration config,
-            OutboundSyncService outbound)
+            AppConfiguration config)
         {
-            _outbound = outbound;
             _apiClient = apiClient;
             _authService = authService;
             _syncRepo = syncRepo;
@@ -134,11 +131,11 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
                 _logger.Debug("RunSyncCycleAsync: Önceki cycle hâlâ çalışıyor, bu cycle atlanıyor");
                 return;
             }
-            try { await RunSyncCycleCoreAsync(ct, forceAll); LastSyncCompletedAt = DateTime.Now; }
+            try { await RunSyncCycleCoreAsync(ct, forceAll); }
             finally { Interlocked.Exchange(ref _cycleRunning, 0); }
         }
 
-        /// <summary>Son tamamlanan sync döngüsünün zamanı (Ayarlar: "Son senkronizasyon").</summary>
+        /// <summary>Sonuna kadar çalışan son sync döngüsünün zamanı (Ayarlar: "Son senkronizasyon").</summary>
         public DateTime? LastSyncCompletedAt { get; private set; }
 
         private async Task RunSyncCycleCoreAsync(CancellationToken ct = default, bool forceAll = false)
@@ -194,6 +191,7 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
                     await CleanupCompletedPhotosAsync();
                     _lastOutboundFlushAt = DateTime.Now;
                 }
+                LastSyncCompletedAt = DateTime.Now;
                 return;
             }
 
@@ -302,6 +300,7 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
                 var remaining = OutboundRetryInterval - (DateTime.Now - _lastOutboundFlushAt);
                 _logger.Debug("Outbound flush atlandı (cooldown — {Remaining:mm\\:ss} kaldı)", remaining);
             }
+            LastSyncCompletedAt = DateTime.Now;
         }
 
         // ═══════════════════════════════════════════════════════════════
@@ -644,9 +643,9 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
         }
 
         // ═══════════════════════════════════════════════════════════════
-        // OUTBOUND: Veli SMS gönderimi — anons/StudentSmsV2, OutboundSyncService üzerinden.
-        //   Gönderildi ya da SyncQueue'ya alındı → Sent (kuyruk her flush'ta önce boşaltılır)
-        //   Kuyruğa da yazılamadı → Failed
+        // OUTBOUND: Veli SMS gönderimi — anons/StudentSmsV2.
+        //   Success → Sent
+        //   Başarısız yanıt / hata → Failed
         // ═══════════════════════════════════════════════════════════════
         private async Task FlushSmsAsync()
         {
@@ -656,7 +655,6 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
                 return;
             try
             {
-                await _outbound.FlushQueueAsync();
                 var pending = await _syncRepo.GetSmsReadyMovementsAsync();
                 if (pending.Count == 0) return;
 
@@ -677,10 +675,20 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
                             ReaderType = m.ReaderType ?? "",
                         };
 
-                        // A rejected or unreachable send goes to SyncQueue and is retried by FlushQueueAsync.
-                        await _outbound.SendOrEnqueueAsync("StudentSms", "anons/StudentSmsV2", smsDto);
-                        await _syncRepo.MarkSmsStatusAsync(m.GuidId, "Sent");
-                        sent++;
+                        var result = await _apiClient.PostAsync("anons/StudentSmsV2", smsDto);
+                        // A rejected send is not retried in this pass. The row is marked Failed.
+                        if (result.Success)
+                        {
+                            await _syncRepo.MarkSmsStatusAsync(m.GuidId, "Sent");
+                            sent++;
+                        }
+                        else
+                        {
+                            await _syncRepo.MarkSmsStatusAsync(m.GuidId, "Failed");
+                            failed++;
+                            _logger.Warning("SMS gönderimi başarısız: Guid={Guid} — {Msg}",
+                                m.GuidId, result.Message);
+                        }
                     }
                     catch (Exception ex)
                     {
