@@ -122,6 +122,25 @@ public class ReaderTests
     }
 
     [Fact]
+    public Task ComPortStaysChosenWhenItsListIsOpened() =>
+        HeadlessUnitTestSession.GetOrStartForAssembly(typeof(ReaderTests).Assembly).Dispatch(async () =>
+        {
+            await using var centre = await CentreStub.StartAsync();
+            await using var k = await SignInAsync(centre);
+            var vm = new ReaderEditViewModel(k.Repo, new ReaderApiService(k.Api), 1)
+                { CihazTanimi = "Seri", SelectedCihazModel = "acs", SelectedBaglantiSekli = "Seriport (COM)" };
+            var window = new ReaderEditWindow { DataContext = vm };
+            window.Show();
+
+            vm.RefreshComPorts(); // what the window does when the list opens (its popup needs the app's theme)
+            await vm.SaveCommand.ExecuteAsync(null);
+
+            Assert.Equal("COM3", Assert.Single(await k.Repo.GetAllReadersAsync(1)).BaglantiPort);
+            Assert.Equal("COM3", (string)(await centre.StateAsync())["readers"]![0]!["BaglantiPort"]!);
+            return 0;
+        }, CancellationToken.None);
+
+    [Fact]
     public Task ListAddsAndDeletesDoorTimesAndDeletesReadersAfterConfirm() =>
         HeadlessUnitTestSession.GetOrStartForAssembly(typeof(ReaderTests).Assembly).Dispatch(async () =>
         {

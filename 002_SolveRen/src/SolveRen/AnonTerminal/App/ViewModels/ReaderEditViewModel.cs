@@ -111,9 +111,12 @@ public partial class ReaderEditViewModel : ObservableObject
                 !ports.Contains(BaglantiPort, StringComparer.OrdinalIgnoreCase))
                 ports.Add(BaglantiPort);
 
+            // Clear makes the ComboBox write null into BaglantiPort, so the chosen port is put back.
+            var selected = BaglantiPort;
             AvailableComPorts.Clear();
             foreach (var port in ports)
                 AvailableComPorts.Add(port);
+            BaglantiPort = selected;
         }
         catch { /* COM portu listelenemezse sessizce gec */ }
     }
