@@ -2,9 +2,12 @@
 // Not the real centre: an in-memory copy of one school loaded from seed.json, answering the terminal's API
 // (/api/..., ResultDtoV2 envelope), the SignalR hub /hubs/anons, uploaded files (/files/{name}) and the
 // run endpoints /admin/state, /admin/tables/{reportName}, /admin/push/{userName}. Listens on 127.0.0.1 only.
-// Start: dotnet run --project stubs/Centre -- --port 5080 [--seed path]
+// Tokens are signed with a key kept in token.key beside the program, so a restart keeps every sign-in;
+// --token-lifetime N (seconds, 0 = never) lets them expire.
+// Start: dotnet run --project stubs/Centre -- --port 5080 [--seed path] [--token-lifetime N]
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -16,11 +19,14 @@ var seedPath = builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDire
 builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
 builder.Logging.SetMinimumLevel(LogLevel.Warning);
 builder.Services.AddSignalR();
-var centre = new Centre(File.ReadAllText(seedPath), $"http://127.0.0.1:{port}");
+var keyPath = Path.Combine(AppContext.BaseDirectory, "token.key");
+if (!File.Exists(keyPath)) File.WriteAllBytes(keyPath, RandomNumberGenerator.GetBytes(32));
+var centre = new Centre(File.ReadAllText(seedPath), $"http://127.0.0.1:{port}", File.ReadAllBytes(keyPath),
+    builder.Configuration.GetValue("token-lifetime", 0));
 builder.Services.AddSingleton(centre);
 var app = builder.Build();
 
-// Every request is printed; /api (except sign-in) and /hubs need a token the centre gave out.
+// Every request is printed; /api (except sign-in) and /hubs need a token the centre signed, unexpired.
 app.Use(async (ctx, next) =>
 {
     var req = ctx.Request;
@@ -40,12 +46,13 @@ app.Use(async (ctx, next) =>
     {
         var auth = req.Headers.Authorization.ToString();
         var token = auth.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? auth[7..].Trim() : req.Query["access_token"].ToString();
-        if (!centre.Tokens.TryGetValue(token, out var client))
+        if (centre.ClientOf(token) is not { } client)
         {
-            Console.WriteLine("  → 401 (geçersiz token)");
+            Console.WriteLine("  → 401 (geçersiz ya da süresi dolmuş token)");
             ctx.Response.StatusCode = 401;
             return;
         }
+        centre.Tokens[token] = client;
         ctx.Items["client"] = client;
     }
     await next();
@@ -63,7 +70,7 @@ app.MapPost("/api/Auth/ClientLogin", async (HttpRequest r) =>
             string.Equals(Centre.Str(x, "UserName"), user, StringComparison.OrdinalIgnoreCase) && Centre.Str(x, "Password") == pass)?.DeepClone();
     if (c is null || user == "") return Centre.Env(false, "Kullanıcı adı veya şifre hatalı");
     if (c["IsBanned"]?.GetValue<bool>() == true) return Centre.Env(false, "Bu terminal engellenmiş, giriş yapılamaz");
-    var token = RandomNumberGenerator.GetHexString(40);
+    var token = centre.IssueToken(c);
     centre.Tokens[token] = c;
     Console.WriteLine($"  → giriş: {Centre.Str(c, "UserName")} (Id={c["Id"]})");
     return Centre.Env(true, "Giriş başarılı", new JsonObject
@@ -215,7 +222,7 @@ app.MapGet("/admin/state", () =>
             StaffMovements = Centre.Values(centre.Received["staffMovements"]), Sms = new JsonArray(centre.Sms.Select(x => x.DeepClone()).ToArray()),
             Photos = centre.Files.Select(f => new { Name = f.Key, f.Value.Folder, Size = f.Value.Bytes.Length, Url = $"{centre.BaseUrl}/files/{Uri.EscapeDataString(f.Key)}" }),
             Readers = new JsonArray(centre.Readers.Select(x => x.DeepClone()).ToArray()),
-            SignedIn = centre.Tokens.Values.Select(c => Centre.Str(c, "UserName")).Distinct(),
+            SignedIn = centre.Tokens.Where(t => centre.ClientOf(t.Key) != null).Select(t => Centre.Str(t.Value, "UserName")).Distinct(),
             HubClients = centre.HubClients.ToDictionary(h => h.Key, h => new { h.Value.ConnectionId, h.Value.Model }),
         }, Centre.Json);
 });
@@ -293,14 +300,18 @@ public class Centre
         { ["movements"] = [], ["responses"] = [], ["staffMovements"] = [] };
     public readonly List<JsonNode> Sms = [];
     public readonly List<JsonNode> Readers = [];
+    /// <summary>Tokens seen in this run (signed in, or used after a restart), for /admin/state.</summary>
     public readonly ConcurrentDictionary<string, JsonNode> Tokens = new();
+    readonly byte[] _tokenKey;
+    readonly int _tokenLifetimeSeconds;
     public readonly ConcurrentDictionary<string, (string Folder, byte[] Bytes)> Files = new(StringComparer.OrdinalIgnoreCase);
     public readonly ConcurrentDictionary<string, (string ConnectionId, ClientModel Model)> HubClients = new(StringComparer.OrdinalIgnoreCase);
     public int NextReaderId = 1, NextDoorTimeId = 1;
 
-    public Centre(string seedJson, string baseUrl)
+    public Centre(string seedJson, string baseUrl, byte[] tokenKey, int tokenLifetimeSeconds)
     {
         BaseUrl = baseUrl;
+        (_tokenKey, _tokenLifetimeSeconds) = (tokenKey, tokenLifetimeSeconds);
         var seed = JsonNode.Parse(seedJson, NodeOptions)!;
         SchoolCode = Str(seed, "SchoolCode");
         SchoolFullName = Str(seed, "SchoolFullName");
@@ -309,6 +320,27 @@ public class Centre
     }
 
     public IEnumerable<JsonNode> Rows(string report) => Tables[report].Rows.OfType<JsonNode>();
+
+    /// <summary>"clientId.expiry.signature": checked with the key alone, so it holds across restarts.</summary>
+    public string IssueToken(JsonNode client)
+    {
+        var expires = _tokenLifetimeSeconds > 0 ? DateTimeOffset.UtcNow.AddSeconds(_tokenLifetimeSeconds).ToUnixTimeSeconds() : 0;
+        var body = $"{Str(client, "Id")}.{expires}";
+        return $"{body}.{Sign(body)}";
+    }
+
+    /// <summary>The client a token names, if this centre's key signed it and it has not expired.</summary>
+    public JsonNode? ClientOf(string token)
+    {
+        var parts = token.Split('.');
+        if (parts.Length != 3 || !long.TryParse(parts[1], out var expires)) return null;
+        if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes(Sign($"{parts[0]}.{parts[1]}")), Encoding.ASCII.GetBytes(parts[2])))
+            return null;
+        if (expires != 0 && DateTimeOffset.UtcNow.ToUnixTimeSeconds() >= expires) return null;
+        lock (Gate) return Rows("Sync-Clients").FirstOrDefault(c => Str(c, "Id") == parts[0])?.DeepClone();
+    }
+
+    string Sign(string body) => Convert.ToHexString(HMACSHA256.HashData(_tokenKey, Encoding.ASCII.GetBytes(body)));
 
     public JsonNode? FindReader(Guid g) => Readers.FirstOrDefault(x => Guid.TryParse(Str(x, "GuidId"), out var rg) && rg == g);
 

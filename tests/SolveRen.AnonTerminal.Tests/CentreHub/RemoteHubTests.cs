@@ -1,6 +1,5 @@
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json.Linq;
-using SolveRen.AnonTerminal.Core.Services.Auth;
 using SolveRen.AnonTerminal.Core.Services.SignalR;
 using SolveRen.AnonTerminal.Core.Services.Sync;
 using SolveRen.AnonTerminal.Shared.Enums;
@@ -26,7 +25,6 @@ public class RemoteHubTests
         centre.Stop();
         await Terminal.Until(() => hub.State is ConnectionState.Reconnecting or ConnectionState.Retrying);
         await centre.RestartAsync();
-        await t.Get<AuthService>().LoginAsync("kiosk1", "1234"); // yeniden başlayan merkezin tokenları yeni
         await Terminal.Until(() => hub.State == ConnectionState.Connected, 15000);
         Assert.NotNull((await centre.StateAsync())["hubClients"]!["kiosk1"]);
         Assert.Equal([ConnectionState.Connecting, ConnectionState.Connected], seen.Take(2));

@@ -43,16 +43,19 @@ public class SignInTests
     }
 
     [Fact]
-    public async Task A_401_after_the_centre_restarts_ends_the_session()
+    public async Task A_401_for_an_expired_token_ends_the_session()
     {
-        await using var centre = await CentreStub.StartAsync();
+        await using var centre = await CentreStub.StartAsync("--token-lifetime 1");
         var (api, auth) = Build(centre.Config());
         Assert.True((await auth.LoginAsync("kiosk1", "1234")).Success);
         var expired = 0;
         auth.OnSessionExpired += () => expired++;
 
-        await centre.RestartAsync();
-        await api.GetAsync("sync/Sync-Classroom");
+        for (var i = 0; i < 50 && auth.IsLoggedIn; i++)
+        {
+            await api.GetAsync("sync/Sync-Classroom");
+            await Task.Delay(100);
+        }
 
         Assert.Equal(1, expired);
         Assert.False(auth.IsLoggedIn);
