@@ -8,7 +8,7 @@ using SolveRen.AnonTerminal.Core.Services.SignalR;
 using SolveRen.AnonTerminal.Core.Services.Sync;
 using SolveRen.AnonTerminal.Data.Local;
 using SolveRen.AnonTerminal.Shared.Enums;
-using SolveRen.AnonTerminal.Shared.Models;
+using SolveRen.AnonTerminal.Tests.Readers;
 using SolveRen.AnonTerminal.Tests.Support;
 
 namespace SolveRen.AnonTerminal.Tests.Build;
@@ -47,7 +47,7 @@ public class AppTests
     }
 
     [Fact]
-    public async Task StartMigratesStartsHubAndDiscoveryAndShowsSignIn()
+    public async Task StartMigratesOnceStartsHubAndDiscoveryAndShowsSignIn()
     {
         await using var t = new Terminal(new CentreStub().Config());
         await RunAsync(t, async (desktop, vm) =>
@@ -56,8 +56,11 @@ public class AppTests
             Assert.Same(vm, desktop.MainWindow!.DataContext);
             Assert.True(t.Get<LocalHubServer>().IsRunning);
             Assert.True(t.Get<UdpDiscoveryService>().IsRunning);
+            await t.Get<SqliteDatabase>().InitializeAsync(); // ikinci başlatma migration'ları tekrar uygulamaz
             await using var conn = t.Get<SqliteDatabase>().CreateConnection();
-            Assert.True(await conn.ExecuteScalarAsync<int>("SELECT COUNT(*) FROM __MigrationHistory") > 0);
+            var applied = (await conn.QueryAsync<string>("SELECT MigrationId FROM __MigrationHistory")).ToList();
+            Assert.NotEmpty(applied);
+            Assert.Equal(applied.Count, applied.Distinct().Count());
         });
     }
 
@@ -68,11 +71,7 @@ public class AppTests
         await using var reader = await ReaderStubProcess.StartAsync("tcphex");
         await using var t = new Terminal(centre.Config());
         await t.Get<SqliteDatabase>().InitializeAsync();
-        await t.Repo.InsertReaderAsync(new ReaderDeviceV3
-        {
-            ClientId = 1, CihazTanimi = "Kapı", CihazModel = "YotekTCPHexV3", BaglantiSekli = "Network (TCP/IP)",
-            BaglantiIp = "127.0.0.1", BaglantiIpPort = reader.TcpPort, Aktif = true, GuidId = Guid.NewGuid(),
-        });
+        await t.Repo.InsertReaderAsync(ReaderTests.Tcp("Kapı", reader.TcpPort));
         await RunAsync(t, async (desktop, vm) =>
         {
             await Terminal.Until(() => vm.CurrentView is LoginViewModel);

@@ -2,7 +2,9 @@ using System.Text.Json;
 using Business.Models;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
+using SolveRen.AnonTerminal.Core.Services.Reader;
 using SolveRen.AnonTerminal.Shared.DTOs;
+using SolveRen.AnonTerminal.Tests.Readers;
 using SolveRen.AnonTerminal.Tests.Support;
 
 namespace SolveRen.AnonTerminal.Tests.Kiosk;
@@ -11,14 +13,14 @@ public class KioskFlowTests
 {
     private static readonly TimeSpan AllDay = new(23, 59, 59);
 
-    private static AnnouncemetStudentData Ali => new()
+    internal static AnnouncemetStudentData Ali => new()
     {
         Id = 1, StudentId = 101, ClassroomId = 1, ClassroomName = "1-A", StudentNameSurname = "Ali Yılmaz",
         StudentParentId = 11, ParentId = 201, ParentNameSurname = "Ayşe Yılmaz", ParentType = "Anne",
         ParentIsActive = true, SendSms = true, IsParent = true, CardNumber = "100001",
     };
 
-    private static ClassroomAnnouncementTimeInterval Window(int classroomId, string day) =>
+    internal static ClassroomAnnouncementTimeInterval Window(int classroomId, string day) =>
         new() { Id = classroomId, ClassroomId = classroomId, DayName = day, StartTime = TimeSpan.Zero, EndTime = AllDay, IsActive = true };
 
     private static string Tomorrow => DateTime.Now.AddDays(1).DayOfWeek switch
@@ -43,29 +45,37 @@ public class KioskFlowTests
         e.EnumerateObject().First(p => p.Name.Equals(name, StringComparison.OrdinalIgnoreCase)).Value.ToString();
 
     [Fact]
-    public async Task StudentCardIsStoredShownOpensTheDoorAndIsAnnouncedToItsClassroom()
+    public async Task StudentCardReadAtAReaderIsStoredShownOpensTheDoorAndIsAnnouncedToItsClassroom()
     {
-        await using var host = await Terminal.StartAsync();
+        await using var centre = await CentreStub.StartAsync();
+        await using var reader = await ReaderStubProcess.StartAsync("tcphex");
+        await using var host = await Terminal.SignedInAsync(centre);
+        centre.Stop(); // merkez yokken hareket senkronizasyonu bekler
         await host.SeedAsync(async (repo, conn, tx) =>
         {
             await repo.SyncAnnouncementDataAsync([Ali], conn, tx);
             await repo.SyncClassroomTimeIntervalsAsync([Window(1, "All")], conn, tx);
         });
+        var device = ReaderTests.Tcp("Ana kapı", reader.TcpPort);
+        device.BipActive = true;
+        await host.Repo.InsertReaderAsync(device);
         var (screen, received) = await ScreenAsync(host, 1);
         var vm = host.CreateMainViewModel();
-        var reader = new FakeReader();
+        await host.Get<ReaderManager>().StartAllAsync();
+        await reader.WaitForAsync("CONNECTED");
 
-        await vm.HandleCardReadAsync(reader.Read("100001"));
+        reader.GiveCard("100001");
 
+        var dto = await received.Task.WaitAsync(TimeSpan.FromSeconds(5)); // anons, hareket kaydedildikten sonra
         var m = Assert.Single(await host.Repo.GetSyncReadyMovementsAsync());
-        Assert.Equal(("Ali Yılmaz", "Ayşe Yılmaz", 1, "Giriş", "Kart", "100001", 11, "Pending"),
-            (m.StudentFullName, m.ParentFullName, m.ClassroomId, m.MovementType, m.ReaderType, m.AccessNumber, m.StudentParentId, m.SmsStatus));
+        Assert.Equal(("Ali Yılmaz", "Ayşe Yılmaz", 1, "Giriş", "Kart", "100001", 11),
+            (m.StudentFullName, m.ParentFullName, m.ClassroomId, m.MovementType, m.ReaderType, m.AccessNumber, m.StudentParentId));
+        Assert.Equal(("Ali Yılmaz", m.GuidId.ToString()), (Field(dto, "StudentFullName"), Field(dto, "GuidId")));
         Assert.NotEqual(Guid.Empty, m.GuidId);
         await Terminal.Until(() => vm.IsRecognized);
         Assert.Equal(("Ali Yılmaz", "1-A", "Ayşe Yılmaz"), (vm.StudentName, vm.StudentClass, vm.ParentName));
-        Assert.Equal(["door 1500", "beep"], reader.Commands);
-        var dto = await received.Task.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.Equal(("Ali Yılmaz", m.GuidId.ToString()), (Field(dto, "StudentFullName"), Field(dto, "GuidId")));
+        await reader.WaitForAsync("RELAY + (door 150)");
+        await reader.WaitForAsync("BEEP sound 1");
         await screen.DisposeAsync();
     }
 

@@ -32,7 +32,7 @@ public class LocalHubTests
     {
         await using var t = await SeededTerminalAsync();
         t.Config.LocalServer.DiscoveryPort = CentreStub.FreePort();
-        var discovery = new UdpDiscoveryService(t.Config);
+        var discovery = t.Get<UdpDiscoveryService>();
         discovery.Start();
         using var udp = new UdpClient(AddressFamily.InterNetwork);
         await udp.SendAsync(Encoding.UTF8.GetBytes(UdpDiscoveryService.RequestText), new IPEndPoint(IPAddress.Loopback, t.Config.LocalServer.DiscoveryPort));

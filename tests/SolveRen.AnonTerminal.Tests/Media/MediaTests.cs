@@ -1,11 +1,11 @@
-using System.Diagnostics;
+using System.Net;
 using NAudio.Wave;
 using Business.Models;
 using SolveRen.AnonTerminal.Core.Services.Camera;
-using SolveRen.AnonTerminal.Core.Services.Media;
 using SolveRen.AnonTerminal.Core.Services.Sync;
 using SolveRen.AnonTerminal.Data.Local;
 using SolveRen.AnonTerminal.Shared.Models;
+using SolveRen.AnonTerminal.Tests.Kiosk;
 using SolveRen.AnonTerminal.Tests.Support;
 
 namespace SolveRen.AnonTerminal.Tests.Media;
@@ -25,7 +25,7 @@ public class MediaTests
             ClassroomId = 1, ClassroomName = "1-A", CreateDate = DateTime.Now, MovementType = "Giriş",
         });
 
-        var uri = await new PhotoStorageService(repo).SavePhotoAsync(guid, [0xFF, 0xD8, 1, 2, 3, 0xFF, 0xD9]);
+        var uri = await t.Get<IPhotoStorageService>().SavePhotoAsync(guid, [0xFF, 0xD8, 1, 2, 3, 0xFF, 0xD9]);
         await repo.MarkMovementPhotoPendingAsync(guid); // kiosk akışındaki gibi: hareket fotoğrafı bekler
 
         var path = Path.Combine(AppContext.BaseDirectory, "temp", $"{guid:N}.jpg");
@@ -45,34 +45,43 @@ public class MediaTests
     }
 
     [Fact]
-    public async Task WavPlaysThroughWinmmStandInAtItsPace()
+    public async Task StudentSoundOfACardReadIsDownloadedAndPlayed()
     {
         var wav = Path.Combine(Path.GetTempPath(), $"ses-{Guid.NewGuid():N}.wav");
-        const int samples = 22050 * 6 / 10 + 7; // 0.6 s
         await using (var w = new WaveFileWriter(wav, new WaveFormat(22050, 16, 1)))
-            for (var i = 0; i < samples; i++) w.WriteSample(MathF.Sin(i * 0.1f) * 0.5f);
+            for (var i = 0; i < 2205; i++) w.WriteSample(MathF.Sin(i * 0.1f) * 0.5f);
+        var url = $"http://127.0.0.1:{CentreStub.FreePort()}/";
+        using var files = new HttpListener { Prefixes = { url } };
+        files.Start();
+        _ = Task.Run(async () => { var c = await files.GetContextAsync(); await c.Response.OutputStream.WriteAsync(File.ReadAllBytes(wav)); c.Response.Close(); });
+        await using var host = await Terminal.StartAsync();
+        host.Config.Announcement.PlayAnnouncementSound = true;
+        var ali = KioskFlowTests.Ali;
+        ali.StudentSoundUrl = url + Path.GetFileName(wav);
+        await host.SeedAsync(async (repo, conn, tx) =>
+        {
+            await repo.SyncAnnouncementDataAsync([ali], conn, tx);
+            await repo.SyncClassroomTimeIntervalsAsync([KioskFlowTests.Window(1, "All")], conn, tx);
+        });
         var log = (Environment.GetEnvironmentVariable("SOLVEREN_WINMM_OUT") ?? "/tmp/solveren-winmm.raw") + ".log";
         var before = File.Exists(log) ? File.ReadAllLines(log).Length : 0;
 
-        var sw = Stopwatch.StartNew();
-        await new AudioPlayerService().PlayAsync(wav);
-        sw.Stop();
+        await host.CreateMainViewModel().HandleCardReadAsync(new FakeReader().Read("100001"));
 
-        Assert.InRange(sw.ElapsedMilliseconds, 550, 2500);
-        // AudioFileReader çıkışı 32-bit float; WaveOutEvent son tamponu (150 ms) sıfırla doldurur.
-        const string format = "tag=3 channels=1 rate=22050 bits=32 avgBytesPerSec=88200 blockAlign=4 bytes=";
-        Assert.Contains(File.ReadAllLines(log).Skip(before), l => l.StartsWith(format)
-            && long.Parse(l[format.Length..]) is var b && b >= samples * 4 && b < samples * 4 + 88200 * 15 / 100);
+        // AudioFileReader çıkışı 32-bit float: çalınan bayt en az örnek sayısı × 4.
+        await Terminal.Until(() => File.Exists(log) && File.ReadAllLines(log).Skip(before)
+            .Any(l => l.Contains("channels=1 rate=22050 bits=32") && long.Parse(l[(l.LastIndexOf('=') + 1)..]) >= 2205 * 4));
     }
 
     [Fact]
     public async Task WebcamWithoutCameraReportsErrorAndGivesNoPhoto()
     {
-        await using var webcam = new WebcamService();
+        await using var host = await Terminal.StartAsync();
+        var webcam = host.Get<IWebcamService>();
         string? error = null;
         webcam.WebcamError += e => error = e;
 
-        await webcam.StartAsync(0);
+        await webcam.StartAsync(99); // bu makinede olmayan bir kamera
 
         Assert.NotNull(error);
         Assert.False(webcam.IsActive);

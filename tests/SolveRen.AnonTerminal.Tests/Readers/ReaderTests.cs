@@ -19,7 +19,7 @@ namespace SolveRen.AnonTerminal.Tests.Readers;
 /// <summary>Okuyucu sürücüleri ve ReaderManager stand-in okuyucuya, okuyucu yönetimi merkez stand-in'ine karşı.</summary>
 public class ReaderTests
 {
-    private static ReaderDeviceV3 Tcp(string name, int port, bool active = true) => new()
+    internal static ReaderDeviceV3 Tcp(string name, int port, bool active = true) => new()
     {
         ClientId = 1, CihazTanimi = name, CihazModel = "YotekTCPHexV3", BaglantiSekli = "Network (TCP/IP)",
         BaglantiIp = "127.0.0.1", BaglantiIpPort = port, Aktif = active, GuidId = Guid.NewGuid(),
@@ -99,7 +99,6 @@ public class ReaderTests
         await activeStub.WaitForAsync("DISCONNECTED");
         await k.Manager.StartAllAsync();
         await passiveStub.WaitForAsync("CONNECTED");
-        await k.Manager.StopAllAsync();
     }
 
     [Fact]

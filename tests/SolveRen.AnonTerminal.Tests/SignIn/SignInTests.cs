@@ -1,6 +1,5 @@
 using Business.Core;
 using SolveRen.AnonTerminal.App.ViewModels;
-using SolveRen.AnonTerminal.Core.Configuration;
 using SolveRen.AnonTerminal.Core.Services.Auth;
 using SolveRen.AnonTerminal.Core.Services.Http;
 using SolveRen.AnonTerminal.Tests.Support;
@@ -9,18 +8,12 @@ namespace SolveRen.AnonTerminal.Tests.SignIn;
 
 public class SignInTests
 {
-    /// <summary>Program.cs'teki gibi: ApiClient(config), AuthService(api, config, CredentialStore(config)).</summary>
-    internal static (ApiClient Api, AuthService Auth) Build(AppConfiguration config)
-    {
-        var api = new ApiClient(config);
-        return (api, new AuthService(api, config, new CredentialStore(config)));
-    }
-
     [Fact]
     public async Task Login_form_checks_fields_shows_centre_message_and_signs_in()
     {
         await using var centre = await CentreStub.StartAsync();
-        var (api, auth) = Build(centre.Config());
+        await using var t = new Terminal(centre.Config());
+        var (api, auth) = (t.Get<ApiClient>(), t.Get<AuthService>());
         var succeeded = 0;
         var vm = new LoginViewModel(auth, centre.Config(), () => succeeded++);
 
@@ -46,7 +39,8 @@ public class SignInTests
     public async Task A_401_for_an_expired_token_ends_the_session()
     {
         await using var centre = await CentreStub.StartAsync("--token-lifetime 1");
-        var (api, auth) = Build(centre.Config());
+        await using var t = new Terminal(centre.Config());
+        var (api, auth) = (t.Get<ApiClient>(), t.Get<AuthService>());
         Assert.True((await auth.LoginAsync("kiosk1", "1234")).Success);
         var expired = 0;
         auth.OnSessionExpired += () => expired++;
@@ -66,14 +60,17 @@ public class SignInTests
     {
         await using var centre = await CentreStub.StartAsync();
         var config = centre.Config();
-        Assert.True((await Build(config).Auth.LoginAsync("sinif1", "1234")).Success);
+        await using (var first = new Terminal(config))
+            Assert.True((await first.Get<AuthService>().LoginAsync("sinif1", "1234")).Success);
 
-        var (_, auth) = Build(config);
+        await using var restarted = new Terminal(config);
+        var auth = restarted.Get<AuthService>();
         Assert.True(await auth.TryAutoLoginAsync());
         Assert.Equal("1,2", auth.CurrentUser!.ClassroomIds);
 
         await auth.LogoutAsync();
         Assert.False(auth.IsLoggedIn);
-        Assert.False(await Build(config).Auth.TryAutoLoginAsync());
+        await using var again = new Terminal(config);
+        Assert.False(await again.Get<AuthService>().TryAutoLoginAsync());
     }
 }

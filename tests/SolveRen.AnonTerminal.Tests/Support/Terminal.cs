@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using SolveRen.AnonTerminal.App.ViewModels;
 using SolveRen.AnonTerminal.Core.Configuration;
 using SolveRen.AnonTerminal.Core.Services.Auth;
+using SolveRen.AnonTerminal.Core.Services.Reader;
 using SolveRen.AnonTerminal.Core.Services.SignalR;
 using SolveRen.AnonTerminal.Data.Local;
 
@@ -83,6 +84,7 @@ public sealed class Terminal : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        await Get<ReaderManager>().StopAllAsync();
         await Get<RemoteHubService>().DisconnectAsync();
         await Get<LocalHubServer>().StopAsync();
         await Sp.DisposeAsync();

@@ -3,10 +3,10 @@ using Dapper;
 using Microsoft.Extensions.DependencyInjection;
 using SolveRen.AnonTerminal.App.ViewModels;
 using SolveRen.AnonTerminal.Core.Services.Http;
-using SolveRen.AnonTerminal.Core.Services.Reader;
 using SolveRen.AnonTerminal.Core.Services.Sync;
 using SolveRen.AnonTerminal.Data.Local;
 using SolveRen.AnonTerminal.Shared.Models;
+using SolveRen.AnonTerminal.Tests.Readers;
 using SolveRen.AnonTerminal.Tests.Support;
 
 namespace SolveRen.AnonTerminal.Tests.Sync;
@@ -105,17 +105,14 @@ public class SyncTests
     {
         await using var centre = await CentreStub.StartAsync();
         await using var t = await TerminalAsync(centre);
-        var (known, unknown) = (Guid.NewGuid(), Guid.NewGuid());
-        foreach (var (guid, studentId) in new[] { (known, 101), (unknown, 999) })
+        foreach (var studentId in new[] { 101, 999 }) // 999: merkezin tanımadığı öğrenci
             await t.Repo.InsertStudentMovementAsync(new StudentMovement
-            {
-                GuidId = guid, StudentId = studentId, StudentParentId = 1, CreateDate = DateTime.Now, SmsStatus = SyncRepository.SmsPending,
-            });
+                { GuidId = Guid.NewGuid(), StudentId = studentId, StudentParentId = 1, CreateDate = DateTime.Now, SmsStatus = SyncRepository.SmsPending });
 
         await t.Get<SyncEngine>().FlushMovementOutboundNowAsync();
 
-        Assert.Equal(1, await CountAsync(t, $"SELECT COUNT(*) FROM StudentMovements WHERE SmsStatus = 'Sent' AND GuidId = '{known}'"));
-        Assert.Equal(1, await CountAsync(t, $"SELECT COUNT(*) FROM StudentMovements WHERE SmsStatus = 'Failed' AND GuidId = '{unknown}'"));
+        await using var conn = t.Get<SqliteDatabase>().CreateConnection();
+        Assert.Equal(["Sent", "Failed"], await conn.QueryAsync<string>("SELECT SmsStatus FROM StudentMovements ORDER BY StudentId"));
         Assert.Equal(0, await CountAsync(t, "SELECT COUNT(*) FROM SyncQueue"));
         Assert.Equal("101", (string)(await centre.StateAsync())["sms"]!.Single()["StudentId"]!);
     }
@@ -126,11 +123,7 @@ public class SyncTests
         await using var centre = await CentreStub.StartAsync();
         await using var reader = await ReaderStubProcess.StartAsync("tcphex");
         await using var t = await TerminalAsync(centre);
-        await new ReaderApiService(t.Get<ApiClient>()).AddAsync(new ReaderDeviceV3
-        {
-            ClientId = 1, CihazTanimi = "Kapı", CihazModel = "YotekTCPHexV3", BaglantiSekli = "Network (TCP/IP)",
-            BaglantiIp = "127.0.0.1", BaglantiIpPort = reader.TcpPort, Aktif = true, GuidId = Guid.NewGuid(),
-        });
+        await new ReaderApiService(t.Get<ApiClient>()).AddAsync(ReaderTests.Tcp("Kapı", reader.TcpPort));
         var settings = ActivatorUtilities.CreateInstance<SettingsViewModel>(t.Sp, t.CreateMainViewModel(), (Func<Task>)(() => Task.CompletedTask));
 
         await settings.ForceReloadSyncCommand.ExecuteAsync(null);
@@ -142,6 +135,5 @@ public class SyncTests
         await settings.ForceReloadSyncCommand.ExecuteAsync(null);
         Assert.StartsWith("Veriler yenilenemedi", settings.ForceReloadStatus);
         Assert.Equal(lastSync, settings.LastSyncText);
-        await t.Get<ReaderManager>().StopAllAsync();
     }
 }

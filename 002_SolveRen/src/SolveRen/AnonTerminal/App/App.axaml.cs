@@ -26,15 +26,11 @@ public partial class App : Application
     private readonly ILogger _logger = Log.ForContext<App>();
     private readonly IServiceProvider? _services;
 
-    /// <summary>Programın servisleri (önizleyicide null).</summary>
-    public static IServiceProvider? Services { get; private set; }
-
     public App() { }
 
     public App(IServiceProvider services)
     {
         _services = services;
-        Services = services;
         AppSettingLocal.ProductVersion = typeof(App).Assembly.GetName().Version?.ToString() ?? "";
     }
 

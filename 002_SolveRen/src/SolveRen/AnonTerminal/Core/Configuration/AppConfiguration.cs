@@ -69,7 +69,6 @@ public class LocalServerSettings
     public int Port { get; set; } = 5100;
     public string HubPath { get; set; } = "/anonsHub";
     public int DiscoveryPort { get; set; } = 5101;
-    public bool AutoStart { get; set; } = true;
     public int[] DevicePorts { get; set; } = [4001];
 }
 

@@ -258,8 +258,8 @@ public class AcsPollingReaderService : ICardReaderService, IAsyncDisposable
     internal static byte[] BuildFrame(byte readerId, byte commandId, string parameter)
     {
         var parameterBytes = ParameterEncoding.GetBytes(parameter);
-        // The cast wraps silently if the parameter exceeds 251 bytes; current callers send at
-        // most one byte.
+        // The cast wraps silently if the parameter exceeds 251 bytes; the longest parameters are
+        // the discovery window's JSON configuration requests.
         var length = (byte)(parameterBytes.Length + 4);
         // Frame is start byte, 0xFF, reader id, length, command, parameter, two ASCII hex
         // checksum characters, end byte; length counts parameter bytes plus 4, so an empty
