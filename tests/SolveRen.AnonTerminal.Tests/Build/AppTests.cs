@@ -42,7 +42,7 @@ public class AppTests
         _desktop = desktop;
         var session = HeadlessUnitTestSession.StartNew(typeof(AppTests));
         await session.Dispatch(async () => { await body(desktop, t.Get<MainWindowViewModel>()); return 0; }, CancellationToken.None);
-        // Only after a pass: a UI thread that a failed exit left blocked would keep Dispose waiting.
+        // Yalnız geçen testte: başarısız bir çıkışın tıkadığı UI iş parçacığını Dispose sonsuza dek bekler.
         session.Dispose();
     }
 
