@@ -65,6 +65,8 @@ public class KioskFlowTests
         await reader.WaitForAsync("CONNECTED");
 
         reader.GiveCard("100001");
+        await Terminal.Until(() => vm.IsRecognized); // gösterim süresi (1 sn) içinde
+        Assert.Equal(("Ali Yılmaz", "1-A", "Ayşe Yılmaz"), (vm.StudentName, vm.StudentClass, vm.ParentName));
 
         var dto = await received.Task.WaitAsync(TimeSpan.FromSeconds(5)); // anons, hareket kaydedildikten sonra
         var m = Assert.Single(await host.Repo.GetSyncReadyMovementsAsync());
@@ -72,8 +74,6 @@ public class KioskFlowTests
             (m.StudentFullName, m.ParentFullName, m.ClassroomId, m.MovementType, m.ReaderType, m.AccessNumber, m.StudentParentId));
         Assert.Equal(("Ali Yılmaz", m.GuidId.ToString()), (Field(dto, "StudentFullName"), Field(dto, "GuidId")));
         Assert.NotEqual(Guid.Empty, m.GuidId);
-        await Terminal.Until(() => vm.IsRecognized);
-        Assert.Equal(("Ali Yılmaz", "1-A", "Ayşe Yılmaz"), (vm.StudentName, vm.StudentClass, vm.ParentName));
         await reader.WaitForAsync("RELAY + (door 150)");
         await reader.WaitForAsync("BEEP sound 1");
         await screen.DisposeAsync();

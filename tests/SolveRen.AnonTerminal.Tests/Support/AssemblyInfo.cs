@@ -1,3 +1,4 @@
-// Avalonia's headless session resets Dispatcher.UIThread for each Dispatch; view models driven by
-// other test classes reach the same dispatcher, so the classes run one after another.
+// Avalonia's headless session resets Dispatcher.UIThread for each Dispatch; a thread that reads it while the
+// session sets it up again leaves a dispatcher without the headless platform. View models driven by other test
+// classes reach the same dispatcher, so the classes run one after another, and their work ends with the test.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

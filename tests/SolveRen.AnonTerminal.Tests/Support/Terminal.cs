@@ -13,6 +13,8 @@ namespace SolveRen.AnonTerminal.Tests.Support;
 /// <summary>Program.CreateServices ile kurulan servisler; yerel hub boş bir portta çalışır.</summary>
 public sealed class Terminal : IAsyncDisposable
 {
+    private readonly List<MainViewModel> _mainViewModels = new();
+
     public ServiceProvider Sp { get; }
     public AppConfiguration Config { get; }
     public T Get<T>() where T : notnull => Sp.GetRequiredService<T>();
@@ -23,6 +25,7 @@ public sealed class Terminal : IAsyncDisposable
         Config = config;
         config.LocalServer.Port = CentreStub.FreePort();
         config.RemoteServer.ReconnectDelaySeconds = 1;
+        config.Announcement.DisplayDurationSeconds = 1;
         Sp = Program.CreateServices(config).BuildServiceProvider();
     }
 
@@ -53,8 +56,13 @@ public sealed class Terminal : IAsyncDisposable
 
     public string HubUrl => $"http://127.0.0.1:{Config.LocalServer.Port}{Config.LocalServer.HubPath}";
 
-    /// <summary>MainViewModel, MainWindowViewModel'in verdiği servislerle.</summary>
-    public MainViewModel CreateMainViewModel() => ActivatorUtilities.CreateInstance<MainViewModel>(Sp);
+    /// <summary>MainViewModel, MainWindowViewModel'in verdiği servislerle; DisposeAsync gösterdiği öğrencinin süresini bekler.</summary>
+    public MainViewModel CreateMainViewModel()
+    {
+        var vm = ActivatorUtilities.CreateInstance<MainViewModel>(Sp);
+        _mainViewModels.Add(vm);
+        return vm;
+    }
 
     /// <summary>Merkezden gelmiş gibi tabloları yazar.</summary>
     public async Task SeedAsync(Func<SyncRepository, SqliteConnection, SqliteTransaction, Task> write)
@@ -84,6 +92,9 @@ public sealed class Terminal : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
+        // Gösterim geri sayımı iş parçacığı havuzundan Dispatcher.UIThread'e yazar: test bitmeden biter,
+        // sonraki testin headless oturumu UI dispatcher'ını kurarken araya girmez.
+        foreach (var vm in _mainViewModels) await Until(() => !vm.IsRecognized);
         await Get<ReaderManager>().StopAllAsync();
         await Get<RemoteHubService>().DisconnectAsync();
         await Get<LocalHubServer>().StopAsync();
