@@ -19,9 +19,9 @@ public class AppTests
     private static IServiceProvider? _services;
     private static IClassicDesktopStyleApplicationLifetime? _desktop;
 
-    /// <summary>Headless oturumun giriş noktası: Program.BuildAvaloniaApp gibi App'i servislerle kurar.</summary>
+    /// <summary>UI testlerinin tek headless oturumunun giriş noktası: burada Program.BuildAvaloniaApp gibi App'i servislerle kurar, diğer testlerde boş Application.</summary>
     public static AppBuilder BuildAvaloniaApp() =>
-        AppBuilder.Configure(() => new DesktopApp(_services!)).UseHeadless(new AvaloniaHeadlessPlatformOptions());
+        AppBuilder.Configure(() => _services == null ? new Application() : new DesktopApp(_services)).UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
     /// <summary>App, StartWithClassicDesktopLifetime'ın verdiği masaüstü ömrüyle (headless oturum ömür vermez).</summary>
     private sealed class DesktopApp(IServiceProvider services) : App.App(services)
@@ -37,13 +37,14 @@ public class AppTests
     private static async Task RunAsync(Terminal t, Func<IClassicDesktopStyleApplicationLifetime, MainWindowViewModel, Task> body)
     {
         t.Config.LocalServer.DiscoveryPort = CentreStub.FreePort();
-        _services = t.Sp;
         using var desktop = new ClassicDesktopStyleApplicationLifetime();
-        _desktop = desktop;
-        var session = HeadlessUnitTestSession.StartNew(typeof(AppTests));
-        await session.Dispatch(async () => { await body(desktop, t.Get<MainWindowViewModel>()); return 0; }, CancellationToken.None);
-        // Yalnız geçen testte: başarısız bir çıkışın tıkadığı UI iş parçacığını Dispose sonsuza dek bekler.
-        session.Dispose();
+        (_services, _desktop) = (t.Sp, desktop);
+        try
+        {
+            await HeadlessUnitTestSession.GetOrStartForAssembly(typeof(AppTests).Assembly)
+                .Dispatch(async () => { await body(desktop, t.Get<MainWindowViewModel>()); return 0; }, CancellationToken.None);
+        }
+        finally { (_services, _desktop) = (null, null); }
     }
 
     [Fact]
