@@ -19,7 +19,7 @@ public class AppTests
     private static IServiceProvider? _services;
     private static IClassicDesktopStyleApplicationLifetime? _desktop;
 
-    /// <summary>UI testlerinin tek headless oturumunun giriş noktası: burada Program.BuildAvaloniaApp gibi App'i servislerle kurar, diğer testlerde boş Application.</summary>
+    /// <summary>UI testlerinin tek headless oturumunun giriş noktası: App testinde Program.BuildAvaloniaApp gibi App'i servislerle kurar, diğer UI testlerinde boş Application.</summary>
     public static AppBuilder BuildAvaloniaApp() =>
         AppBuilder.Configure(() => _services == null ? new Application() : new DesktopApp(_services)).UseHeadless(new AvaloniaHeadlessPlatformOptions());
 
