@@ -1,3 +1,5 @@
+using System.IO.Ports;
+using System.Text;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
@@ -68,6 +70,49 @@ public class ReaderTests
         await reader.PlaySoundAsync();
         await stub.WaitForAsync("RELAY + (door 150)");
         await stub.WaitForAsync("BEEP sound 1");
+    }
+
+    [Theory]
+    [InlineData("acs_ekran")] // the frame's header, then its 14 payload bytes
+    [InlineData("qr")]        // the code's start, then its rest and line break
+    [InlineData("firma1")]    // five digits, then the rest and line break
+    public async Task SerialDriverReadsACardThatArrivesInPieces(string model)
+    {
+        await using var pty = await ReaderStubProcess.PtyPairAsync();
+        var device = Tcp("Kapı", 0);
+        (device.CihazModel, device.BaglantiPort) = (model, pty.TerminalPty);
+        await using var reader = ReaderFactory.Create(device)!;
+        var read = new TaskCompletionSource<CardReadEventArgs>();
+        reader.CardRead += (_, e) => read.TrySetResult(e);
+        await reader.ConnectAsync();
+        var card = model == "acs_ekran" ? AcsPollingReaderService.BuildFrame(0x96, (byte)'0', "0000100001") : Encoding.ASCII.GetBytes("100001\r\n");
+        var cut = model == "firma1" ? 5 : 4;
+
+        using var port = new SerialPort(pty.DevicePty!, 115200);
+        port.Open();
+        port.Write(card, 0, cut);
+        await Task.Delay(50);
+        port.Write(card, cut, card.Length - cut);
+
+        Assert.Equal("100001", (await Within(read)).CardNumber);
+    }
+
+    [Theory]
+    [InlineData("acs_ekran")]
+    [InlineData("qr")]
+    public async Task StoppedSerialDriverLeavesItsPortAloneWhenTheReaderComesBack(string model)
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"solveren-{Guid.NewGuid():N}");
+        var device = Tcp("Kapı", 0);
+        (device.CihazModel, device.BaglantiPort) = (model, path);
+        await using var reader = ReaderFactory.Create(device)!;
+        await reader.ConnectAsync(); // no port yet (reader unplugged): it retries every second
+        await reader.DisconnectAsync();
+
+        await using var pty = await ReaderStubProcess.PtyPairAsync(link: path); // plugged in again
+        await Task.Delay(2500);
+
+        Assert.False(reader.IsConnected);
     }
 
     [Fact]

@@ -12,23 +12,14 @@ public sealed class ReaderStubProcess : IAsyncDisposable
     public int UdpPort { get; private set; }
     /// <summary>Seri modda terminalin açacağı pty ucu.</summary>
     public string? TerminalPty { get; private set; }
+    /// <summary>Seri modda okuyucunun (stand-in'in ya da testin) yazdığı pty ucu.</summary>
+    public string? DevicePty { get; private set; }
 
     /// <summary>--tcp (serial=false) ya da socat pty çiftinin bir ucunda (serial=true) başlatır; udp=true keşif/ayar portunu da açar (anahtar 1234).</summary>
     public static async Task<ReaderStubProcess> StartAsync(string model, bool serial = false, bool udp = false)
     {
-        var stub = new ReaderStubProcess();
-        string link;
-        if (serial)
-        {
-            var socat = stub.Run("socat", "-d -d pty,raw,echo=0 pty,raw,echo=0", stderrOnly: true);
-            var ptys = new List<string>();
-            while (ptys.Count < 2 && await socat.StandardError.ReadLineAsync() is { } line)
-                if (Regex.Match(line, @"PTY is (\S+)") is { Success: true } m) ptys.Add(m.Groups[1].Value);
-            link = "--serial " + ptys[0];
-            stub.TerminalPty = ptys[1];
-        }
-        else
-            link = "--tcp " + (stub.TcpPort = CentreStub.FreePort());
+        var stub = serial ? await PtyPairAsync() : new ReaderStubProcess();
+        var link = serial ? "--serial " + stub.DevicePty : "--tcp " + (stub.TcpPort = CentreStub.FreePort());
         var dll = Directory.GetFiles(Path.Combine(CentreStub.RepoRoot, "stubs", "ReaderStub", "bin"), "ReaderStub.dll", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
         if (udp)
@@ -39,6 +30,19 @@ public sealed class ReaderStubProcess : IAsyncDisposable
         }
         stub.Run("dotnet", $"\"{dll}\" --model {model} {link} --id 150", stderrOnly: false);
         await stub.WaitForAsync(udp ? "LISTENING udp" : "LISTENING");
+        return stub;
+    }
+
+    /// <summary>Yalnız socat pty çifti: DevicePty okuyucunun ucu, TerminalPty terminalin açacağı uç (link verilirse o yol).</summary>
+    public static async Task<ReaderStubProcess> PtyPairAsync(string? link = null)
+    {
+        var stub = new ReaderStubProcess();
+        var socat = stub.Run("socat", "-d -d pty,raw,echo=0 pty,raw,echo=0" + (link == null ? "" : ",link=" + link), stderrOnly: true);
+        var ptys = new List<string>();
+        while (ptys.Count < 2 && await socat.StandardError.ReadLineAsync() is { } line)
+            if (Regex.Match(line, @"PTY is (\S+)") is { Success: true } m) ptys.Add(m.Groups[1].Value);
+        (stub.DevicePty, stub.TerminalPty) = (ptys[0], link ?? ptys[1]);
+        for (var i = 0; i < 100 && !File.Exists(stub.TerminalPty); i++) await Task.Delay(20);
         return stub;
     }
 

@@ -67,13 +67,17 @@ public partial class ReaderListViewModel : ObservableObject
             DoorTimes.Clear();
             return;
         }
-        var times = await _syncRepo.GetDoorTimesAsync(SelectedReader.Id);
+        var reader = SelectedReader;
+        var times = await _syncRepo.GetDoorTimesAsync(reader.Id);
+        // A load that finishes after another reader was selected is dropped.
+        if (reader != SelectedReader) return;
         DoorTimes = new ObservableCollection<ReaderDoorTime>(times);
     }
 
     partial void OnSelectedReaderChanged(ReaderDeviceV3? value)
     {
-        // Each selection change starts a reload without waiting for the previous one.
+        // Each selection change starts a reload without waiting for the previous one; only the
+        // load for the reader still selected sets DoorTimes.
         _ = LoadDoorTimesAsync();
     }
 

@@ -21,6 +21,9 @@ public class AcsScreenReaderService : ICardReaderService, IAsyncDisposable
     private SerialPort? _serialPort;
     private Timer? _monitorTimer;
     private bool _isConnected;
+    private volatile bool _isStopping;
+    private readonly object _connectLock = new();
+    private readonly object _readLock = new();
 
     public event EventHandler<CardReadEventArgs>? CardRead;
     public event Action<string>? ConnectionStateChanged;
@@ -43,6 +46,7 @@ public class AcsScreenReaderService : ICardReaderService, IAsyncDisposable
         if (string.IsNullOrWhiteSpace(portName))
             return Task.CompletedTask;
 
+        _isStopping = false;
         try
         {
             _serialPort = new SerialPort
@@ -51,13 +55,15 @@ public class AcsScreenReaderService : ICardReaderService, IAsyncDisposable
                 BaudRate = _device.Baudrate ?? 115200,
                 Parity = Parity.None,
                 DataBits = 8,
-                StopBits = StopBits.One
+                StopBits = StopBits.One,
+                ReadTimeout = 200
             };
 
             _serialPort.DataReceived += OnDataReceived;
             _serialPort.Open();
             _isConnected = true;
 
+            _monitorTimer?.Dispose();
             _monitorTimer = new Timer(_ =>
             {
                 MonitorConnection();
@@ -85,9 +91,9 @@ public class AcsScreenReaderService : ICardReaderService, IAsyncDisposable
         try
         {
             if (_serialPort == null || !_serialPort.IsOpen) return;
-            // Parsing runs off the serial event thread, so two events can start two parsers on the
-            // same port.
-            Task.Run(() => ProcessData());
+            // Parsing runs off the serial event thread; the lock lets one parser at a time read the
+            // port, so two events never interleave a frame's bytes.
+            Task.Run(() => { lock (_readLock) ProcessData(); });
         }
         catch (Exception ex)
         {
@@ -110,12 +116,13 @@ public class AcsScreenReaderService : ICardReaderService, IAsyncDisposable
 
             var fullFrame = new byte[4 + length];
             Array.Copy(headerBuffer, 0, fullFrame, 0, 4);
-            // When the payload has not fully arrived yet, the frame keeps zeros in that part and
-            // is still checked by length alone.
-            if (length > 0 && _serialPort.BytesToRead >= length)
+            // The payload can arrive after the header, so it is read until complete; each Read
+            // waits up to the port's ReadTimeout, and a payload that never comes ends in the catch.
+            if (length > 0)
             {
                 var payloadBuffer = new byte[length];
-                _serialPort.Read(payloadBuffer, 0, length);
+                for (int read = 0; read < length; )
+                    read += _serialPort.Read(payloadBuffer, read, length - read);
                 Array.Copy(payloadBuffer, 0, fullFrame, 4, length);
             }
 
@@ -200,12 +207,15 @@ public class AcsScreenReaderService : ICardReaderService, IAsyncDisposable
     private async Task TryReconnectAsync()
     {
         // Waits 1 second and then calls ConnectAsync again, which starts a new retry chain on
-        // failure, so retries repeat about every second.
+        // failure, so retries repeat about every second. The monitor stops until a connect
+        // succeeds, so its ticks start no second chain, and a DisconnectAsync ends the chain.
         _isConnected = false;
+        _monitorTimer?.Dispose();
         ConnectionStateChanged?.Invoke("Yeniden bağlanıyor");
         ClosePort();
         await Task.Delay(1000);
-        await ConnectAsync();
+        lock (_connectLock)
+            if (!_isStopping) _ = ConnectAsync();
     }
 
     public Task DoorOpenAndCloseAsync(int ms = 0, byte doorId = 0)
@@ -227,9 +237,13 @@ public class AcsScreenReaderService : ICardReaderService, IAsyncDisposable
     public Task DisconnectAsync()
     {
         // The timer is disposed before the port closes so a tick cannot start a reconnect during
-        // shutdown.
-        _monitorTimer?.Dispose();
-        ClosePort();
+        // shutdown; under the lock a running reconnect either has connected already or stops.
+        lock (_connectLock)
+        {
+            _isStopping = true;
+            _monitorTimer?.Dispose();
+            ClosePort();
+        }
         _isConnected = false;
         ConnectionStateChanged?.Invoke("Bağlantı kesildi");
         return Task.CompletedTask;

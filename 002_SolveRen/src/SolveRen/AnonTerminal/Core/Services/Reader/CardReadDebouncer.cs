@@ -9,7 +9,7 @@ namespace SolveRen.AnonTerminal.Core.Services.Reader;
 public class CardReadDebouncer
 {
     private readonly int _debounceDurationMs;
-    private readonly ConcurrentDictionary<string, DateTime> _lastReads = new();
+    private readonly ConcurrentDictionary<string, long> _lastReads = new();
 
     public CardReadDebouncer(AppConfiguration config)
     {
@@ -23,13 +23,13 @@ public class CardReadDebouncer
     /// <returns>true = işlenmeli, false = bastırılmalı</returns>
     public bool ShouldProcess(string cardNumber)
     {
-        // Local time is used, so a clock change can shorten or lengthen the window.
-        var now = DateTime.Now;
+        // A monotonic tick count is used, so a clock change does not shorten or lengthen the window.
+        var now = Environment.TickCount64;
 
         // A card never seen before is always processed; entries are never removed.
         if (_lastReads.TryGetValue(cardNumber, out var lastRead))
         {
-            var elapsed = (now - lastRead).TotalMilliseconds;
+            var elapsed = now - lastRead;
             if (elapsed < _debounceDurationMs)
                 return false;
         }

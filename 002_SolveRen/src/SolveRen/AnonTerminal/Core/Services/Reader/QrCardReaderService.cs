@@ -11,6 +11,9 @@ public class QrCardReaderService : ICardReaderService, IAsyncDisposable
     private SerialPort? _serialPort;
     private Timer? _monitorTimer;
     private bool _isConnected;
+    private volatile bool _isStopping;
+    private readonly object _connectLock = new();
+    private readonly StringBuilder _pending = new();
 
     public event EventHandler<CardReadEventArgs>? CardRead;
     public event Action<string>? ConnectionStateChanged;
@@ -31,6 +34,7 @@ public class QrCardReaderService : ICardReaderService, IAsyncDisposable
         string portName = _device.BaglantiPort ?? string.Empty;
         if (string.IsNullOrWhiteSpace(portName)) return Task.CompletedTask;
 
+        _isStopping = false;
         try
         {
             _serialPort = new SerialPort
@@ -46,6 +50,7 @@ public class QrCardReaderService : ICardReaderService, IAsyncDisposable
             _serialPort.Open();
             _isConnected = true;
 
+            _monitorTimer?.Dispose();
             _monitorTimer = new Timer(_ =>
             {
                 MonitorConnection();
@@ -69,25 +74,34 @@ public class QrCardReaderService : ICardReaderService, IAsyncDisposable
         {
             if (_serialPort == null || !_serialPort.IsOpen) return;
             
-            // Takes whatever bytes are buffered at this moment; a code split across two events
-            // comes in as two reads.
-            byte[] buffer = new byte[_serialPort.BytesToRead];
-            _serialPort.Read(buffer, 0, buffer.Length);
-            
-            string data = Encoding.ASCII.GetString(buffer).Replace("\r\n", "").Replace("\r", "").Replace("\n", "").Replace("\0", "").Trim();
-            
-            // Codes of three characters or fewer, after removing line breaks and NULs, are
-            // dropped.
-            if (!string.IsNullOrWhiteSpace(data) && data.Length > 3)
+            // Takes whatever bytes are buffered at this moment and keeps the text after the last
+            // line break for the next event, so a code split across two events is read whole; each
+            // line break ends one code.
+            string[] lines;
+            lock (_pending)
             {
-                _logger.Debug("{Name}: QR okundu — {Code}", DeviceName, data);
-                CardRead?.Invoke(this, new CardReadEventArgs 
-                { 
-                    CardNumber = data,
-                    ReaderType = "QR",
-                    PortName = _serialPort.PortName,
-                    DeviceId = DeviceId
-                });
+                byte[] buffer = new byte[_serialPort.BytesToRead];
+                _serialPort.Read(buffer, 0, buffer.Length);
+                lines = _pending.Append(Encoding.ASCII.GetString(buffer)).ToString().Split('\r', '\n');
+                _pending.Clear().Append(lines[^1]);
+            }
+
+            foreach (var line in lines[..^1])
+            {
+                string data = line.Replace("\0", "").Trim();
+
+                // Codes of three characters or fewer, after removing NULs, are dropped.
+                if (!string.IsNullOrWhiteSpace(data) && data.Length > 3)
+                {
+                    _logger.Debug("{Name}: QR okundu — {Code}", DeviceName, data);
+                    CardRead?.Invoke(this, new CardReadEventArgs 
+                    { 
+                        CardNumber = data,
+                        ReaderType = "QR",
+                        PortName = _serialPort.PortName,
+                        DeviceId = DeviceId
+                    });
+                }
             }
         }
         catch (Exception ex)
@@ -107,12 +121,16 @@ public class QrCardReaderService : ICardReaderService, IAsyncDisposable
 
     private async Task TryReconnectAsync()
     {
+        // The monitor stops until a connect succeeds, so its ticks start no second reconnect
+        // chain, and a DisconnectAsync ends the chain.
         _isConnected = false;
+        _monitorTimer?.Dispose();
         ConnectionStateChanged?.Invoke("Yeniden bağlanıyor");
         ClosePort();
         
         await Task.Delay(1000);
-        await ConnectAsync();
+        lock (_connectLock)
+            if (!_isStopping) _ = ConnectAsync();
     }
 
     public Task DoorOpenAndCloseAsync(int ms = 0, byte doorId = 0)
@@ -137,8 +155,13 @@ public class QrCardReaderService : ICardReaderService, IAsyncDisposable
 
     public Task DisconnectAsync()
     {
-        _monitorTimer?.Dispose();
-        ClosePort();
+        // Under the lock a running reconnect either has connected already or stops.
+        lock (_connectLock)
+        {
+            _isStopping = true;
+            _monitorTimer?.Dispose();
+            ClosePort();
+        }
         _isConnected = false;
         ConnectionStateChanged?.Invoke("Bağlantı kesildi");
         return Task.CompletedTask;
@@ -152,6 +175,7 @@ public class QrCardReaderService : ICardReaderService, IAsyncDisposable
             try { if (_serialPort.IsOpen) _serialPort.Close(); } catch { }
             _serialPort.Dispose();
             _serialPort = null;
+            lock (_pending) _pending.Clear();
         }
     }
 
