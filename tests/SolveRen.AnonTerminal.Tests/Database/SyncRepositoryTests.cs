@@ -2,6 +2,7 @@ using Business.Models;
 using Dapper;
 using SolveRen.AnonTerminal.Core.Configuration;
 using SolveRen.AnonTerminal.Data.Local;
+using SolveRen.AnonTerminal.Data.TypeConverters;
 using SolveRen.AnonTerminal.Shared.Models;
 
 namespace SolveRen.AnonTerminal.Tests.Database;
@@ -20,6 +21,13 @@ public class SyncRepositoryTests
         GuidId = Guid.NewGuid(), StudentId = 7, ParentId = 3, ClassroomId = 2, CreateDate = DateTime.Now,
         StudentFullName = "Ali Can", ParentFullName = "Ayşe Can", PhotoUploadStatus = photo,
     };
+
+    [Fact]
+    public void BigintBeyondIntRangeGoesBackToTheServerWhole()
+    {
+        Assert.Equal(5_000_000_000L, DataTypeMapper.ConvertToMssql(5_000_000_000L, "INTEGER"));
+        Assert.Equal(42, DataTypeMapper.ConvertToMssql(42L, "INTEGER"));
+    }
 
     [Fact]
     public async Task SyncedTableIsReplacedOnCommitAndKeptOnRollback()

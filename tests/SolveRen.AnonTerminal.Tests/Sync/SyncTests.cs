@@ -61,6 +61,25 @@ public class SyncTests
     }
 
     [Fact]
+    public async Task A_first_cycle_that_throws_leaves_the_later_cycles_running()
+    {
+        await using var centre = await CentreStub.StartAsync();
+        await using var t = await TerminalAsync(centre, intervalSeconds: 1);
+        var engine = t.Get<SyncEngine>();
+        await using var conn = t.Get<SqliteDatabase>().CreateConnection();
+        await conn.ExecuteAsync("ALTER TABLE AppReports RENAME TO AppReportsOff"); // the local map cannot be read
+
+        engine.Start();
+        await Terminal.Until(() => Fetches(centre, "check-sync") == 1);
+        await Task.Delay(300);
+        await conn.ExecuteAsync("ALTER TABLE AppReportsOff RENAME TO AppReports");
+
+        await NextCycleAsync(engine);
+        await engine.StopAsync();
+        Assert.Equal(7, (await t.Repo.GetAppReportsMapAsync()).Count);
+    }
+
+    [Fact]
     public async Task A_report_whose_apply_fails_keeps_its_old_rows_and_time()
     {
         await using var centre = await CentreStub.StartAsync();

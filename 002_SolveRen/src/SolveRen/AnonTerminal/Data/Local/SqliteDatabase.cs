@@ -82,10 +82,11 @@ namespace SolveRen.AnonTerminal.Data.Local
             foreach (var resourceName in migrationFiles)
             {
                 // Migration ID = dosya adı (uzantısız)
-                var migrationId = Path.GetFileNameWithoutExtension(resourceName.Split('.').Last()) ?? resourceName;
+                var migrationId = Path.GetFileNameWithoutExtension(resourceName).Split('.').Last() ?? resourceName;
                 // The id is the name segment right after "Migrations", so
                 // "App.Migrations.001_Init.sql" gives "001_Init". A dot inside a file name cuts
-                // the id at that dot. If there is no such segment, the value computed above stays.
+                // the id at that dot. If there is no such segment, the value computed above (the
+                // last segment before ".sql") stays.
                 var parts = resourceName.Split('.');
                 for (int i = 0; i < parts.Length; i++)
                 {

@@ -135,7 +135,8 @@ namespace SolveRen.AnonTerminal.Data.TypeConverters
 
             return sqliteType.ToUpperInvariant() switch
             {
-                "INTEGER" when value is long l => (int)l,
+                // A value outside int's range stays a long (bigint) instead of being cut.
+                "INTEGER" when value is long l and >= int.MinValue and <= int.MaxValue => (int)l,
                 _ => value
             };
         }

@@ -94,9 +94,11 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
 
         private async Task RunSyncLoopAsync(CancellationToken ct)
         {
-            await RunSyncCycleAsync(ct);
             // The first cycle runs immediately. The timer is created afterwards, so the first tick
-            // comes one full interval after that first cycle ends.
+            // comes one full interval after that first cycle ends; a first cycle that throws is
+            // logged like any other, and the loop still starts.
+            try { await RunSyncCycleAsync(ct); }
+            catch (Exception ex) when (ex is not OperationCanceledException) { _logger.Error(ex, "Sync döngüsünde beklenmeyen hata"); }
             using var timer = new PeriodicTimer(TimeSpan.FromSeconds(_config.Sync.IntervalSeconds));
             // An unexpected exception from a cycle is logged and the loop keeps going. Only
             // cancellation ends it.
@@ -182,15 +184,21 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
                 await FlushOutboundResponsesNowAsync();
                 // _lastOutboundFlushAt starts at MinValue, so the first cycle always runs the
                 // throttled outbound group. After that it runs at most once per
-                // OutboundRetryInterval, measured in local wall-clock time.
-                if (DateTime.Now - _lastOutboundFlushAt >= OutboundRetryInterval)
+                // OutboundRetryInterval, measured in local wall-clock time. The group holds the
+                // immediate flush's lock, so the two never send the same rows.
+                await _movementFlushLock.WaitAsync();
+                try
                 {
-                    await FlushPhotoUploadsAsync();
-                    await FlushOutboundMovementsAsync();
-                    await FlushOutboundStaffAsync();
-                    await CleanupCompletedPhotosAsync();
-                    _lastOutboundFlushAt = DateTime.Now;
+                    if (DateTime.Now - _lastOutboundFlushAt >= OutboundRetryInterval)
+                    {
+                        await FlushPhotoUploadsAsync();
+                        await FlushOutboundMovementsAsync();
+                        await FlushOutboundStaffAsync();
+                        await CleanupCompletedPhotosAsync();
+                        _lastOutboundFlushAt = DateTime.Now;
+                    }
                 }
+                finally { _movementFlushLock.Release(); }
                 LastSyncCompletedAt = DateTime.Now;
                 return;
             }
@@ -281,25 +289,32 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
             // Responses her cycle'da flush edilir.
             await FlushOutboundResponsesNowAsync();
 
-            // Photo upload + Movement + Staff outbound OutboundRetryInterval aralıklı.
-            if (DateTime.Now - _lastOutboundFlushAt >= OutboundRetryInterval)
+            // Photo upload + Movement + Staff outbound OutboundRetryInterval aralıklı. The group
+            // holds the immediate flush's lock (FlushMovementOutboundNowAsync), so the two never
+            // send the same photos and movements.
+            await _movementFlushLock.WaitAsync();
+            try
             {
-                // Photos are uploaded before movements so that a movement whose photo has just
-                // been uploaded can be sent in the same pass.
-                await FlushPhotoUploadsAsync();
-                await FlushOutboundMovementsAsync();
-                await FlushOutboundStaffAsync();
-                // Cleanup runs last and removes only files for uploads already marked complete.
-                await CleanupCompletedPhotosAsync();
-                _lastOutboundFlushAt = DateTime.Now;
+                if (DateTime.Now - _lastOutboundFlushAt >= OutboundRetryInterval)
+                {
+                    // Photos are uploaded before movements so that a movement whose photo has just
+                    // been uploaded can be sent in the same pass.
+                    await FlushPhotoUploadsAsync();
+                    await FlushOutboundMovementsAsync();
+                    await FlushOutboundStaffAsync();
+                    // Cleanup runs last and removes only files for uploads already marked complete.
+                    await CleanupCompletedPhotosAsync();
+                    _lastOutboundFlushAt = DateTime.Now;
+                }
+                else
+                {
+                    // Example: the last flush was 2 minutes ago, so the log shows 5:00 − 2:00 = 03:00
+                    // remaining.
+                    var remaining = OutboundRetryInterval - (DateTime.Now - _lastOutboundFlushAt);
+                    _logger.Debug("Outbound flush atlandı (cooldown — {Remaining:mm\\:ss} kaldı)", remaining);
+                }
             }
-            else
-            {
-                // Example: the last flush was 2 minutes ago, so the log shows 5:00 − 2:00 = 03:00
-                // remaining.
-                var remaining = OutboundRetryInterval - (DateTime.Now - _lastOutboundFlushAt);
-                _logger.Debug("Outbound flush atlandı (cooldown — {Remaining:mm\\:ss} kaldı)", remaining);
-            }
+            finally { _movementFlushLock.Release(); }
             LastSyncCompletedAt = DateTime.Now;
         }
 
@@ -617,8 +632,8 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
                 return;
 
             // This has its own lock, separate from the timer cycle's flag, so it can run alongside
-            // a cycle. Each queue inside it is still guarded only by that queue's own lock, where
-            // it has one.
+            // a cycle; the cycle's throttled group (photos, movements, staff, cleanup) takes the
+            // same lock, and SMS and responses are guarded by their own locks.
             if (!await _movementFlushLock.WaitAsync(0))
                 return;
 
