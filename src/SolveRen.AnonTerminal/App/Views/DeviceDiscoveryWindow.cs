@@ -39,7 +39,7 @@ public partial class DeviceDiscoveryWindow : Window
 
         vm.OnWindowOpened();
 
-        // Hammasi ekran ichiga sig'ishi uchun scrollni yuqoriga tepaga qo'yish
+        // Her şey ekrana sığsın diye kaydırma en üste alınır
         Dispatcher.UIThread.Post(() =>
         {
             RootScroll.Offset = new Vector(0, 0);
@@ -101,7 +101,7 @@ public partial class DeviceDiscoveryWindow : Window
         // it.
         Dispatcher.UIThread.Post(() =>
         {
-            // LogList har doim pastga tushib turadi
+            // LogList her zaman en altta kalır
             if (LogList.Scroll is IScrollable scrollable)
             {
                 var maxOffset = Math.Max(0, scrollable.Extent.Height - scrollable.Viewport.Height);
