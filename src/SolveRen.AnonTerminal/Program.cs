@@ -60,9 +60,7 @@ internal static class Program
             LoggingConfiguration.ConfigureSerilog(appConfig.Logging);
             Log.Information("SolveRen Anons Terminal V3 başlatılıyor...");
 
-            var services = CreateServices(appConfig);
-
-            var serviceProvider = services.BuildServiceProvider();
+            var serviceProvider = CreateServices(appConfig).BuildServiceProvider();
             // Started before the UI so the schedule runs while the desktop lifetime below blocks
             // until the app exits.
             serviceProvider.GetRequiredService<ScheduledShutdownService>().Start();

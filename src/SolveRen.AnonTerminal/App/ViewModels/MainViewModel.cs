@@ -164,7 +164,7 @@ public partial class MainViewModel : ObservableObject
             movement.StudentFullName, movement.ParentFullName, movement.ClassroomName, movement.AccessNumber);
 
         _ = ShowRecognizedAsync(movement);
-        var reader = ObeyReaderAsync(read);
+        var doorAndBeep = ObeyReaderAsync(read);
 
         byte[]? photo = null;
         if (_webcamService.IsActive)
@@ -188,7 +188,7 @@ public partial class MainViewModel : ObservableObject
         else
             _logger.Information("Okuyucuda anons kapalı, anons yapılmadı: {Reader}", read.Device.CihazTanimi);
 
-        await reader;
+        await doorAndBeep;
     }
 
     private async Task HandleStaffAsync(ReaderCardRead read, Personnel p, Guid guid)

@@ -100,8 +100,7 @@ public partial class MainWindowViewModel : ObservableObject
 
     public void ShowLoginView()
     {
-        var loginVm = new LoginViewModel(_authService, _config, OnLoginSuccess);
-        CurrentView = loginVm;
+        CurrentView = new LoginViewModel(_authService, _config, OnLoginSuccess);
         IsLoggedIn = false;
     }
 

@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using SolveRen.AnonTerminal.Core.Services.Http;
 using SolveRen.AnonTerminal.Data.Local;
 using SolveRen.AnonTerminal.Shared.Models;
-using SerialIo = System.IO.Ports.SerialPort;
+using System.IO.Ports;
 
 namespace SolveRen.AnonTerminal.App.ViewModels;
 
@@ -101,7 +101,7 @@ public partial class ReaderEditViewModel : ObservableObject
     {
         try
         {
-            var ports = SerialIo.GetPortNames()
+            var ports = SerialPort.GetPortNames()
                 .Distinct()
                 .OrderBy(p => p, StringComparer.OrdinalIgnoreCase)
                 .ToList();

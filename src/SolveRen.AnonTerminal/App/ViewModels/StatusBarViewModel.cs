@@ -75,7 +75,7 @@ public partial class StatusBarViewModel : ObservableObject
         (MainServerBackground, MainServerIndicator) = state switch
         {
             ConnectionState.Connected => (OkBackground, OkIndicator),
-            ConnectionState.Connecting or ConnectionState.Reconnecting or ConnectionState.Retrying => (WaitBackground, (IBrush)Brushes.Gray),
+            ConnectionState.Connecting or ConnectionState.Reconnecting or ConnectionState.Retrying => (WaitBackground, Brushes.Gray),
             _ => (ErrorBackground, ErrorIndicator),
         };
     }

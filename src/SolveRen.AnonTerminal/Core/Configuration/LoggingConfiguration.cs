@@ -8,13 +8,13 @@ public static class LoggingConfiguration
     public static void ConfigureSerilog(LoggingSettings settings)
     {
         var level = Enum.TryParse<LogEventLevel>(settings.MinimumLevel, true, out var l) ? l : LogEventLevel.Information;
-        var logger = new LoggerConfiguration()
+        var loggerConfiguration = new LoggerConfiguration()
             .MinimumLevel.Is(level)
             .Enrich.FromLogContext()
             .WriteTo.File(settings.FilePath, rollingInterval: RollingInterval.Day,
                 retainedFileCountLimit: settings.RetainedFileCountLimit);
         if (settings.Console)
-            logger.WriteTo.Console();
-        Log.Logger = logger.CreateLogger();
+            loggerConfiguration.WriteTo.Console();
+        Log.Logger = loggerConfiguration.CreateLogger();
     }
 }

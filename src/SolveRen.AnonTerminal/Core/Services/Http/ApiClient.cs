@@ -48,10 +48,9 @@ public class ApiClient : IDisposable
     /// </summary>
     public ApiClient(AppConfiguration config)
     {
-        var handler = new HttpClientHandler();
         // The timeout comes from configuration and applies to every request on this client,
         // uploads included; expiry surfaces as TaskCanceledException.
-        _httpClient = new HttpClient(handler)
+        _httpClient = new HttpClient(new HttpClientHandler())
         {
             Timeout = TimeSpan.FromSeconds(config.RemoteServer.TimeoutSeconds)
         };

@@ -236,15 +236,15 @@ public class AcsPollingReaderService : ICardReaderService, IAsyncDisposable
     {
         try
         {
-            var span = BuildFrame(readerId, commandId, parameter);
+            var frame = BuildFrame(readerId, commandId, parameter);
 
             // Each command id is logged in full only once per instance to keep 150 ms polling out
             // of the log.
             if (_commandLogged.Add(commandId))
                 _logger.Information("{Name}: Komut gönderiliyor (cmd: {Command}) — {Hex}",
-                    DeviceName, commandId, BitConverter.ToString(span));
+                    DeviceName, commandId, BitConverter.ToString(frame));
 
-            port.Write(span, 0, span.Length);
+            port.Write(frame, 0, frame.Length);
             return true;
         }
         catch (Exception ex)

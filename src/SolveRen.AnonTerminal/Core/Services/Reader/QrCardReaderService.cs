@@ -148,7 +148,7 @@ public class QrCardReaderService : ICardReaderService, IAsyncDisposable
     {
         if (_serialPort == null || !_serialPort.IsOpen) return Task.CompletedTask;
         // The buzzer command is 'q' followed by the count as a raw byte.
-        byte[] cmd = new byte[] { (byte)'q', (byte)count };
+        byte[] cmd = new byte[] { (byte)'q', count };
         _serialPort.Write(cmd, 0, cmd.Length);
         return Task.CompletedTask;
     }

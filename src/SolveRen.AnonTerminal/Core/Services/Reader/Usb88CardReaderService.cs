@@ -4,12 +4,12 @@ using System; using System.IO; using System.IO.Ports; using System.Text; using S
  /// never tears down a working link. The old timer and port are cleared before a new SerialPort is
  /// built, so two ports are never open for the same device.
  /// </summary>
- private Task ConnectInternalAsync(bool scheduleReconnectOnFailure,CancellationToken ct=default){ if(ct.IsCancellationRequested)return Task.FromCanceled(ct); var port=_device.BaglantiPort; if(string.IsNullOrWhiteSpace(port)){_logger.Warning("{Name}: Port adı boş olduğu için bağlantı kurulmadı",DeviceName);return Task.CompletedTask;} try{ SerialPort temp; lock(_serialLock){ if(_serialPort?.IsOpen==true) return Task.CompletedTask; } StopQueryTimer(); ClosePort();
-temp=new SerialPort {PortName=port,BaudRate=_device.Baudrate ?? 115200,Parity=Parity.None,DataBits=8,StopBits=StopBits.One,Handshake=Handshake.None,ReadTimeout=200,WriteTimeout=200,Encoding=Encoding.ASCII};
+ private Task ConnectInternalAsync(bool scheduleReconnectOnFailure,CancellationToken ct=default){ if(ct.IsCancellationRequested)return Task.FromCanceled(ct); var port=_device.BaglantiPort; if(string.IsNullOrWhiteSpace(port)){_logger.Warning("{Name}: Port adı boş olduğu için bağlantı kurulmadı",DeviceName);return Task.CompletedTask;} try{ SerialPort serialPort; lock(_serialLock){ if(_serialPort?.IsOpen==true) return Task.CompletedTask; } StopQueryTimer(); ClosePort();
+serialPort=new SerialPort {PortName=port,BaudRate=_device.Baudrate ?? 115200,Parity=Parity.None,DataBits=8,StopBits=StopBits.One,Handshake=Handshake.None,ReadTimeout=200,WriteTimeout=200,Encoding=Encoding.ASCII};
 // Active query mode is used if the model name matches or a probe query gets any reply.
 // DataReceived is detached in both branches first, so repeated connects never stack duplicate
 // handlers and the poll timer and event handler never both read the port.
-lock(_serialLock){ _serialPort=temp; _serialPort.Open(); _isConnected=true; var looksQuery=IsActiveQueryModel(_device.CihazModel)||ProbeActiveQueryModeLocked(); _isActiveQuery=looksQuery; if(_isActiveQuery){_serialPort.DataReceived-=OnDataReceived;} else {_serialPort.DataReceived-=OnDataReceived;_serialPort.DataReceived+=OnDataReceived;}
+lock(_serialLock){ _serialPort=serialPort; _serialPort.Open(); _isConnected=true; _isActiveQuery=IsActiveQueryModel(_device.CihazModel)||ProbeActiveQueryModeLocked(); if(_isActiveQuery){_serialPort.DataReceived-=OnDataReceived;} else {_serialPort.DataReceived-=OnDataReceived;_serialPort.DataReceived+=OnDataReceived;}
 }
 if(_isActiveQuery){StartQueryTimer();} else {StopQueryTimer();}
 StartMonitorTimer();

@@ -778,8 +778,8 @@ namespace SolveRen.AnonTerminal.Core.Services.Sync
                         // The repository gets the ForverdedDate and AnnouncementDate values that
                         // were sent. A result of 0 means the row changed after the POST, so it
                         // stays untransferred and goes again next cycle with the new values.
-                        var ok = await _syncRepo.TryMarkResponseTransferredAsync(rg, snap.Forv, snap.Ann);
-                        if (ok > 0) markedOk++;
+                        var marked = await _syncRepo.TryMarkResponseTransferredAsync(rg, snap.Forv, snap.Ann);
+                        if (marked > 0) markedOk++;
                         else raceDetected++;
                     }
                 }
