@@ -236,7 +236,7 @@ public partial class DeviceDiscoveryViewModel : ObservableObject, IDisposable
                     buf.RemoveRange(0, frame.Length);
                     OnFrame(frame);
                 }
-                if (buf.Count > 0 && buf[0] != 0x02) buf.Clear();
+                if (buf.Count > 0 && buf[0] != AcsPollingReaderService.FrameStart) buf.Clear();
             }
         }
         catch (Exception) when (token.IsCancellationRequested) { return; }
@@ -284,7 +284,7 @@ public partial class DeviceDiscoveryViewModel : ObservableObject, IDisposable
     }
 
     private byte[] Frame(byte command, string parameter) =>
-        AcsPollingReaderService.BuildFrame(byte.TryParse(CfgDeviceId, out var id) ? id : (byte)0x96, command, parameter);
+        AcsPollingReaderService.BuildFrame(byte.TryParse(CfgDeviceId, out var id) ? id : AcsPollingReaderService.PanelId, command, parameter);
 
     // ---- HandShake, röle, ses ----
     [RelayCommand(CanExecute = nameof(IsConnected))]

@@ -11,7 +11,7 @@ namespace SolveRen.AnonTerminal.Core.Services.Reader;
 /// </summary>
 public class AcsPollingReaderService : ICardReaderService, IAsyncDisposable
 {
-    private const byte PanelId = 0x96;
+    internal const byte PanelId = 0x96;
     private const byte CmdPoll = 0x0B;
     private const byte CmdRelay = 0x11;
     private const int PollIntervalMs = 150;
@@ -20,7 +20,7 @@ public class AcsPollingReaderService : ICardReaderService, IAsyncDisposable
     private const int ReconnectDelayMs = 5_000;
 
     private const int CardFrameLength = 18;
-    private const byte FrameStart = 0x02;
+    internal const byte FrameStart = 0x02;
     private const byte FrameEnd = 0x03;
 
     private static readonly Encoding ParameterEncoding = Encoding.Latin1;

@@ -137,7 +137,7 @@ public abstract class FramedReaderService : ICardReaderService
             buffer.AddRange(chunk.AsSpan(0, n));
             while (true)
             {
-                var start = buffer.IndexOf(0x02);
+                var start = buffer.IndexOf(AcsPollingReaderService.FrameStart);
                 if (start < 0) { buffer.Clear(); break; }
                 buffer.RemoveRange(0, start);
                 if (buffer.Count < 4) break;
