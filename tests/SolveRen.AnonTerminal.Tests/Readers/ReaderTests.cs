@@ -91,7 +91,9 @@ public class ReaderTests
         using var port = new SerialPort(pty.DevicePty!, 115200);
         port.Open();
         port.Write(card, 0, cut);
-        await Task.Delay(50);
+        // The test's own thread writes the rest: the ACS driver holds a pool thread while it waits for it, and a
+        // continuation after Task.Delay could wait for the pool to grow (about half a second) past that wait.
+        Thread.Sleep(50);
         port.Write(card, cut, card.Length - cut);
 
         Assert.Equal("100001", (await Within(read)).CardNumber);
